@@ -88,6 +88,7 @@ namespace talrorix.AdvancedArchive.Domain
     public enum ArchiveSyncTransportMode
     {
         CloudOnly = 0,
+        CloudApi = CloudOnly,
         LanOnly = 1,
         Hybrid = 2
     }
