@@ -124,6 +124,22 @@ namespace talrorix.Laws
             }
         }
 
+        /// <summary>
+        /// The state a sync pass starts from. A scope never synced reads as a fresh state without
+        /// writing a row; a finished run is taken up again from page 1, since its next save starts
+        /// a new run (StartOrResumeScope).
+        /// </summary>
+        public LawIndexScopeState GetScopeState(string scopeKey)
+        {
+            Initialize();
+            using (SQLiteConnection connection = Open())
+            {
+                LawIndexScopeState state = ReadScope(connection, scopeKey) ?? new LawIndexScopeState { ScopeKey = scopeKey };
+                if (state.IsComplete) state.NextPage = 1;
+                return state;
+            }
+        }
+
         public LawIndexScopeState StartOrResumeScope(string scopeKey, string typeTitle, int requestedPageSize)
         {
             LawIndexScopeState state = GetScopeState(scopeKey, typeTitle, requestedPageSize);
@@ -269,6 +285,47 @@ namespace talrorix.Laws
                 command.Parameters.AddWithValue("@message", message ?? string.Empty);
                 command.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// Restarts the scope under a new run at its stored page size, keeping the message as its
+        /// last error; documents still linked from other scopes or runs stay.
+        /// </summary>
+        public void ClearScopeSafely(string scopeKey, string message)
+        {
+            ResetUnpublishedScopeRun(scopeKey, message, GetScopeState(scopeKey).PageSize);
+        }
+
+        /// <summary>
+        /// Saves one checked page of a scope into its current run (StartOrResumeScope starts a new
+        /// run after a finished one or at another page size); the last page closes the run, which
+        /// is complete when the unique ids linked match the server's total.
+        /// </summary>
+        public void SaveVerifiedPage(string scopeKey, string searchQuery, string filters, int pageNumber, int reportedTotal, int totalPages, string signature, bool hasMore, int pageSize, List<LawRecord> items)
+        {
+            StartOrResumeScope(scopeKey, filters, pageSize);
+            LawSearchPage page = new LawSearchPage { Items = items ?? new List<LawRecord>(), TotalCount = reportedTotal, TotalPages = totalPages, EffectivePageSize = pageSize, HasMore = hasMore };
+            SavePage(scopeKey, filters, page, pageNumber, signature, SearchOrigin(searchQuery, filters));
+            if (!hasMore) FinalizeScope(scopeKey, reportedTotal, totalPages);
+        }
+
+        /// <summary>
+        /// Records a page the server answered with no records. An empty page has no ids to sign,
+        /// so without a signature it is kept under the search's own (query and filters). Returns
+        /// whether the run closed as complete, that is the server reported no records either.
+        /// </summary>
+        public bool SaveVerifiedEmptyResultPage(string scopeKey, string searchQuery, string filters, string signature, int reportedTotal, int pageNumber, int totalPages, bool hasMore)
+        {
+            int pageSize = GetScopeState(scopeKey).PageSize;
+            StartOrResumeScope(scopeKey, filters, pageSize);
+            LawSearchPage page = new LawSearchPage { TotalCount = reportedTotal, TotalPages = totalPages, EffectivePageSize = pageSize, HasMore = hasMore };
+            SavePage(scopeKey, filters, page, pageNumber, string.IsNullOrEmpty(signature) ? "empty|" + searchQuery + "|" + filters : signature, SearchOrigin(searchQuery, filters));
+            return !hasMore && FinalizeScope(scopeKey, reportedTotal, totalPages);
+        }
+
+        private static string SearchOrigin(string searchQuery, string filters)
+        {
+            return string.IsNullOrWhiteSpace(searchQuery) ? filters ?? string.Empty : filters + ": " + searchQuery;
         }
 
         public void ResetUnpublishedScopeRun(string scopeKey, string message, int pageSize)
@@ -445,6 +502,11 @@ namespace talrorix.Laws
                 foreach (string scope in scopes) coverage.Scopes.Add(ReadScope(connection, scope));
                 return coverage;
             }
+        }
+
+        public LawIndexCoverage GetCoverageSummary()
+        {
+            return GetCoverage();
         }
 
         public void MarkViewed(string ids)

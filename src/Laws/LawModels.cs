@@ -124,6 +124,9 @@ namespace talrorix.Laws
         public int TotalPages { get; set; }
         public int EffectivePageSize { get; set; }
         public bool HasMore { get; set; }
+        public string SearchQuery { get; set; }
+        public string Filters { get; set; }
+        public int PageSize { get; set; }
     }
 
     /// <summary>
@@ -187,6 +190,16 @@ namespace talrorix.Laws
         public bool IncludeVote { get; set; }
         public bool IncludeOpinion { get; set; }
         public string DocumentType { get; set; }
+    }
+
+    /// <summary>
+    /// One document-type scope of the global index sync: Key names it to the site and the index,
+    /// Title is shown in the status and the report.
+    /// </summary>
+    internal sealed class LawGlobalScope
+    {
+        public string Key { get; set; }
+        public string Title { get; set; }
     }
 
     internal sealed class LawBranchDefinition

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -16,6 +17,9 @@ namespace talrorix.Laws
     internal sealed class QavaninService : IDisposable
     {
         private const string BaseUrl = "https://qavanin.ir";
+        // The site's address: the App.config appSettings key QavaninBaseUrl points the service at
+        // another copy of the site (such as stubs/laws-site on this machine); BaseUrl is the default.
+        internal static string SiteUrl = (ConfigurationManager.AppSettings["QavaninBaseUrl"] ?? BaseUrl).TrimEnd('/');
         private readonly HttpClient _http;
         private readonly Func<Uri, string, CancellationToken, Task<string>> _browserFallback;
 
@@ -113,6 +117,12 @@ namespace talrorix.Laws
             }
             var parseWatch = Stopwatch.StartNew();
             var parsed = ParseSearchPage(html, page, size);
+            // The search that gave the page travels with it: its text, the document types it was
+            // filtered by and the page size asked for.
+            parsed.SearchQuery = query ?? "";
+            parsed.Filters = string.Join("، ", new[] { includeLaw ? "قانون" : null, includeRegulation ? "مقرره" : null,
+                includeVote ? "رأی وحدت‌رویه" : null, includeOpinion ? "نظریه مشورتی" : null }.Where(x => x != null));
+            parsed.PageSize = size;
             LawDiagnostics.Write("parse_search_page", uri,
                 "نتیجه تجزیه صفحه " + page +
                 "؛ مدت (میلی‌ثانیه): " + parseWatch.ElapsedMilliseconds +
@@ -173,7 +183,7 @@ namespace talrorix.Laws
 
         public async Task<string> InspectPublishedUsageLinksAsync(CancellationToken token)
         {
-            var html = await GetValidatedHtmlAsync(new Uri(BaseUrl + "/Laws/Guide"), "راهنمای جامعه", token).ConfigureAwait(false);
+            var html = await GetValidatedHtmlAsync(new Uri(SiteUrl + "/Laws/Guide"), "راهنمای جامعه", token).ConfigureAwait(false);
             var links = new List<string>();
             var matches = Regex.Matches(html, @"<a\b(?<attrs>[^>]*)>(?<text>.*?)</a>",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -201,7 +211,7 @@ namespace talrorix.Laws
             var detail = new LawDetails { Ids = ids };
 
             var pageHtml = await GetValidatedHtmlAsync(
-                new Uri(BaseUrl + "/Laws/PrintPage/?ids=" + Uri.EscapeDataString(ids)),
+                new Uri(SiteUrl + "/Laws/PrintPage/?ids=" + Uri.EscapeDataString(ids)),
                 "printMe1",
                 token).ConfigureAwait(false);
             string internalId;
@@ -215,7 +225,7 @@ namespace talrorix.Laws
             // No marker is expected for the info and relations pages, so they pass validation as
             // long as they are not empty, transfer or error pages.
             var infoHtml = await GetValidatedHtmlAsync(
-                new Uri(BaseUrl + "/Home/GetQanuninfo?ids=" + Uri.EscapeDataString(ids)),
+                new Uri(SiteUrl + "/Home/GetQanuninfo?ids=" + Uri.EscapeDataString(ids)),
                 "",
                 token).ConfigureAwait(false);
             // Each value is looked up independently; a label missing from the page yields an empty
@@ -228,7 +238,7 @@ namespace talrorix.Laws
 
             await Task.Delay(350, token).ConfigureAwait(false);
             var relationsHtml = await GetValidatedHtmlAsync(
-                new Uri(BaseUrl + "/Laws/RelatedQanuns?ids=" + Uri.EscapeDataString(ids)),
+                new Uri(SiteUrl + "/Laws/RelatedQanuns?ids=" + Uri.EscapeDataString(ids)),
                 "",
                 token).ConfigureAwait(false);
             detail.RelationsText = ParseRelationsSummary(relationsHtml);
@@ -238,7 +248,7 @@ namespace talrorix.Laws
 
         public async Task<List<string>> GetSubjectsAsync(string ids, CancellationToken token)
         {
-            var html = await GetValidatedHtmlAsync(new Uri(BaseUrl + "/Home/GetQanuninfo?ids=" + Uri.EscapeDataString(ids)), "", token).ConfigureAwait(false);
+            var html = await GetValidatedHtmlAsync(new Uri(SiteUrl + "/Home/GetQanuninfo?ids=" + Uri.EscapeDataString(ids)), "", token).ConfigureAwait(false);
             return ParseSubjects(html);
         }
 
@@ -253,11 +263,11 @@ namespace talrorix.Laws
             }
 
             Uri source;
-            // The address must be absolute, on the qavanin.ir host and point at a PrintPage path;
+            // The address must be absolute, on the site's host and point at a PrintPage path;
             // anything else is rejected before any request is sent, so a stored definition can
             // only ever trigger a fetch of a print page on this one site.
             if (!Uri.TryCreate(definition.SourceUrl, UriKind.Absolute, out source) ||
-                !string.Equals(source.Host, "qavanin.ir", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(source.Host, new Uri(SiteUrl).Host, StringComparison.OrdinalIgnoreCase) ||
                 source.AbsolutePath.IndexOf("/Laws/PrintPage", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 throw new QavaninFetchException("آدرس متن قانون با ساختار معتبر شروع نمی‌شود.");
@@ -534,7 +544,7 @@ namespace talrorix.Laws
             // Keys and values are escaped with Uri.EscapeDataString, so a query containing "&" or
             // "=" stays inside the fText value.
             var query3 = string.Join("&", fields.Select(x => Uri.EscapeDataString(x.Key) + "=" + Uri.EscapeDataString(x.Value)));
-            return new Uri(BaseUrl + "/Home/Search?" + query3);
+            return new Uri(SiteUrl + "/Home/Search?" + query3);
         }
 
         private static KeyValuePair<string, string> Pair(string key, string value)
@@ -621,7 +631,7 @@ namespace talrorix.Laws
                     Approver = approver,
                     DocumentType = documentType,
                     DocumentTypeVerified = !string.IsNullOrWhiteSpace(documentType),
-                    SourceUrl = BaseUrl + "/Laws/PrintPage/?ids=" + Uri.EscapeDataString(ids),
+                    SourceUrl = SiteUrl + "/Laws/PrintPage/?ids=" + Uri.EscapeDataString(ids),
                     MetadataOrigin = "جست‌وجوی refreshdResArea",
                     ListCheckedUtc = DateTime.UtcNow
                 });
