@@ -144,6 +144,7 @@ namespace talrorix.Tests
             var store = new LawIndexStore();
             using (var service = new QavaninService(null))
             {
+                Assert.Contains("کانال تلگرام", await service.InspectPublishedUsageLinksAsync(None));
                 for (var number = store.GetScopeState("Law").NextPage; number <= 5; number++)
                 {
                     var page = await service.GetGlobalListPageAsync("Law", number, 2, None);
