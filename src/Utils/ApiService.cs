@@ -193,12 +193,12 @@ namespace talrorix.Utils
 
         private static string GetLocalServerSessionToken()
         {
-            return InvokeLocalIdentityMethod("talrorix.UserManager", "GetSessionToken");
+            return InvokeLocalIdentityMethod("talrorix.Utils.LoginManager", "GetServerSessionToken");
         }
 
         private static string GetLocalHwid()
         {
-            return InvokeLocalIdentityMethod("talrorix.SystemUtils", "GetHwid");
+            return InvokeLocalIdentityMethod("talrorix.Utils.SystemUtils", "GetHwid");
         }
 
         private static void PrepareRequestHeaders(HttpRequestMessage request, string endpoint, string capturedSession = null)

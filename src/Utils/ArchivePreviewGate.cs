@@ -10,7 +10,15 @@ namespace talrorix.Utils
     internal sealed class ArchivePreviewGate
     {
         private static readonly byte[] Expected =
-            Convert.FromBase64String(cjg.agl());
+            ExpectedDigest(cjg.agl());
+
+        // A table without a Base64 digest (the placeholder) gives a zeroed SHA-256-sized digest,
+        // so the gate stays shut instead of the type failing to initialise.
+        private static byte[] ExpectedDigest(string encoded)
+        {
+            try { return Convert.FromBase64String(encoded); }
+            catch (FormatException) { return new byte[32]; }
+        }
 
         private static readonly byte[] Prefix =
             Encoding.UTF8.GetBytes(cjg.agM());

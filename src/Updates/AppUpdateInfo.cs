@@ -1,0 +1,9 @@
+namespace talrorix.Updates
+{
+    // اطلاعات آخرین نسخه نرم‌افزار برای پنجره به‌روزرسانی
+    public class AppUpdateInfo
+    {
+        public string LatestVersion { get; set; }
+        public string ReleaseNotes { get; set; }
+    }
+}
