@@ -364,7 +364,7 @@ namespace talrorix.Utils
                 // برخی هاستینگ‌ها کمی متن اضافه پیش از JSON اصلی یا بعد از آن می‌گذارند؛ فقط شیء اصلی JSON را جدا می‌کنیم.
                 var firstBrace = trimmed.IndexOf('{');
                 var lastBrace = trimmed.LastIndexOf('}');
-                if (firstBrace > 0 && lastBrace > firstBrace)
+                if (firstBrace >= 0 && lastBrace > firstBrace)
                 {
                     trimmed = trimmed.Substring(firstBrace, lastBrace - firstBrace + 1);
                 }

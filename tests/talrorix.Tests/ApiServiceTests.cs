@@ -28,5 +28,40 @@ namespace talrorix.Tests
             }
             finally { LoginManager.ClearLogin(); }
         }
+
+        [Theory]
+        [InlineData("get_installers.php", 2, "success", 3)]   // two 503s, then the third attempt answers
+        [InlineData("check_login.php", 1, "error", 1)]        // a single-attempt path takes the 503 as it is
+        public async Task A503IsRetriedUpToThreeTimesExceptOnSingleAttemptPaths(string endpoint, int failures, string status, int attempts)
+        {
+            int before = _backend.Requests(endpoint).Count;
+            _backend.Control("fail", "status=503&count=" + failures + "&body=");
+            var result = await ApiService.PostAsync(endpoint, null);
+            Assert.Equal(status, result["status"]);
+            Assert.Equal(attempts, _backend.Requests(endpoint).Count - before);
+        }
+
+        [Theory]
+        [InlineData(200, "<html><body>Domain for sale</body></html>", "ApiServerHtmlGeneric", "200")]
+        [InlineData(403, "<!DOCTYPE html><title>Forbidden</title>", "ApiServerHtmlPayment", "403")]
+        [InlineData(200, "  ", "ApiEmptyResponse", "200")]
+        [InlineData(200, "[1,2]", "ApiMalformedResponse", "200")]
+        [InlineData(404, "{\"x\":1}", "ApiUnsuccessfulRequestPrefix", "404")]
+        public async Task BodiesThatAreNotASuccessEnvelopeBecomeAnErrorEnvelope(int code, string body, string messageKey, string expectedCode)
+        {
+            _backend.Control("fail", "status=" + code + "&count=1&body=" + System.Uri.EscapeDataString(body));
+            var result = await ApiService.PostAsync("check_login.php", null);
+            Assert.Equal("error", result["status"]);
+            Assert.StartsWith(StrongConstants.Value(messageKey), (string)result["message"]);
+            Assert.Equal(expectedCode, result["code"]);
+        }
+
+        [Fact]
+        public async Task TextAroundTheJsonObjectIsDropped()
+        {
+            _backend.Control("fail", "status=200&count=1&body=" + System.Uri.EscapeDataString("{\"status\":\"success\"}\nNotice: output buffer"));
+            var result = await ApiService.PostAsync("check_login.php", null);
+            Assert.Equal("success", result["status"]);
+        }
     }
 }

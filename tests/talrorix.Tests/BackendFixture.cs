@@ -13,23 +13,24 @@ using Xunit;
 namespace talrorix.Tests
 {
     // Starts the backend stand-in (stubs/backend/server.py) once for the collection, on the port of
-    // the test App.config's ApiBase, and points HOME (HKCU, LocalApplicationData, DPAPI keys) at a
-    // temporary folder before anything reads it.
+    // the test App.config's ApiBase. HOME (HKCU, LocalApplicationData, DPAPI keys) is a fresh folder
+    // under obj/ that the test project's run settings give the test host.
     public sealed class BackendFixture : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public readonly string Home = Path.Combine(Path.GetTempPath(), "talrorix-tests-" + Guid.NewGuid().ToString("N"));
         public readonly Uri Base = new Uri(ConfigurationManager.AppSettings["ApiBase"]);
         private readonly Process _server;
 
         public BackendFixture()
         {
-            Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            // LoginManager's registry key is cjg.Cu() (cache slot 249), which the zeroed placeholder
-            // table gives as NUL characters that Mono's registry refuses: the tests give it a test
-            // key, as App.config gives the hidden StrongConstants keys test values.
+            // The zeroed placeholder table decodes cjg.cs entries to NUL characters, which paths and
+            // formats refuse. Three get test values here, as App.config gives the hidden
+            // StrongConstants keys theirs: LoginManager's registry key cjg.Cu() (slot 249), and the
+            // Guid format cjg.bu() (197) and temporary-file separator cjg.be() (165) with which
+            // SystemUtils writes the device identity file.
             baa.cjg.ivd[249] = @"Software\talrorix.Tests";
+            baa.cjg.ivd[197] = "D";
+            baa.cjg.ivd[165] = "~";
             var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "backend", "server.py") + "\" " + Base.Port)
             { UseShellExecute = false, RedirectStandardInput = true };
             _server = Process.Start(start);
@@ -79,7 +80,6 @@ namespace talrorix.Tests
         {
             try { _server.Kill(); } catch (InvalidOperationException) { }
             _server.Dispose();
-            try { Directory.Delete(Home, true); } catch (IOException) { }
         }
     }
 
