@@ -8,7 +8,8 @@ form POSTs answered with a JSON envelope carrying "status" ("success"/"error") a
 
 Endpoints (matched on the end of the path, so any base path or query string works):
   get_installers.php         installers manifest from installers.json; each listed file in files/
-                             is served at /files/NAME, with its download_url and sha256 (AB-CD-.. hex) filled in
+                             is served at /files/NAME, its download_url and sha256 (AB-CD-.. hex)
+                             filled in
   report_app_activity.php    records every report it receives
   get_app_update_info.php    latest version and notes from app_update.json
   login_user.php             plain sign-in: a mobile number (09xxxxxxxxx) gets a session token
