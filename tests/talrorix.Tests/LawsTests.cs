@@ -44,15 +44,6 @@ namespace talrorix.Tests
         private static readonly CancellationToken None = CancellationToken.None;
         private const string SearchForm = "<form><input name=\"fText\"></form>";
 
-        public LawsTests(LawsSiteFixture site)
-        {
-            // Each test gets its own local application data (caches, index database, logs); Mono
-            // reads HOME once, XDG_DATA_HOME on every call.
-            var home = Path.Combine(Path.GetTempPath(), "talrorix-laws-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-        }
-
         [Fact]
         public async Task BranchListIsFetchedPageByPageAndKeptInTheListCache()
         {
