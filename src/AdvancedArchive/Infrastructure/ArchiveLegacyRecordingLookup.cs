@@ -112,6 +112,9 @@ namespace talrorix.AdvancedArchive.Infrastructure
     /// </summary>
     public sealed class ArchiveRecordedFile
     {
+        public const string VideoKind = PersianStrings.KindVideo;
+        public const string ImageKind = PersianStrings.KindImage;
+        public const string DocumentKind = "document";
         public string FileName { get; set; }
         public string FullPath { get; set; }
         public string CategoryTitle { get; set; }
