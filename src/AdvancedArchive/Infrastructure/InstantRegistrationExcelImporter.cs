@@ -357,7 +357,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         private static string CleanTitle(string value)
         {
             string v = NormalizeLabel(value);
-            return v.StartsWith("عنوان", StringComparison.Ordinal) ? v.Substring(4).Trim() : v;
+            return v.StartsWith("عنوان", StringComparison.Ordinal) ? v.Substring("عنوان".Length).Trim() : v;
         }
         private static string ChooseTitle(RawImportRecord a, RawImportRecord b)
         {
