@@ -162,11 +162,11 @@ namespace talrorix
                 acquired = true;
                 var preview = await Task.Run(async () =>
                     {
-                        string file = mailbox.DownloadLatestDifference(root, document, selected.Id, selected.FileKind, selected.FileSha256, token, snapshot).GetAwaiter().GetResult();
+                        string file = mailbox.DownloadLatestDifference(root, document, selected.AttachmentId, selected.MimeType, selected.Sha256, token, snapshot).GetAwaiter().GetResult();
                         // With a snapshot id, the file is rendered directly. Without one, the
                         // secret-aware renderer is given the kind, hash and archive secret.
                         if (!snapshot.IsNullOrEmpty()) return new ArchivePreviewGate().Render(file);
-                        return await ArchivePreviewGate.RenderAttachmentAsync(file, selected.FileKind, selected.FileSha256, context.ArchiveSecret, token);
+                        return await ArchivePreviewGate.RenderAttachmentAsync(file, selected.MimeType, selected.Sha256, context.ArchiveSecret, token);
                     }, token);
                 // After the await, re-check cancellation, Read permission, UI generation, the
                 // selected attachment and the open document, so a late render never shows on a

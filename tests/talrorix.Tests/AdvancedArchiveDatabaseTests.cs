@@ -65,6 +65,8 @@ namespace talrorix.Tests
             var temporary = db.GetDocument(id);
             Assert.Equal(ArchiveDocumentStatus.Temporary, temporary.Status);
             Assert.EndsWith("-00001", temporary.TemporaryNumber);
+            db.UpdateDraft(temporary);
+            temporary.Title = "تغییر پس از قفل";
             Assert.Throws<InvalidOperationException>(() => db.UpdateDraft(temporary));
             Assert.Throws<InvalidOperationException>(() => db.SaveFieldValue(id, InstantRegistrationStandardFields.RegistrationNumber, "9"));
             // Final needs the stable registration id.

@@ -162,12 +162,26 @@ WHERE id=@id AND office_id=@o AND status=@draft AND revision_number=@rev;",
                     P("@stable", document.StableSabtId), P("@case", document.CaseNumber), P("@seq", document.SequenceNumber), P("@type", document.DocumentTypeCode), P("@ver", document.DocumentTypeVersion), P("@title", document.Title),
                     P("@ddc", document.DocumentDateCanonical), P("@ddp", document.DocumentDatePersian), P("@ddo", document.DocumentDateOriginal), P("@cdc", document.CaseDateCanonical), P("@cdp", document.CaseDatePersian), P("@cdo", document.CaseDateOriginal),
                     P("@u", Iso(now)), P("@id", document.Id), P("@o", OfficeId), P("@draft", (int)ArchiveDocumentStatus.Draft), P("@rev", document.RevisionNumber));
-                if (changed != 1) throw new InvalidOperationException("سند در این فاصله تغییر کرده یا دیگر پیش‌نویس نیست؛ آن را دوباره باز کنید.");
+                if (changed != 1)
+                {
+                    // A locked (non-draft) document at the same revision passes unchanged when the
+                    // form still holds its stored content, as the save before a finalization does.
+                    var stored = LoadDocument(c, t, document.Id);
+                    if (stored.Status != ArchiveDocumentStatus.Draft && stored.RevisionNumber == document.RevisionNumber && SameContent(stored, document)) return;
+                    throw new InvalidOperationException("سند در این فاصله تغییر کرده یا دیگر پیش‌نویس نیست؛ آن را دوباره باز کنید.");
+                }
                 Journal(c, t, "DocumentUpdated", document.Id, null);
                 t.Commit();
             }
             document.RevisionNumber++;
             document.UpdatedAtUtc = now;
+        }
+
+        static bool SameContent(ArchiveDocument a, ArchiveDocument b)
+        {
+            Func<string, string, bool> same = (x, y) => string.Equals(x ?? string.Empty, y ?? string.Empty, StringComparison.Ordinal);
+            return same(a.StableSabtId, b.StableSabtId) && same(a.CaseNumber, b.CaseNumber) && same(a.SequenceNumber, b.SequenceNumber) && same(a.DocumentTypeCode, b.DocumentTypeCode) && a.DocumentTypeVersion == b.DocumentTypeVersion
+                && same(a.Title, b.Title) && same(a.DocumentDatePersian, b.DocumentDatePersian) && same(a.CaseDatePersian, b.CaseDatePersian);
         }
 
         public void TransitionDocument(string documentId, ArchiveDocumentStatus status, string reason)

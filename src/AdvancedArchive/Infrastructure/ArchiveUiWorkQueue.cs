@@ -23,7 +23,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         /// A new call on the same channel cancels the previous token first, and the older job ends
         /// with a cancellation instead of a result.
         /// </summary>
-        public Task<T> LatestAsync<T>(string channel, Func<CancellationToken, T> work, CancellationToken session, int debounceMilliseconds = 0)
+        public Task<T> LatestAsync<T>(string channel, Func<CancellationToken, T> work, CancellationToken session = default(CancellationToken), int debounceMilliseconds = 0)
         {
             var stop = CancellationTokenSource.CreateLinkedTokenSource(session); CancellationTokenSource old;
             lock (_gate) { _latest.TryGetValue(channel, out old); _latest[channel] = stop; }
@@ -32,7 +32,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             if (old != null) try { old.Cancel(); } catch (ObjectDisposedException) { }
             return Execute(channel, stop, work, debounceMilliseconds);
         }
-        public Task<T> RunAsync<T>(Func<CancellationToken, T> work, CancellationToken session) => Execute<T>(null, CancellationTokenSource.CreateLinkedTokenSource(session), work, 0);
+        public Task<T> RunAsync<T>(Func<CancellationToken, T> work, CancellationToken session = default(CancellationToken)) => Execute<T>(null, CancellationTokenSource.CreateLinkedTokenSource(session), work, 0);
         async Task<T> Execute<T>(string channel, CancellationTokenSource stop, Func<CancellationToken, T> work, int debounce)
         {
             var token = stop.Token; var acquired = false;
