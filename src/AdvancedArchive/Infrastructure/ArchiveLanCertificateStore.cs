@@ -1,3 +1,4 @@
+using Txt = talrorix.Localization.Strings;
 using System.Security.Cryptography.X509Certificates;
 namespace talrorix.AdvancedArchive.Infrastructure {
  public sealed class ArchiveLanCertificateStore {

@@ -1,3 +1,4 @@
+using Txt = talrorix.Localization.Strings;
 using System; using System.IO;
 namespace talrorix.AdvancedArchive.Infrastructure {
  public static class ArchiveLanDataFrameCodec {

@@ -1,3 +1,4 @@
+using ArchiveLan = talrorix.Localization.Strings;
 using talrorix.AdvancedArchive.Domain;
 using System;
 using System.IO;

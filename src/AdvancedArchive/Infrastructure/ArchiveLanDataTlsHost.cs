@@ -1,3 +1,4 @@
+using Txt = talrorix.Localization.Strings;
 using System; using System.Collections.Generic; using System.IO; using System.Net; using System.Net.Security; using System.Net.Sockets; using System.Security.Authentication; using System.Security.Cryptography.X509Certificates; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Globalization; using talrorix.AdvancedArchive.Domain;
 namespace talrorix.AdvancedArchive.Infrastructure {
  public sealed class ArchiveLanDataHostOptions {

@@ -1,3 +1,4 @@
+using Txt = talrorix.Localization.Strings;
 using System; using System.IO; using System.Text; using talrorix.AdvancedArchive.Domain;
 namespace talrorix.AdvancedArchive.Infrastructure {
  internal static class ArchiveLanDataWireCodec {

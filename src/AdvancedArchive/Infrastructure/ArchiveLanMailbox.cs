@@ -129,7 +129,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         /// Device folders are named by the first 32 characters of a hash of the device id, never by
         /// the raw id. This keeps the length fixed, which is what ValidateStorageRoot counts on.
         /// </summary>
-        private string MailDirectory(string section, string device) { return ArchiveLanPathSafety.Child(MailRoot(), section, ArchiveLanMailboxCrypto.HashText(device).Substring(0, 32)); }
+        private string MailDirectory(string section, string device) { return ArchiveLanPathSafety.Child(MailRoot(), section.Split('\\').Concat(new[] { ArchiveLanMailboxCrypto.HashText(device).Substring(0, 32) }).ToArray()); }
         public string LastError { get { lock (_gate) return _lastError; } }
         public string Summary() { return Store().SnapshotSummary(); }
         public IList<ArchiveLanSnapshotReceipt> Received() { if (!Authority().IsPrimary) throw new UnauthorizedAccessException(); return Store().LatestReceivedSnapshots(); }

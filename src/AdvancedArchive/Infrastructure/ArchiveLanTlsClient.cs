@@ -1,3 +1,4 @@
+using Txt = talrorix.Localization.Strings;
 using System; using System.IO; using System.Net.Security; using System.Net.Sockets; using System.Security.Authentication; using System.Security.Cryptography.X509Certificates; using talrorix.AdvancedArchive.Domain;
 namespace talrorix.AdvancedArchive.Infrastructure {
  /// <summary>
