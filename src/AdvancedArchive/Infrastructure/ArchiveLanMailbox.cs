@@ -490,5 +490,44 @@ namespace talrorix.AdvancedArchive.Infrastructure
             while(DateTime.UtcNow<deadline){ cancellation.ThrowIfCancellationRequested(); Authority().DemandLive(); if(File.Exists(reply)){ ArchiveLanReadResult r=ArchiveLanMailboxCrypto.Open<ArchiveLanReadResult>(ReadEnvelope(reply),key,_configuration.PublicKey); if(r.Id!=id || r.OfficeId!=authority.OfficeId || r.Source!=authority.DeviceId || r.Primary!=authority.PrimaryDeviceId) throw new UnauthorizedAccessException("هویت پاسخ با مقصد پرسش یکسان نیست."); File.Delete(path); File.Delete(reply); return r; } await Task.Delay(200,cancellation).ConfigureAwait(false);}
             throw new TimeoutException("پست‌چی مرکزی در پنج دقیقه پاسخ موجودیت امضاشده نداد؛ صندوق زنده باز نشد، پرسش پاک شد و حساب محلی همچنان وضعیت بسته را دارد.");
         }
+        /// <summary>
+        /// Shown while a transfer runs past its status wait; it names no device, path or error.
+        /// </summary>
+        public const string AuthoritySafeMessage = "انتقال همگام‌سازی هنوز در جریان است؛ نتیجه پس از پایان آن نمایش داده می‌شود.";
+        /// <summary>
+        /// Fetches an attachment from the primary in 1 MiB "file" answers into root\remote-files,
+        /// named by its hash. A local copy that already has the hash is used as it is; a download
+        /// whose hash or length differs is deleted and refused.
+        /// </summary>
+        public async Task<string> DownloadLatestDifference(string root, string document, string attachment, string kind, string sha256, CancellationToken cancellation, string snapshot = null)
+        {
+            if (String.IsNullOrWhiteSpace(sha256) || sha256.Length != 64 || !sha256.All(Uri.IsHexDigit)) throw new InvalidDataException("خلاصۀ فایل پیوست نامعتبر است.");
+            string folder = ArchiveLanPathSafety.Child(ArchiveLanPathSafety.Root(root, false), "remote-files");
+            Directory.CreateDirectory(folder);
+            string local = ArchiveLanPathSafety.Child(folder, sha256.ToLowerInvariant());
+            if (File.Exists(local) && String.Equals(ArchiveLanPacketCodec.Sha256File(local), sha256, StringComparison.OrdinalIgnoreCase)) return local;
+            string temporary = local + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
+            try
+            {
+                using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                {
+                    long length = -1;
+                    while (length < 0 || output.Length < length)
+                    {
+                        ArchiveLanReadResult part = await ReadAsync("file", null, document, attachment, cancellation, snapshot, output.Length).ConfigureAwait(false);
+                        if (!String.IsNullOrEmpty(part.Error)) throw new UnauthorizedAccessException(part.Error);
+                        if (part.FileBytes == null || part.FileBytes.Length == 0 || part.Offset != output.Length || (length >= 0 && part.FileLength != length)) throw new InvalidDataException("پاسخ فایل پست‌چی مرکزی ناپیوسته است.");
+                        length = part.FileLength;
+                        output.Write(part.FileBytes, 0, part.FileBytes.Length);
+                    }
+                    output.Flush(true);
+                }
+                if (!String.Equals(ArchiveLanPacketCodec.Sha256File(temporary), sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("خلاصۀ فایل دریافتی با پیوست یکسان نیست.");
+                if (File.Exists(local)) File.Delete(local);
+                File.Move(temporary, local);
+                return local;
+            }
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        }
     }
 }
