@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using talrorix.AdvancedArchive.Infrastructure;
+using talrorix.AdvancedArchive.Domain;
+using Xunit;
+
+namespace talrorix.Tests.ArchiveLan
+{
+    public class ArchiveLanMailboxTests
+    {
+        [Fact]
+        public void BranchSnapshotIsRestoredByThePrimaryAndAcknowledgedBySignedReceipt()
+        {
+            using (var office = new LanOffice())
+            {
+                var branch = office.BranchMailbox(); var primary = office.PrimaryMailbox();
+                string documentId;
+                office.AddDocument(office.Dir("b", "advanced-archive.sqlite"), office.Dir("b", "attachments"), office.Branch.TransportContext(), "سند شعبه", new byte[] { 1, 2, 3 }, out documentId);
+                Assert.True(branch.EnqueueCurrentSnapshot(CancellationToken.None));
+                Assert.False(branch.EnqueueCurrentSnapshot(CancellationToken.None));
+                branch.ProcessOnce(false, CancellationToken.None);
+                primary.ProcessOnce(false, CancellationToken.None);
+                Assert.Equal("", primary.LastError);
+                var receipt = Assert.Single(primary.Received());
+                Assert.Equal("HW-B:1", primary.Summary());
+                var restored = new AdvancedArchiveDatabase(Path.Combine(primary.ReceivedDirectory(receipt), "advanced-archive.sqlite"), office.Primary.TransportContext());
+                Assert.Equal("سند شعبه", restored.GetDocument(documentId).Title);
+                branch.ProcessOnce(false, CancellationToken.None);
+                Assert.Equal("", branch.LastError);
+                Assert.Empty(new ArchiveLanSyncStore(office.Dir("b", "private"), office.Branch.TransportContext()).PendingSnapshots(true));
+            }
+        }
+
+        [Fact]
+        public void TamperedSnapshotPacketIsRefused()
+        {
+            using (var office = new LanOffice())
+            {
+                var branch = office.BranchMailbox(); var primary = office.PrimaryMailbox();
+                Assert.True(branch.EnqueueCurrentSnapshot(CancellationToken.None));
+                branch.ProcessOnce(false, CancellationToken.None);
+                var packet = Directory.GetFiles(office.Dir("store", "mailbox"), "*.pachat", SearchOption.AllDirectories).Single();
+                var bytes = File.ReadAllBytes(packet); bytes[bytes.Length / 2] ^= 0x55; File.WriteAllBytes(packet, bytes);
+                primary.ProcessOnce(false, CancellationToken.None);
+                Assert.Empty(primary.Received());
+                Assert.StartsWith("بستۀ همگام‌سازی رد شد: HW-B - InvalidDataException", primary.LastError);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task BranchReadsSearchDocumentAndFileFromThePrimary()
+        {
+            using (var office = new LanOffice())
+            {
+                var branch = office.BranchMailbox(); var primary = office.PrimaryMailbox();
+                var content = Enumerable.Range(0, 1048576 + 100).Select(i => (byte)(i * 7)).ToArray();
+                string documentId;
+                var attachment = office.AddDocument(office.Dir("store", "replica", "advanced-archive.sqlite"), office.Dir("store", "replica", "attachments"), office.Primary.TransportContext(), "قرارداد اجاره", content, out documentId);
+                using (office.ServePrimary(primary))
+                {
+                    var found = await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "اجاره", null, null, CancellationToken.None);
+                    Assert.Equal(documentId, Assert.Single(found.Documents).Id);
+                    var document = await branch.ReadAsync(AdvArchiverStrings.ArchiveLanDocument, null, documentId, null, CancellationToken.None);
+                    Assert.Equal("قرارداد اجاره", document.Document.Title);
+                    Assert.Equal(attachment.AttachmentId, Assert.Single(document.Attachments).AttachmentId);
+                    var file = await branch.DownloadLatestDifference(office.Dir("b"), documentId, attachment.AttachmentId, "application/pdf", attachment.Sha256, CancellationToken.None);
+                    Assert.Equal(content, File.ReadAllBytes(file));
+                    var missing = await branch.ReadAsync("file", null, documentId, "no-such-attachment", CancellationToken.None);
+                    Assert.False(string.IsNullOrEmpty(missing.Error));
+                }
+            }
+        }
+    }
+}
