@@ -34,6 +34,27 @@ namespace talrorix.Tests.ArchiveLan
         }
 
         [Fact]
+        public void BackupPackageRestoresOnlyWithItsSecretIntoAnEmptyFolder()
+        {
+            using (var office = new LanOffice())
+            {
+                var context = office.Primary.TransportContext(); string documentId;
+                var added = office.AddDocument(office.Dir("a", "advanced-archive.sqlite"), office.Dir("a", "attachments"), context, "سند", new byte[] { 4, 5 }, out documentId);
+                var db = new AdvancedArchiveDatabase(office.Dir("a", "advanced-archive.sqlite"), context);
+                var backup = new ArchiveBackupService(db, new ArchiveAttachmentStore(db, context, office.Dir("a", "attachments"), 1 << 20), context);
+                var result = backup.CreateFullBackup(office.Dir("pkg"), "secret-1");
+                Assert.Equal(ArchiveLanPacketCodec.Sha256File(office.Dir("pkg")), result.Sha256);
+                Assert.Throws<System.Security.Cryptography.CryptographicException>(() => backup.RestoreToEmptyDirectory(office.Dir("pkg"), "secret-2", office.Dir("r1")));
+                Directory.CreateDirectory(office.Dir("r2")); File.WriteAllText(office.Dir("r2", "x"), "");
+                Assert.Throws<IOException>(() => backup.RestoreToEmptyDirectory(office.Dir("pkg"), "secret-1", office.Dir("r2")));
+                backup.RestoreToEmptyDirectory(office.Dir("pkg"), "secret-1", office.Dir("r3"));
+                var restored = new AdvancedArchiveDatabase(office.Dir("r3", "advanced-archive.sqlite"), context);
+                var info = Assert.Single(restored.GetAttachments(documentId));
+                using (var stream = new ArchiveAttachmentStore(restored, context, office.Dir("r3", "attachments"), 1 << 20).OpenReadVerified(info.StorageKey, added.Sha256)) Assert.Equal(2, stream.Length);
+            }
+        }
+
+        [Fact]
         public void TamperedSnapshotPacketIsRefused()
         {
             using (var office = new LanOffice())
