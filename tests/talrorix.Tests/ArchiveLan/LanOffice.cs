@@ -21,13 +21,6 @@ namespace talrorix.Tests.ArchiveLan
         public readonly ArchiveLanAccountAuthority Primary, Branch;
         public string Dir(params string[] parts) { var all = new List<string> { Root }; all.AddRange(parts); return Path.Combine(all.ToArray()); }
 
-        static LanOffice()
-        {
-            // Mono keeps DPAPI keys under XDG_CONFIG_HOME (read on use), else under HOME.
-            var home = Path.Combine(Path.GetTempPath(), "lan-home-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        }
-
         public LanOffice()
         {
             Primary = ArchiveLanAccountAuthority.FromServer(true, Claims("HW-P"), "HW-P");
