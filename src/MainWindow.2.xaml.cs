@@ -158,7 +158,7 @@ namespace talrorix
                 if (scanning) { e.Cancel = true; status.Text = "Ø§Ø³Ú©Ù† Ø¯Ø± Ø­Ø§Ù„ Ø§Ù†Ø¬Ø§Ù… Ø§Ø³ØªØ› Ø§Ø¨ØªØ¯Ø§ Ø¢Ù† Ø±Ø§ Ù„ØºÙˆ Ú©Ù†ÛŒØ¯."; return; }
                 // Asks for confirmation only when unsaved pages exist. Any answer other than Yes
                 // keeps the window open.
-                if (pending.Count > 0 && ShowDailyExcelDialog("ØªØµØ§ÙˆÛŒØ± Ø§Ø³Ú©Ù† Ø´Ø¯Ù‡ Ù‡Ù†ÙˆØ² Ø°Ø®ÛŒØ±Ù‡ Ù†Ø´Ø¯Ù‡â€ŒØ§Ù†Ø¯. Ø®Ø±ÙˆØ¬ Ø§Ø² Ø¨Ø¯ÙˆÙ† Ø°Ø®ÛŒØ±Ù‡ØŸ", "ØªØ§ÛŒÛŒØ¯ Ø®Ø±ÙˆØ¬", MessageBoxButton.YesNo, true, window) != MessageBoxResult.Yes) { e.Cancel = true; return; }
+                if (pending.Count > 0 && ShowDailyExcelDialog("ØªØ§ÛŒÛŒØ¯ Ø®Ø±ÙˆØ¬", "ØªØµØ§ÙˆÛŒØ± Ø§Ø³Ú©Ù† Ø´Ø¯Ù‡ Ù‡Ù†ÙˆØ² Ø°Ø®ÛŒØ±Ù‡ Ù†Ø´Ø¯Ù‡â€ŒØ§Ù†Ø¯. Ø®Ø±ÙˆØ¬ Ø§Ø² Ø¨Ø¯ÙˆÙ† Ø°Ø®ÛŒØ±Ù‡ØŸ", MessageBoxButton.YesNo, true, window) != MessageBoxResult.Yes) { e.Cancel = true; return; }
                 // Closing deletes unsaved scan files. Errors are ignored so a locked or missing
                 // file cannot block the window from closing.
                 foreach (var file in pending) { try { if (File.Exists(file)) File.Delete(file); } catch { } }

@@ -15,6 +15,7 @@ namespace talrorix
         public MainWindow()
         {
             InitializeComponent();
+            InitializeDailyArchive();
             App.WriteStartupDiagnostic("main_window_created");
         }
 

@@ -104,7 +104,7 @@ namespace talrorix
                 // above guarantees that it exists.
                 item = items[1];
 
-                image = item.Transfer("{WIA-IMAGE-FORMAT-ID}");
+                image = item.Transfer("{B96B3CAB-0728-11D3-9D7B-0000F81EF32E}");
                 // A null transfer result is reported as a cancellation by the operator, not as a
                 // device error.
                 if (image == null)

@@ -420,7 +420,7 @@ namespace talrorix
         /// <summary>
         /// Rechecks a built row just before a window opens: the id must fit the pattern, the folder
         /// must exist strictly inside the root, and at least one existing PDF must sit in that
-        /// folder with that id.
+        /// folder with that id, unless the row is a spreadsheet-only case.
         /// </summary>
         private bool TryGetVerifiedDailyScanFolder(
             ArchiveLogRow row,
@@ -483,8 +483,9 @@ namespace talrorix
                     hasPdf = true;
                 }
 
-                // A folder with no usable PDF is not opened even if it is valid.
-                if (!hasPdf)
+                // A folder with no usable PDF is not opened even if it is valid, unless the row is
+                // a spreadsheet-only case: no PDF paths and a daily Excel record under this id.
+                if (!hasPdf && !(string.IsNullOrWhiteSpace(row.FinalPath) && string.IsNullOrWhiteSpace(row.BackupPath) && GetDailyExcelById(documentId) != null))
                     throw new InvalidOperationException(baa.cjg.eG());
 
                 return true;
