@@ -1,5 +1,4 @@
 using baa;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using System.Web.Script.Serialization;
-using Microsoft.Web.WebView2.Core;
 using WinFormsMessageBox = System.Windows.Forms.MessageBox;
 using WinFormsSaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;

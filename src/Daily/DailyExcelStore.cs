@@ -27,7 +27,7 @@ namespace talrorix
         /// Lower-case hex SHA-256 of the cells, each written as its UTF-8 length and bytes, so that
         /// moving text from one cell to the next changes the hash.
         /// </summary>
-        internal static string ComputeHash(string[] fields)
+        public static string ComputeHash(string[] fields)
         {
             using (var sha = SHA256.Create())
             using (var buffer = new MemoryStream())
@@ -70,7 +70,7 @@ namespace talrorix
         }
 
         /// <summary>Where the daily Excel database of an archive root lives.</summary>
-        internal static string DatabasePath(string root)
+        public static string DatabasePath(string root)
         {
             if (string.IsNullOrWhiteSpace(root)) throw new ArgumentNullException(nameof(root));
             return Path.Combine(root, "daily-excel", "daily-excel.sqlite");
