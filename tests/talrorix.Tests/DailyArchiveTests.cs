@@ -12,17 +12,14 @@ namespace talrorix.Tests
     public class DailyArchiveTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "daily-" + Guid.NewGuid().ToString("N"));
-        private readonly string _home = Environment.GetEnvironmentVariable("HOME");
 
         public DailyArchiveTests()
         {
             Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("HOME", _root);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("HOME", _home);
             try { Directory.Delete(_root, true); } catch { }
         }
 
