@@ -130,11 +130,11 @@ namespace talrorix
                     comparison.Book,
                     comparison.ContentChanged ? previous : null), token);
                 await DisplayLawBookAsync(comparison.Book, comparison.Message, version, token);
-                LawDiagnostics.Write("BOOK_UPDATE", new Uri(book.SourceUrl), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + " sections=" + comparison.Book.Sections.Count + " content_changed=" + comparison.ContentChanged + " cache_path=" + _lawsCacheStore.GetBookCachePath(book.LocalId));
+                LawDiagnostics.Write("BOOK_UPDATE", SafeLawSourceUri(book), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + " sections=" + comparison.Book.Sections.Count + " content_changed=" + comparison.ContentChanged + " cache_path=" + _lawsCacheStore.GetBookCachePath(book.LocalId));
             }
             catch (OperationCanceledException)
             {
-                LawDiagnostics.Write("BOOK_UPDATE_CANCEL", new Uri(book.SourceUrl), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + " version=" + version);
+                LawDiagnostics.Write("BOOK_UPDATE_CANCEL", SafeLawSourceUri(book), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + " version=" + version);
                 // The status is written only if no newer request has replaced this one. A
                 // superseded request also ends up here, because CancelLawBookRequest cancels its
                 // token, and it must not overwrite the newer request's status.
@@ -143,7 +143,7 @@ namespace talrorix
             }
             catch (Exception ex)
             {
-                LawDiagnostics.Write("BOOK_UPDATE_ERROR", new Uri(book.SourceUrl), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + ": " + ex.GetType().Name + ": " + ex.Message);
+                LawDiagnostics.Write("BOOK_UPDATE_ERROR", SafeLawSourceUri(book), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + ": " + ex.GetType().Name + ": " + ex.Message);
                 if (version == _lawBookRequestVersion)
                     SetLawLibraryStatus("بروزرسانی ناموفق: " + CleanLawError(ex.Message) + " فایل محلی:result/LawsHttpTrace.log", true);
             }

@@ -376,7 +376,7 @@ namespace talrorix
             // The sync is queued at ApplicationIdle so it starts after the window has finished
             // loading. As an async lambda in an Action, its exceptions are not observed by the
             // caller.
-            Dispatcher.BeginInvoke(new Action(async () => { await RunGlobalLawIndexSyncAsync(true); }), DispatcherPriority.ApplicationIdle);
+            Dispatcher.BeginInvoke(new Action(async () => { await RunLawsDatabaseSyncAsync(true); }), DispatcherPriority.ApplicationIdle);
         }
 
         private async Task<LawSearchPage> FetchLawIndexPageWithRetryAsync(LawGlobalScope scope, int page, int size, CancellationToken token)
@@ -386,7 +386,7 @@ namespace talrorix
             {
                 token.ThrowIfCancellationRequested();
                 // Cancellation is rethrown at once and is never counted as a retryable failure.
-                try { return await _lawsService.GetGlobalListPageAsync(scope.Key, page, size, token); }
+                try { return await _lawsService.GetGlobalListPageAsync(LawSiteScopeKey(scope.Key), page, size, token); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {

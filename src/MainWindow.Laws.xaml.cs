@@ -11,11 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 using Microsoft.Web.WebView2.Core;
-using talrorix.Controls;
-using talrorix.Data;
 using talrorix.Laws;
-using talrorix.Models;
-using talrorix.ViewModels;
 
 namespace talrorix
 {

@@ -16,6 +16,10 @@ namespace talrorix
         {
             InitializeComponent();
             App.WriteStartupDiagnostic("main_window_created");
+            // Laws page: built and registered, reached from the menu through the pilot gate.
+            InitializeLawsFeature();
+            AddMenuButton("laws", "قوانین و مقررات", LawsMenuButton_Click);
+            Closing += delegate { CancelGlobalLawIndexSync(); ShutdownLawsFeature(); };
         }
 
         /// <summary>Adds one menu entry to MenuPanel and registers it under its key.</summary>
@@ -33,6 +37,7 @@ namespace talrorix
         {
             if (page == null) return;
             if (!MainContentContainer.Children.Contains(page)) MainContentContainer.Children.Add(page);
+            if (_lawsPage != null && page != _lawsPage && _lawsPage.Visibility == Visibility.Visible) OnLawsPageHidden();
             foreach (UIElement child in MainContentContainer.Children)
                 child.Visibility = ReferenceEquals(child, page) ? Visibility.Visible : Visibility.Collapsed;
         }
