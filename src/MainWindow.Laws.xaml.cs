@@ -372,7 +372,7 @@ public partial class MainWindow : Window
                                                  "\u06CC\u0648: " +
                                                  syncReportedTotal + "\u060C HasMore: " + page.HasMore.ToString());
                             var coverage = await Task.Run(
-                                () => _lawsIndexStore.GetCoverageSummary(),
+                                () => _lawsIndexStore.GetCoverage(),
                                 cancellationToken);
                             UpdateLawIndexCoverageText(coverage);
                             if (!page.HasMore)
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
                 // No token is passed here, so the final coverage and report are still produced
                 // after cancellation.
                 var finalCoverage = await Task.Run(
-                    () => _lawsIndexStore.GetCoverageSummary());
+                    () => _lawsIndexStore.GetCoverage());
                 AppendCoverageReport(report, finalCoverage);
                 UpdateLawIndexCoverageText(finalCoverage);
                 System.IO.Directory.CreateDirectory(

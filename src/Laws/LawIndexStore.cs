@@ -504,11 +504,6 @@ namespace talrorix.Laws
             }
         }
 
-        public LawIndexCoverage GetCoverageSummary()
-        {
-            return GetCoverage();
-        }
-
         public void MarkViewed(string ids)
         {
             if (string.IsNullOrWhiteSpace(ids)) return;
