@@ -149,7 +149,7 @@ namespace talrorix.Tests
             }
 
             Assert.Equal(new[] { "1002", "1001" }, store.Search("مدنی", "", true, false, 0, 10).Items.Select(x => x.Ids).OrderByDescending(x => x));
-            var coverage = store.GetCoverageSummary();
+            var coverage = store.GetCoverage();
             Assert.Equal(3, coverage.UniqueDocumentCount);
             var laws = coverage.Scopes.Single(x => x.ScopeKey == "Law");
             Assert.True(laws.IsComplete);
