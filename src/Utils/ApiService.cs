@@ -193,12 +193,12 @@ namespace talrorix.Utils
 
         private static string GetLocalServerSessionToken()
         {
-            return InvokeLocalIdentityMethod("talrorix.UserManager", "GetSessionToken");
+            return InvokeLocalIdentityMethod("talrorix.Utils.LoginManager", "GetServerSessionToken");
         }
 
         private static string GetLocalHwid()
         {
-            return InvokeLocalIdentityMethod("talrorix.SystemUtils", "GetHwid");
+            return InvokeLocalIdentityMethod("talrorix.Utils.SystemUtils", "GetHwid");
         }
 
         private static void PrepareRequestHeaders(HttpRequestMessage request, string endpoint, string capturedSession = null)
@@ -364,7 +364,7 @@ namespace talrorix.Utils
                 // برخی هاستینگ‌ها کمی متن اضافه پیش از JSON اصلی یا بعد از آن می‌گذارند؛ فقط شیء اصلی JSON را جدا می‌کنیم.
                 var firstBrace = trimmed.IndexOf('{');
                 var lastBrace = trimmed.LastIndexOf('}');
-                if (firstBrace > 0 && lastBrace > firstBrace)
+                if (firstBrace >= 0 && lastBrace > firstBrace)
                 {
                     trimmed = trimmed.Substring(firstBrace, lastBrace - firstBrace + 1);
                 }
