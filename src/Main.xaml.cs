@@ -1,10 +1,5 @@
-using talrorix.AdvancedArchive.Cloud;
 using talrorix.AdvancedArchive.Domain;
-using talrorix.AdvancedArchive.Export;
 using talrorix.AdvancedArchive.Infrastructure;
-using talrorix.AdvancedArchive.Search;
-using talrorix.AdvancedArchive.Security;
-using talrorix.AdvancedArchive.Web;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
@@ -43,7 +38,6 @@ using WpfMediaColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
 using System.Data.SQLite;
 using System.Linq;
-using talrorix.Services;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;

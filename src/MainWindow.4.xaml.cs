@@ -10,7 +10,6 @@ using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -23,14 +22,11 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using BaseGrid;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using talrorix.AdvancedArchive.Domain;
 using talrorix.AdvancedArchive.Infrastructure;
-using talrorix.Updater;
 using talrorix.Utils;
-using QRCoder;
 using WinForms = System.Windows.Forms;
 using Alignment = System.Windows.HorizontalAlignment;
 using Brushes = System.Windows.Media.Brushes;
@@ -48,11 +44,9 @@ using TextBox = System.Windows.Controls.TextBox;
 using ToolTip = System.Windows.Controls.ToolTip;
 using Vector = System.Windows.Vector;
 using Window = System.Windows.Window;
-using AnimationHelper = talrorix.PageAnimator;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfSize = System.Windows.Size;
-using talrorix.AdvancedArchive.Application;
 
 namespace talrorix
 {
@@ -181,9 +175,9 @@ private async Task RefreshArchiveLeaseCoreAsync()
         }
         if( result == null || GetDictString( result, "status" ) != "success" ) return;
         // The claims are rebuilt from scratch on each successful refresh. Only "adaa_"-prefixed
-        // keys and the listed names survive, and any other key in the reply is discarded.
+        // keys, the listed names and ArchiveLeaseClaimKeys survive, and any other key in the reply is discarded.
         _advancedArchiveServerClaims = result
-            .Where( pair => pair.Key.StartsWith("adaa_", StringComparison.Ordinal) || pair.Key == "role" || pair.Key == "sync_role" || pair.Key == "can_sync" || pair.Key == "archive_view_remote" || pair.Key == "archive_lease_until" )
+            .Where( pair => pair.Key.StartsWith("adaa_", StringComparison.Ordinal) || pair.Key == "role" || pair.Key == "sync_role" || pair.Key == "can_sync" || pair.Key == "archive_view_remote" || pair.Key == "archive_lease_until" || ArchiveLeaseClaimKeys.Contains( pair.Key ) )
             .ToDictionary( pair => pair.Key, pair => pair.Value, StringComparer.Ordinal );
         UpdateArchiveMenuVisibility();
         UpdateLocalArchiveLanAuthority();

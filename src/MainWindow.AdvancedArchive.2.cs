@@ -9,9 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using talrorix.AdvancedArchive.Domain;
 using talrorix.AdvancedArchive.Infrastructure;
-using talrorix.AdvancedArchive.Security;
-using talrorix.AdvancedArchive.Storage;
-using talrorix.BackupHealthCenter;
 using talrorix.Utils;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -165,7 +162,7 @@ namespace talrorix
                         string file = mailbox.DownloadLatestDifference(root, document, selected.AttachmentId, selected.MimeType, selected.Sha256, token, snapshot).GetAwaiter().GetResult();
                         // With a snapshot id, the file is rendered directly. Without one, the
                         // secret-aware renderer is given the kind, hash and archive secret.
-                        if (!snapshot.IsNullOrEmpty()) return new ArchivePreviewGate().Render(file);
+                        if (!string.IsNullOrEmpty(snapshot)) return new ArchivePreviewGate().Render(file);
                         return await ArchivePreviewGate.RenderAttachmentAsync(file, selected.MimeType, selected.Sha256, context.ArchiveSecret, token);
                     }, token);
                 // After the await, re-check cancellation, Read permission, UI generation, the
@@ -292,7 +289,7 @@ namespace talrorix
                     return;
                 }
                 CloseArchivePreviewGate();
-                ShowFrame(_pgBayegani);
+                OpenAdvancedArchivePage();
             }
             finally
             {

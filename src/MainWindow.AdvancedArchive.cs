@@ -22,7 +22,7 @@ namespace talrorix
                 if (!await EnsureAdvancedArchiveReadyAsync()) return;
                 var person = new ArchivePerson
                 {
-                    PersonType = CmbAAPersonType.SelectedIndex == 1 ? ArchivePersonType.Organization : ArchivePersonType.Natural,
+                    PersonType = CmbAAPersonType.SelectedIndex == 1 ? ArchivePersonType.Legal : ArchivePersonType.Natural,
                     FirstName = TxtAAPersonFirstName.Text.Trim(),
                     LastName = TxtAAPersonLastName.Text.Trim(),
                     CompanyName = TxtAAPersonCompany.Text.Trim(),

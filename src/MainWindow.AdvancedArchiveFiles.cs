@@ -10,10 +10,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using talrorix.AdvancedArchive.Application;
 using talrorix.AdvancedArchive.Domain;
 using talrorix.AdvancedArchive.Infrastructure;
-using talrorix.AdvancedArchive.UI;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace talrorix

@@ -8,10 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using talrorix.AdvancedArchive.Application;
 using talrorix.AdvancedArchive.Domain;
 using talrorix.AdvancedArchive.Infrastructure;
-using talrorix.AdvancedArchive.UI;
 using Microsoft.Win32;
 
 namespace talrorix

@@ -15,6 +15,7 @@ namespace talrorix
         public MainWindow()
         {
             InitializeComponent();
+            InitializeArchiveScreens();
             App.WriteStartupDiagnostic("main_window_created");
         }
 
@@ -40,6 +41,7 @@ namespace talrorix
         /// <summary>Closes the overlays that float over the pages.</summary>
         private void HideAllPopups()
         {
+            CloseArchivePreviewGate();
         }
     }
 }

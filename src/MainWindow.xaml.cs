@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using talrorix.AdvancedArchive.Access;
 using talrorix.AdvancedArchive.Domain;
 using talrorix.AdvancedArchive.Infrastructure;
 using System;
@@ -21,11 +20,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using System.Windows.Media;
 using System.Windows.Threading;
-using talrorix.Core;
-using talrorix.Native;
-using talrorix.Correspondence;
-using talrorix.Security;
-using talrorix.SharedCards;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using DataGrid = System.Windows.Controls.DataGrid;
@@ -40,9 +34,7 @@ using WpfClipboard = System.Windows.Clipboard;
 using ListView = System.Windows.Controls.ListView;
 using ListViewItem = System.Windows.Controls.ListViewItem;
 using PageMedia = System.Windows.Documents.PageContent;
-using NorlenoPrintUtility = talrorix.PrintUtility;
 using ComboBox = System.Windows.Controls.ComboBox;
-using PageOrientation = System.Drawing.Printing.PageOrientation;
 using Color = System.Windows.Media.Color;
 
 

@@ -7,7 +7,7 @@ using cjg = baa.cjg;
 
 namespace talrorix.Utils
 {
-    internal sealed class ArchivePreviewGate
+    internal sealed partial class ArchivePreviewGate
     {
         private static readonly byte[] Expected =
             ExpectedDigest(cjg.agl());

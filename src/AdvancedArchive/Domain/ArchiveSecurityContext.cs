@@ -144,7 +144,7 @@ namespace talrorix.AdvancedArchive.Domain
     /// Authority for one signed-in session; Has and Demand honour both expiry and revocation, so a
     /// stored instance stops granting access on its own.
     /// </summary>
-    public sealed class ArchiveSecurityContext
+    public sealed partial class ArchiveSecurityContext
     {
         public string OfficeId { get; private set; }
         public string ActorId { get; private set; }
