@@ -155,6 +155,7 @@ namespace talrorix
                 await ProbeArchiveLanAuthorityAsync();
             });
             UpdateArchiveMenuVisibility();
+            InitializeArchiveLanControls();
             ContentRendered += async (s, e) => await SignInAtStartAsync();
             Closing += (s, e) =>
             {
@@ -195,7 +196,6 @@ namespace talrorix
                 App.WriteStartupDiagnostic("signed_in", _hasActiveAccess ? "active" : "inactive");
                 _ = AppUsageReporter.ReportAppLaunchAsync(mobile, GetDictString(status, "company"), _hasActiveAccess, false, 0, GetDictString(status, "subscription_state"), status);
                 UpdateArchiveMenuVisibility();
-                InitializeArchiveLanControls();
                 await RefreshArchiveLeaseAsync(true);
                 StartArchiveLeaseRefresh();
                 await LoadArchiveDevicesAsync();
@@ -340,7 +340,7 @@ namespace talrorix
 
         private async Task<bool> EnsureAdvancedArchiveReadyCoreAsync()
         {
-            if (_archiveRemoteView) { SetAdvancedArchiveStatus(Strings.ArchiveRemoteReadOnly, true); return false; }
+            if (_archiveRemoteView) { SetAdvancedArchiveStatus(AdvArchiverStrings.RemoteArchiveView, true); return false; }
             var current = _advancedArchiveSecurityContext;
             if (_advancedArchiveDatabase != null && current != null && current.Has(ArchivePermission.Read) && current.SessionFingerprint == _advancedArchiveContextKey) return true;
             ArchiveSecurityContext context;
