@@ -231,11 +231,13 @@ namespace talrorix
             HideAllPopups();
             ShowFrame(_pgBayegani);
             if (await ShowRemoteArchiveIfRequiredAsync()) return;
-            if (await EnsureAdvancedArchiveReadyAsync()) OnAdvancedArchivePageShown();
+            OnAdvancedArchivePageShown();
         }
 
-        private void OnAdvancedArchivePageShown()
+        /// <summary>Opens the archive if needed, then loads the catalog, dashboard, documents and people.</summary>
+        private async void OnAdvancedArchivePageShown()
         {
+            if (!_archiveRemoteView && !await EnsureAdvancedArchiveReadyAsync()) return;
             if (_advancedArchiveSecurityContext != null && TxtAAOfficeContext != null && !_archiveRemoteView)
                 TxtAAOfficeContext.Text = _advancedArchiveSecurityContext.OfficeTitle;
             LoadAdvancedArchiveCatalog();
