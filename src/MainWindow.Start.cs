@@ -16,6 +16,7 @@ namespace talrorix
         {
             InitializeComponent();
             InitializeDailyArchive();
+            InitializeArchiveScreens();
             App.WriteStartupDiagnostic("main_window_created");
             // Laws page: built and registered, reached from the menu through the pilot gate.
             InitializeLawsFeature();
@@ -46,6 +47,7 @@ namespace talrorix
         /// <summary>Closes the overlays that float over the pages.</summary>
         private void HideAllPopups()
         {
+            CloseArchivePreviewGate();
         }
     }
 }
