@@ -222,6 +222,7 @@ namespace talrorix
                         catch (OperationCanceledException) { break; }
                     }
                 }, cancellation);
+                StartArchiveLanDataHost(authority, database, root, cancellation);
             }
             catch (OperationCanceledException) { }
             catch (Exception exception)

@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -509,6 +512,29 @@ namespace talrorix
             if (operation == null) return;
             if (ReferenceEquals(_aaLongOperation, operation)) _aaLongOperation = null;
             operation.Dispose();
+        }
+
+        /// <summary>
+        /// On the primary device, serves its archive to the office's approved devices over mutual
+        /// TLS on TALRORIX_ARCHIVE_LAN_DATA_PORT, with the certificate settings the client reads
+        /// (MainWindow.4.xaml.cs); without a port nothing is served.
+        /// </summary>
+        private void StartArchiveLanDataHost(ArchiveLanAccountAuthority authority, string database, string root, CancellationToken cancellation)
+        {
+            int port;
+            if (!authority.IsPrimary || !int.TryParse(Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_DATA_PORT"), NumberStyles.None, CultureInfo.InvariantCulture, out port) || port == 0) return;
+            string thumbprint = ArchiveLanCertificateValidator.Normalize(Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_CERT_THUMBPRINT"));
+            StoreLocation location = Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_CERT_LOCATION") == "LocalMachine" ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
+            X509Certificate2 certificate;
+            using (X509Store store = new X509Store(StoreName.My, location))
+            {
+                store.Open(OpenFlags.OpenExistingOnly);
+                certificate = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(c => ArchiveLanCertificateValidator.Normalize(c.Thumbprint) == thumbprint && c.HasPrivateKey);
+            }
+            if (certificate == null) throw new InvalidOperationException("LAN data certificate is unavailable.");
+            var service = new ArchiveLanDataService(database, Path.Combine(root, "lan-data.sqlite"), Path.Combine(root, "private"), new ArchiveLanSessionAuthority(authority), authority.OfficeId);
+            var host = new ArchiveLanDataTlsHost(service, IPAddress.Any, port, certificate, Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_CERT_SUBJECT"));
+            _ = Task.Run(() => host.RunAsync(cancellation), cancellation);
         }
     }
 }
