@@ -482,13 +482,7 @@ namespace talrorix
         private static BitmapImage DecodeArchivePreview(Stream input, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.DecodePixelWidth = 1600;
-            image.StreamSource = input;
-            image.EndInit();
-            image.Freeze();
+            var image = ArchivePreviewGate.Decode(input);
             token.ThrowIfCancellationRequested();
             return image;
         }
