@@ -53,7 +53,7 @@ namespace talrorix.Tests.ArchiveLan
             Assert.False(branch.TransportContext().Has(ArchivePermission.Restore));
             Assert.True(branch.TransportContext().Has(ArchivePermission.Backup | ArchivePermission.Create));
             Assert.Throws<UnauthorizedAccessException>(() => ArchiveLanAccountAuthority.FromServer(true, LanOffice.Claims("HW-B"), "HW-Z"));
-            foreach (var change in new[] { new KeyValuePair<string, object>("token_audience", "Cloud"), new KeyValuePair<string, object>("server_time_utc", DateTime.UtcNow.AddMinutes(5).ToString("o")), new KeyValuePair<string, object>("is_primary_hwid", true) })
+            foreach (var change in new[] { new KeyValuePair<string, object>("token_audience", "Cloud"), new KeyValuePair<string, object>("server_time_utc", DateTime.UtcNow.AddMinutes(-5).ToString("o")), new KeyValuePair<string, object>("is_primary_hwid", true) })
             {
                 var claims = LanOffice.Claims("HW-B"); claims[change.Key] = change.Value;
                 Assert.Throws<UnauthorizedAccessException>(() => ArchiveLanAccountAuthority.FromServer(true, claims, "HW-B"));
