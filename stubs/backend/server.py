@@ -18,7 +18,9 @@ Endpoints (matched on the end of the path, so any base path or query string work
   api/admin/device_policy      archive_lease also renews the primary device's lease
   api/admin/device_settings  stores a device's view/send settings (hwid, archive_view_remote,
                              archive_sync_send, version must match the stored version)
-Each mobile number is its own office. Subscription is unpaid (no archive access) until set.
+Each mobile number is its own office: the first device that asks for its claims is the primary,
+every other device that asks joins the office (hardware_id_match), with LAN access on and no ban.
+Subscription is unpaid (no archive access) until set.
 
 Test controls (used by the tests only):
   POST /_stub/subscription   mobile, state ("Active" or anything else)  sets the payment state

@@ -37,7 +37,6 @@ namespace talrorix.AdvancedArchive.Infrastructure
         public string SessionFingerprint { get { return _context.SessionFingerprint; } }
         public long PermissionVersion { get { return _context.PermissionVersion; } }
         public bool CanAutomaticallyLinkImportedPeople { get { return _context.Has(ArchivePermission.ManagePeople); } }
-        internal ArchiveSecurityContext Context { get { return _context; } }
 
         const string DocumentColumns = "id,office_id,stable_sabt_id,case_number,sequence_number,temporary_number,document_type_code,document_type_version,title,document_date_canonical,document_date_persian,document_date_original,case_date_canonical,case_date_persian,case_date_original,status,revision_number,created_at_utc,updated_at_utc";
 
@@ -675,7 +674,7 @@ ORDER BY p.updated_at_utc DESC,p.id LIMIT @l OFFSET @off;",
                 }
                 using (var t = c.BeginTransaction())
                 {
-                    Exec(c, t, "UPDATE import_batches SET status=@s,imported_count=imported_count+@i,skipped_count=@k,conflict_count=@x,completed_at_utc=@u WHERE id=@id;",
+                    Exec(c, t, "UPDATE import_batches SET status=@s,imported_count=imported_count+@i,skipped_count=@k-imported_count,conflict_count=@x,completed_at_utc=@u WHERE id=@id;",
                         P("@s", result.WasCancelled ? "Cancelled" : "Completed"), P("@i", result.Imported), P("@k", result.SkippedAsExisting), P("@x", result.Conflicts), P("@u", result.WasCancelled ? null : Iso(DateTime.UtcNow)), P("@id", result.BatchId));
                     Journal(c, t, result.WasCancelled ? "ImportBatchCancelled" : "ImportBatchCompleted", result.BatchId, null);
                     t.Commit();

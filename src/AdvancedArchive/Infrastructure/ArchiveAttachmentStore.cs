@@ -190,7 +190,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 {
                     var scannerId = FirstScannerId();
                     if (scannerId == null) throw new InvalidOperationException("دستگاه اسکنر فعال پیدا نشد.");
-                    var file = Path.Combine(Path.GetTempPath(), "TalroRix-AA-Scan-" + Guid.NewGuid().ToString("N") + ".jpg");
+                    var file = Path.Combine(Path.GetTempPath(), "TalroRix-AA-Scan-" + Guid.NewGuid().ToString("N") + ".bmp");
                     try
                     {
                         Acquire(scannerId, file, color);
@@ -216,7 +216,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             return null;
         }
 
-        static void Acquire(string scannerId, string jpegPath, bool color)
+        static void Acquire(string scannerId, string imagePath, bool color)
         {
             dynamic manager = Activator.CreateInstance(Type.GetTypeFromProgID("WIA.DeviceManager"));
             dynamic infos = manager.DeviceInfos;
@@ -227,10 +227,10 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 dynamic item = info.Connect().Items[1];
                 // 6146 is WIA_IPS_CUR_INTENT: 1 colour, 2 greyscale.
                 try { item.Properties.Item("6146").Value = color ? 1 : 2; } catch (Exception) { }
-                // The JPEG format id of WIA.
-                dynamic image = item.Transfer("{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}");
+                // The BMP format id of WIA, which every scanner driver offers (as the daily scan does).
+                dynamic image = item.Transfer("{B96B3CAB-0728-11D3-9D7B-0000F81EF32E}");
                 if (image == null) throw new OperationCanceledException("اسکن لغو شد.");
-                image.SaveFile(jpegPath);
+                image.SaveFile(imagePath);
                 return;
             }
             throw new InvalidOperationException("دستگاه اسکنر هنگام اسکن در دسترس نیست.");

@@ -115,7 +115,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                     using (var aes = Aes.Create())
                     {
                         aes.Key = material.Take(32).ToArray(); aes.IV = header.Skip(4).ToArray();
-                        using (var cipher = new SubStream(input, body - 20))
+                        using (var cipher = new DailyRecoveryBoundedStream(input, body - 20))
                         using (var decrypting = new CryptoStream(cipher, aes.CreateDecryptor(), CryptoStreamMode.Read))
                         using (var output = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None)) Copy(decrypting, output, cancellation);
                     }
@@ -168,18 +168,6 @@ namespace talrorix.AdvancedArchive.Infrastructure
             public int TransformBlock(byte[] input, int offset, int count, byte[] output, int outputOffset) { _mac.TransformBlock(input, offset, count, null, 0); Buffer.BlockCopy(input, offset, output, outputOffset, count); return count; }
             public byte[] TransformFinalBlock(byte[] input, int offset, int count) { _mac.TransformBlock(input, offset, count, null, 0); var copy = new byte[count]; Buffer.BlockCopy(input, offset, copy, 0, count); return copy; }
             public void Dispose() { }
-        }
-
-        /// <summary>A read-only window of the next length bytes of a stream.</summary>
-        sealed class SubStream : Stream
-        {
-            readonly Stream _inner; long _left;
-            public SubStream(Stream inner, long length) { _inner = inner; _left = length; }
-            public override int Read(byte[] buffer, int offset, int count) { if (_left <= 0) return 0; int read = _inner.Read(buffer, offset, (int)Math.Min(count, _left)); _left -= read; return read; }
-            public override bool CanRead { get { return true; } } public override bool CanSeek { get { return false; } } public override bool CanWrite { get { return false; } }
-            public override long Length { get { throw new NotSupportedException(); } } public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override void Flush() { } public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); } public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
     }
 }
