@@ -255,6 +255,9 @@ namespace talrorix
             var restore = new Button { Content = cjg.Hc(), FontFamily = font, FontSize = 16, FontWeight = FontWeights.SemiBold, Height = 51, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Foreground = new SolidColorBrush(Color.FromRgb(40, 79, 155)), Background = Brushes.White, BorderBrush = new SolidColorBrush(Color.FromRgb(178, 199, 230)), BorderThickness = new Thickness(1), Cursor = Cursors.Hand, Margin = new Thickness(0, 0, 0, 16) };
             restore.Click += async delegate { dialog.Close(); await DailyRecoveryRestoreFromUiAsync(); };
             panel.Children.Add(restore);
+            var restoreVault = new Button { Content = "بازیابی از نسخه سایهٔ امن این دفتر", FontFamily = font, FontSize = 14, Height = 40, HorizontalAlignment = HorizontalAlignment.Stretch, Cursor = Cursors.Hand, Margin = new Thickness(0, 0, 0, 16) };
+            restoreVault.Click += async delegate { dialog.Close(); await DailyRecoveryRestoreVaultFromUiAsync(); };
+            panel.Children.Add(restoreVault);
             panel.Children.Add(new TextBlock { Text = cjg.HD(), FontFamily = font, FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Right, HorizontalAlignment = HorizontalAlignment.Stretch, Foreground = new SolidColorBrush(Color.FromRgb(107, 118, 135)) });
             dialog.Content = panel;
             dialog.ShowDialog();

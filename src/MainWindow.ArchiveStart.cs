@@ -146,6 +146,8 @@ namespace talrorix
             {
                 HideAllPopups();
                 ShowFrame(SyncFrame);
+                // A sign-in cancelled or failed at start is offered again here.
+                if (!IsAppAuthenticated) await SignInAtStartAsync();
                 await RefreshArchiveLeaseAsync(true);
                 await LoadArchiveDevicesAsync();
                 await ProbeArchiveLanAuthorityAsync();
@@ -444,7 +446,12 @@ namespace talrorix
 
         private void BtnAAShowWorkspace_Click(object sender, RoutedEventArgs e) { ApplyAdvancedArchiveWorkspace(AdvancedArchiveWorkspace.Reception); }
 
-        private void BtnArchiveDevicesRefresh_Click(object sender, RoutedEventArgs e) { _ = LoadArchiveDevicesAsync(); }
+        private async void BtnArchiveDevicesRefresh_Click(object sender, RoutedEventArgs e)
+        {
+            // The lease is renewed first: the device settings can only be sent inside its window.
+            await RefreshArchiveLeaseAsync(true);
+            await LoadArchiveDevicesAsync();
+        }
 
         private ArchiveSearchCriteria BuildAdvancedArchiveSearchCriteria()
         {
