@@ -495,6 +495,19 @@ namespace talrorix
                 true);
             header.Children.Add(title);
 
+            Button scanMore = CreateDailyScanButton("اسکن مدارک این چک‌لیست", true);
+            scanMore.HorizontalAlignment = HorizontalAlignment.Right;
+            // The details window closes before the scan window opens, so the two dialogs are never
+            // open at once.
+            scanMore.Click += (s, e) =>
+            {
+                window.Close();
+                ShowDailyScanWindow(row, documentId, folder);
+            };
+            DockPanel.SetDock(scanMore, Dock.Bottom);
+            // Added before the scroll viewer, which as the last child fills the rest.
+            root.Children.Add(scanMore);
+
             ScrollViewer scroll = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto
@@ -578,18 +591,6 @@ namespace talrorix
             {
                 AddDailyScanFileRow(body, scan.Label, scan.ImagePath);
             }
-
-            Button scanMore = CreateDailyScanButton("اسکن مدارک این چک‌لیست", true);
-            scanMore.HorizontalAlignment = HorizontalAlignment.Right;
-            // The details window closes before the scan window opens, so the two dialogs are never
-            // open at once.
-            scanMore.Click += (s, e) =>
-            {
-                window.Close();
-                ShowDailyScanWindow(row, documentId, folder);
-            };
-            DockPanel.SetDock(scanMore, Dock.Bottom);
-            root.Children.Add(scanMore);
 
             window.ShowDialog();
         }

@@ -113,7 +113,7 @@ namespace talrorix
                 VideoPath = baa.cjg.k()
             };
 
-            ShowDailyScanWindow(row, record.Id, folder);
+            ShowDailyScanWindow(row, ConvertToEnglishDigits(record.Id), folder);
         }
 
         /// <summary>
