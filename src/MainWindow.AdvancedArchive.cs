@@ -138,8 +138,9 @@ namespace talrorix
                 var result = await Task.Run(() => new InstantRegistrationExcelImporter(database).Commit(preview, approved, cancellation.Token));
                 // The import ran on a worker thread with values captured before it started; if the
                 // screen was reset, the database swapped or the session changed meanwhile, the
-                // result belongs to another context and must not touch the current controls.
-                if (generation != _advancedArchiveUiGeneration || !ReferenceEquals(database, _advancedArchiveDatabase) || _advancedArchiveSecurityContext == null || preview.SessionFingerprint != _advancedArchiveSecurityContext.SessionFingerprint)
+                // result belongs to another context and must not touch the current controls. A lease
+                // renewal in place keeps office, actor, role and permission version, so its result is shown.
+                if (generation != _advancedArchiveUiGeneration || !ReferenceEquals(database, _advancedArchiveDatabase) || _advancedArchiveSecurityContext == null || preview.OfficeId != _advancedArchiveSecurityContext.OfficeId || preview.ActorId != _advancedArchiveSecurityContext.ActorId || preview.RoleCode != _advancedArchiveSecurityContext.RoleCode || preview.PermissionVersion != _advancedArchiveSecurityContext.PermissionVersion)
                     return;
                 TxtAAImportProgress.Text = result.WasCancelled
                     ? talrorix.Localization.Strings.L("status.archive.importCancelled", "ورود متوقف شد؛ دسته ناقص قابل‌ردیابی و اصلاح ثبت شد.")

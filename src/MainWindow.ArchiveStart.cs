@@ -242,6 +242,7 @@ namespace talrorix
             RefreshAdvancedArchiveDashboard();
             RefreshAdvancedArchiveDocuments();
             RefreshAdvancedArchivePeople();
+            if (_advancedArchiveSecurityContext != null && _advancedArchiveSecurityContext.Has(ArchivePermission.Import)) RefreshAdvancedArchiveImportHistory();
         }
 
         /// <summary>The registered archive (recordings) root from the ArchiveRootPath setting; "" when unset.</summary>

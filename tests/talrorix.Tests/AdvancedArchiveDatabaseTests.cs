@@ -83,6 +83,29 @@ namespace talrorix.Tests
         }
 
         [Fact]
+        public void TemporaryDocumentTakesItsStableIdAndIsFinalized()
+        {
+            var db = ArchiveKit.Database(out _);
+            var id = db.InsertDraft(ArchiveKit.Draft("سند"));
+            db.TransitionDocument(id, ArchiveDocumentStatus.Temporary, "");
+            var temporary = db.GetDocument(id);
+            temporary.StableSabtId = "1402123456789";
+            db.UpdateDraft(temporary);
+            db.FinalizeDocumentAtomic(id);
+            Assert.Equal(ArchiveDocumentStatus.Final, db.GetDocument(id).Status);
+        }
+
+        [Fact]
+        public void EverySearchFieldOfferedFindsADocumentHoldingIt()
+        {
+            var db = ArchiveKit.Database(out _);
+            var id = db.InsertDraft(ArchiveKit.Draft("سند"));
+            var fields = db.GetSearchFieldDefinitions();
+            foreach (var field in fields) db.SaveFieldValue(id, field.FieldCode, "مقدار");
+            Assert.All(fields, f => Assert.Equal(id, db.SearchDocumentsAdvanced(new ArchiveSearchCriteria { FieldCode = f.FieldCode, FieldText = "مقدار" }).Single().Id));
+        }
+
+        [Fact]
         public void ActionsNeedTheirPermissionAndStayInTheirOffice()
         {
             var folder = ArchiveKit.TempFolder();

@@ -112,7 +112,7 @@ namespace talrorix.Tests
             var preview = importer.Preview(workbook);
             preview.Items[1].ConflictCode = "DATE";
 
-            var otherSession = new AdvancedArchiveDatabase(db.DatabasePath, new ArchiveSecurityContext("office-1", "actor-1", "", ArchiveKit.Clerk, "clerk", "session-2", 1, DateTime.MaxValue));
+            var otherSession = new AdvancedArchiveDatabase(db.DatabasePath, new ArchiveSecurityContext("office-1", "actor-2", "", ArchiveKit.Clerk, "clerk", "session-2", 1, DateTime.MaxValue));
             Assert.Throws<UnauthorizedAccessException>(() => new InstantRegistrationExcelImporter(otherSession).Commit(preview, false));
 
             var cancelled = importer.Commit(preview, new HashSet<string>(), new CancellationToken(true));
@@ -125,6 +125,41 @@ namespace talrorix.Tests
             File.AppendAllText(workbook, " ");
             Assert.Throws<InvalidOperationException>(() => importer.Commit(preview, false));
             Assert.Throws<InvalidOperationException>(() => importer.Preview(Workbook(ArchiveKit.TempFolder(), Header.Take(12).ToArray(), Row("عنوان", "1402000000001", "14020001", "", ""))));
+        }
+
+        [Fact]
+        public void APreviewMadeBeforeALeaseRenewalCommits()
+        {
+            var folder = ArchiveKit.TempFolder();
+            var db = ArchiveKit.Database(out var context, folder);
+            var importer = new InstantRegistrationExcelImporter(db);
+            var preview = importer.Preview(Workbook(folder, Header, Row("عنوان سند", "1402000000001", "14020001", "", "")));
+            Assert.True(context.TryRenewSameAuthority(new ArchiveSecurityContext("office-1", "actor-1", "", ArchiveKit.Clerk, "clerk", "session-2", 1, DateTime.UtcNow.AddMinutes(15))));
+            Assert.Equal(1, importer.Commit(preview, false).Imported);
+        }
+
+        // A field list that cancels the import once its row's fields are written.
+        sealed class CancelAtRow : List<ImportFieldValue>, IEnumerable<ImportFieldValue>
+        {
+            public readonly CancellationTokenSource Source = new CancellationTokenSource();
+            IEnumerator<ImportFieldValue> IEnumerable<ImportFieldValue>.GetEnumerator() { Source.Cancel(); return GetEnumerator(); }
+        }
+
+        [Fact]
+        public void AResumedBatchCountsOnlyRowsItDidNotImportAsSkipped()
+        {
+            var folder = ArchiveKit.TempFolder();
+            var db = ArchiveKit.Database(out _, folder);
+            db.InsertDraft(ArchiveKit.Draft("موجود", "14020001", "1402000000001"));
+            var importer = new InstantRegistrationExcelImporter(db);
+            var preview = importer.Preview(Workbook(folder, Header, Row("عنوان سند", "1402000000001", "14020001", "", ""), Row("عنوان سند", "1402000000002", "14020002", "", ""), Row("عنوان سند", "1402000000003", "14020003", "", "")));
+            var cancel = new CancelAtRow();
+            preview.Items[1].Fields = cancel;
+            Assert.True(importer.Commit(preview, new HashSet<string>(), cancel.Source.Token).WasCancelled);
+            importer.Commit(preview, new HashSet<string>(), new CancellationToken(true));
+            Assert.Equal(1, db.GetImportHistory(5).Single().SkippedCount);
+            var resumed = importer.Commit(preview, false);
+            Assert.Equal(new[] { 1, 1 }, new[] { resumed.Imported, resumed.SkippedAsExisting });
         }
     }
 }

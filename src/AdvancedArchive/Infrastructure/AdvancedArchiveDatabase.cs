@@ -141,7 +141,7 @@ CREATE TABLE IF NOT EXISTS audit_events(global_sequence INTEGER PRIMARY KEY AUTO
 
         /// <summary>
         /// Optimistic: the document's RevisionNumber must be the stored one, and only a draft
-        /// changes; otherwise InvalidOperationException. On success the revision goes up by one.
+        /// changes (a temporary one only takes a missing stable id); otherwise InvalidOperationException. On success the revision goes up by one.
         /// </summary>
         public void UpdateDraft(ArchiveDocument document)
         {
@@ -167,6 +167,12 @@ WHERE id=@id AND office_id=@o AND status=@draft AND revision_number=@rev;",
                     // form still holds its stored content, as the save before a finalization does.
                     var stored = LoadDocument(c, t, document.Id);
                     if (stored.Status != ArchiveDocumentStatus.Draft && stored.RevisionNumber == document.RevisionNumber && SameContent(stored, document)) return;
+                    // A temporary document whose stored stable id is empty takes the typed one when the
+                    // rest of its content is unchanged, so it can then be made final.
+                    bool fillsStable = stored.Status == ArchiveDocumentStatus.Temporary && stored.RevisionNumber == document.RevisionNumber && string.IsNullOrWhiteSpace(stored.StableSabtId);
+                    if (fillsStable) stored.StableSabtId = document.StableSabtId;
+                    if (!fillsStable || !SameContent(stored, document) || Exec(c, t, "UPDATE documents SET stable_sabt_id=@stable,revision_number=revision_number+1,updated_at_utc=@u WHERE id=@id AND office_id=@o AND revision_number=@rev;",
+                        P("@stable", document.StableSabtId), P("@u", Iso(now)), P("@id", document.Id), P("@o", OfficeId), P("@rev", document.RevisionNumber)) != 1)
                     throw new InvalidOperationException("سند در این فاصله تغییر کرده یا دیگر پیش‌نویس نیست؛ آن را دوباره باز کنید.");
                 }
                 Journal(c, t, "DocumentUpdated", document.Id, null);
@@ -287,7 +293,12 @@ WHERE id=@id AND office_id=@o AND status=@draft AND revision_number=@rev;",
         public IList<ArchiveSearchFieldDefinition> GetSearchFieldDefinitions()
         {
             _context.Demand(ArchivePermission.Read);
-            return ArchiveReferenceCatalog.SearchFields;
+            // The fields the document types hold, so every field offered can match a stored value.
+            var list = new List<ArchiveSearchFieldDefinition>();
+            using (var c = Open())
+                Read(c, null, "SELECT f.field_code,f.title,f.data_type,t.group_title,MIN(f.sort_order) FROM document_type_fields f JOIN document_types t ON t.code=f.type_code AND t.version=f.type_version GROUP BY f.field_code,f.title ORDER BY MIN(f.sort_order),f.field_code;",
+                    r => list.Add(new ArchiveSearchFieldDefinition { FieldCode = S(r[0]), Title = S(r[1]), DataType = S(r[2]), GroupTitle = S(r[3]), SortOrder = I(r[4]) }));
+            return list;
         }
 
         public IList<ArchiveFieldDefinitionItem> GetFieldDefinitions(string documentId)
@@ -620,7 +631,8 @@ ORDER BY p.updated_at_utc DESC,p.id LIMIT @l OFFSET @off;",
             _context.Demand(ArchivePermission.Import);
             _context.Demand(ArchivePermission.Create);
             if (preview == null || preview.Items == null) throw new ArgumentNullException("preview");
-            if (!string.Equals(preview.OfficeId, OfficeId, StringComparison.Ordinal) || !string.Equals(preview.SessionFingerprint, SessionFingerprint, StringComparison.Ordinal) || preview.PermissionVersion != PermissionVersion)
+            // Compared on what a lease renewal in place keeps, so a preview made before a renewal still commits.
+            if (!string.Equals(preview.OfficeId, OfficeId, StringComparison.Ordinal) || !string.Equals(preview.ActorId, ActorId, StringComparison.Ordinal) || !string.Equals(preview.RoleCode, RoleCode, StringComparison.Ordinal) || preview.PermissionVersion != PermissionVersion)
                 throw new UnauthorizedAccessException("پیش‌نمایش در نشست دیگری ساخته شده است؛ آن را دوباره بسازید.");
             var approved = approvedConflictKeys ?? new HashSet<string>();
             var result = new InstantRegistrationImportResult();
@@ -657,7 +669,8 @@ ORDER BY p.updated_at_utc DESC,p.id LIMIT @l OFFSET @off;",
                         var existing = Scalar(c, t, "SELECT id FROM documents WHERE office_id=@o AND stable_sabt_id=@s AND case_number=@c;", P("@o", OfficeId), P("@s", item.StableSabtId), P("@c", item.CaseNumber));
                         if (existing != null)
                         {
-                            result.SkippedAsExisting++;
+                            // A row this batch imported in an earlier run is not counted as skipped.
+                            if (Scalar(c, t, "SELECT 1 FROM audit_events WHERE office_id=@o AND event_code=@e AND entity_id=@d AND detail=@b;", P("@o", OfficeId), P("@e", "DocumentImported"), P("@d", S(existing)), P("@b", result.BatchId)) == null) result.SkippedAsExisting++;
                             if (LinkRecording(c, t, preview, item, S(existing))) result.LinkedRecordings++;
                             t.Commit();
                             continue;
@@ -674,7 +687,7 @@ ORDER BY p.updated_at_utc DESC,p.id LIMIT @l OFFSET @off;",
                 }
                 using (var t = c.BeginTransaction())
                 {
-                    Exec(c, t, "UPDATE import_batches SET status=@s,imported_count=imported_count+@i,skipped_count=@k-imported_count,conflict_count=@x,completed_at_utc=@u WHERE id=@id;",
+                    Exec(c, t, "UPDATE import_batches SET status=@s,imported_count=imported_count+@i,skipped_count=MAX(skipped_count,@k),conflict_count=@x,completed_at_utc=@u WHERE id=@id;",
                         P("@s", result.WasCancelled ? "Cancelled" : "Completed"), P("@i", result.Imported), P("@k", result.SkippedAsExisting), P("@x", result.Conflicts), P("@u", result.WasCancelled ? null : Iso(DateTime.UtcNow)), P("@id", result.BatchId));
                     Journal(c, t, result.WasCancelled ? "ImportBatchCancelled" : "ImportBatchCompleted", result.BatchId, null);
                     t.Commit();
