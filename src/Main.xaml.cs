@@ -507,6 +507,33 @@ namespace talrorix
             finally { _archiveLanWorkerBusy = false; }
         }
 
+        /// <summary>
+        /// The primary picks the selected device's certificate file; its thumbprint and expiry are
+        /// approved for that device in the LAN store the data host reads.
+        /// </summary>
+        async void ApproveArchiveLanCertificate_Click(object sender, RoutedEventArgs e)
+        {
+            var row = DgArchiveDevices.SelectedItem as ArchiveDeviceRow;
+            if (!IsVerifiedArchivePrimary() || !_canManageArchivePolicies || row == null || row.IsPrimary ||
+                _archiveLanConfiguration == null || _archiveLanWorkerBusy || DateTime.UtcNow >= _archiveSyncViewExpiresUtc) return;
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "گواهی دستگاه|*.cer;*.crt" };
+            if (dialog.ShowDialog() != true) return;
+            _archiveLanWorkerBusy = true;
+            try
+            {
+                var store = new ArchiveLanSyncStore(Path.Combine(ArchiveLanPrivateRoot(), "private"), _advancedArchiveSecurityContext);
+                string path = dialog.FileName, device = row.Hwid;
+                await ArchiveLanSetupWork.RunAsync((token) =>
+                {
+                    using (var certificate = new X509Certificate2(path)) { store.Initialize(); store.ApproveDeviceCertificate(device, device, certificate.Thumbprint, certificate.NotAfter.ToUniversalTime()); }
+                    return true;
+                });
+                _txtLanStatus.Text = "گواهی دستگاه انتخاب‌شده تأیید شد.";
+            }
+            catch (Exception exception) { _txtLanStatus.Text = exception.Message; }
+            finally { _archiveLanWorkerBusy = false; }
+        }
+
         async void ImportArchiveLanPeer_Click(object sender, RoutedEventArgs e)
         {
             if (IsVerifiedArchivePrimary() || _archiveLanWorkerBusy) return;

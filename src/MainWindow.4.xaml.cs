@@ -373,6 +373,7 @@ private async Task ProbeArchiveLanAuthorityAsync()
             Button share=new Button{Content="Щ±ШŻ ЩÖШšЩ?ЩˆЩ.",Height=32,Margin=new Thickness(4)}; share.Click+=ConfigureArchiveLanPrimary_Click; shareRow.Children.Add(share);
             _pwdLanPairing=new PasswordBox{Width=150,Height=30,Margin=new Thickness(4),ToolTip="ЩKz ŪŚЫŚŪąЪ† Ы¨ ش˜ Ч©ШŻ ŪŚŪąпЬš"}; shareRow.Children.Add(_pwdLanPairing);
             Button export=new Button{Content="ГW Э° الÙ˜ وSYnٹ(.lanpkg).",Height=32,Margin=new Thickness(4)}; export.Click+=ExportArchiveLanPeer_Click; shareRow.Children.Add(export);
+            Button approve=new Button{Content="تأیید گواهی دستگاه",Height=32,Margin=new Thickness(4)}; approve.Click+=ApproveArchiveLanCertificate_Click; shareRow.Children.Add(approve);
             Button import=new Button{Content="Щپو шدЫ4 Э Ь ШŻ Э° CacheŰŚ Мٹ Ы¨.",Height=32,Margin=new Thickness(4)}; import.Click+=ImportArchiveLanPeer_Click; shareRow.Children.Add(import);
             Button transfer=new Button{Content="V5 Ы° Ыł ёЫ9Ы'аЩКЬو Ш§Ш®Ы¨. ЩЩˆ ШŻ Ы¨.",Height=32,Margin=new Thickness(4)}; transfer.Click+=async(s,e)=>await RunArchiveLanCycleAsync(true).ConfigureAwait(true); shareRow.Children.Add(transfer);
             ArchivePolicyEditorHost.Children.Add(shareRow);

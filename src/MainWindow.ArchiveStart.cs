@@ -533,7 +533,7 @@ namespace talrorix
                 certificate = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(c => ArchiveLanCertificateValidator.Normalize(c.Thumbprint) == thumbprint && c.HasPrivateKey);
             }
             if (certificate == null) throw new InvalidOperationException("LAN data certificate is unavailable.");
-            var service = new ArchiveLanDataService(database, Path.Combine(root, "lan-data.sqlite"), Path.Combine(root, "private"), new ArchiveLanSessionAuthority(authority), authority.OfficeId);
+            var service = new ArchiveLanDataService(database, Path.Combine(root, "lan-data.sqlite"), Path.Combine(root, "private"), new ArchiveLanSessionAuthority(() => _archiveLanAuthority ?? authority), authority.OfficeId);
             var host = new ArchiveLanDataTlsHost(service, IPAddress.Any, port, certificate, Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_CERT_SUBJECT"));
             _ = Task.Run(() => host.RunAsync(cancellation), cancellation);
         }

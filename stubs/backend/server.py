@@ -19,7 +19,7 @@ Endpoints (matched on the end of the path, so any base path or query string work
   api/admin/device_settings  stores a device's view/send settings (hwid, archive_view_remote,
                              archive_sync_send, version must match the stored version)
 Each mobile number is its own office: the first device that asks for its claims is the primary,
-every other device that asks joins the office (hardware_id_match), with LAN access on and no ban.
+every other device that asks joins the office (hardware_id_match), with LAN access and view on and no ban.
 Subscription is unpaid (no archive access) until set.
 
 Test controls (used by the tests only):
@@ -179,7 +179,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(200, status="error", message="subscription_inactive", subscription_state="Unpaid")
             office = offices.setdefault(mobile, {"primary": hwid, "heartbeat": now, "devices": {}})
             primary = office["primary"] == hwid
-            office["devices"].setdefault(hwid, {"view": primary, "send": primary, "version": 1})
+            office["devices"].setdefault(hwid, {"view": True, "send": primary, "version": 1})
             if lease and primary:
                 office["heartbeat"] = now
             devices = [{"office_id": mobile, "hardware_id": key, "View_Enabled": value["view"],

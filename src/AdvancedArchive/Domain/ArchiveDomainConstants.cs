@@ -169,7 +169,7 @@ namespace talrorix.AdvancedArchive.Domain
 
     public static class CloudArchiveCache
     {
-        /// <summary>Prefix of office and actor ids derived from server claims; holds no '|'.</summary>
-        public const string ActorNamespace = "cloud:";
+        /// <summary>Prefix of office and actor ids derived from server claims, the same the LAN authority gives company_id and person_id; holds no '|'.</summary>
+        public const string ActorNamespace = "office-";
     }
 }

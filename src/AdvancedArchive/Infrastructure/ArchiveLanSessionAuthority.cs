@@ -13,11 +13,12 @@ namespace talrorix.AdvancedArchive.Infrastructure
     /// </summary>
     public sealed class ArchiveLanSessionAuthority
     {
-        private readonly ArchiveLanAccountAuthority _authority;
-        public ArchiveLanSessionAuthority(ArchiveLanAccountAuthority primaryAuthority)
+        private readonly Func<ArchiveLanAccountAuthority> _currentAuthority;
+        /// <summary>The primary's authority is read afresh on each request, so a renewed one is followed.</summary>
+        public ArchiveLanSessionAuthority(Func<ArchiveLanAccountAuthority> currentAuthority)
         {
-            if (primaryAuthority == null) throw new ArgumentNullException("primaryAuthority");
-            _authority = primaryAuthority;
+            if (currentAuthority == null) throw new ArgumentNullException("currentAuthority");
+            _currentAuthority = currentAuthority;
         }
 
         /// <summary>
@@ -28,9 +29,10 @@ namespace talrorix.AdvancedArchive.Infrastructure
         /// </summary>
         public ArchiveSecurityContext Resolve(string sessionToken, string officeId, string deviceId, string certificateThumbprint)
         {
-            _authority.DemandLive();
-            if (!_authority.IsPrimary || officeId != _authority.OfficeId || string.IsNullOrWhiteSpace(certificateThumbprint)) throw new UnauthorizedAccessException("LAN session does not belong to this primary.");
-            ArchiveLanDeviceRule rule = (_authority.Devices ?? new List<ArchiveLanDeviceRule>()).FirstOrDefault(d => d.DeviceId == deviceId);
+            ArchiveLanAccountAuthority authority = _currentAuthority();
+            authority.DemandLive();
+            if (!authority.IsPrimary || officeId != authority.OfficeId || string.IsNullOrWhiteSpace(certificateThumbprint)) throw new UnauthorizedAccessException("LAN session does not belong to this primary.");
+            ArchiveLanDeviceRule rule = (authority.Devices ?? new List<ArchiveLanDeviceRule>()).FirstOrDefault(d => d.DeviceId == deviceId);
             if (rule == null || !rule.ViewEnabled) throw new UnauthorizedAccessException("LAN device is not allowed by the server.");
             string[] parts = (sessionToken ?? "").Split('|');
             long version; DateTime expires;
@@ -39,8 +41,8 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 throw new UnauthorizedAccessException("LAN session is stale or expired.");
             ArchivePermission permissions = ArchivePermission.Read | ArchivePermission.Search;
             if (rule.SendEnabled) permissions |= ArchivePermission.Create | ArchivePermission.Edit | ArchivePermission.ManagePeople;
-            DateTime until = expires.ToUniversalTime() < _authority.ExpiresUtc ? expires.ToUniversalTime() : _authority.ExpiresUtc;
-            return new ArchiveSecurityContext(_authority.OfficeId, "lan-device-" + deviceId, "ArchiveLan", permissions, "lan_device", sessionToken, Math.Max(1, version), until, DateTime.UtcNow);
+            DateTime until = expires.ToUniversalTime() < authority.ExpiresUtc ? expires.ToUniversalTime() : authority.ExpiresUtc;
+            return new ArchiveSecurityContext(authority.OfficeId, "lan-device-" + deviceId, "ArchiveLan", permissions, "lan_device", sessionToken, Math.Max(1, version), until, DateTime.UtcNow);
         }
     }
 

@@ -15,7 +15,8 @@ namespace talrorix.Tests.ArchiveLan
         {
             using (var office = new LanOffice())
             {
-                var service = new ArchiveLanDataService(office.Dir("store", "replica", "advanced-archive.sqlite"), office.Dir("p", "lan-data.sqlite"), office.Dir("p", "private"), new ArchiveLanSessionAuthority(office.Primary), office.Primary.OfficeId);
+                var current = office.Primary;
+                var service = new ArchiveLanDataService(office.Dir("store", "replica", "advanced-archive.sqlite"), office.Dir("p", "lan-data.sqlite"), office.Dir("p", "private"), new ArchiveLanSessionAuthority(() => current), office.Primary.OfficeId);
                 var root = LanTestCertificates.Root.Thumbprint; var server = LanTestCertificates.Server; var client = LanTestCertificates.Client;
                 var host = new ArchiveLanDataTlsHost(service, IPAddress.Loopback, 0, server, root);
                 using (var stop = new CancellationTokenSource(60000))
@@ -30,6 +31,8 @@ namespace talrorix.Tests.ArchiveLan
                     registry.ApproveDeviceCertificate("HW-B", "Branch", client.Thumbprint, client.NotAfter.ToUniversalTime());
 
                     Assert.True((await Task.Run(() => tls.GetStatus(call()))).Connected);
+                    // A lease refresh expires the authority the host started with and puts a new one in its place.
+                    current.ExpiresUtc = DateTime.UtcNow.AddSeconds(-1); current = ArchiveLanAccountAuthority.FromServer(true, LanOffice.Claims("HW-P"), "HW-P");
                     var draft = new ArchiveDocument { DocumentTypeCode = "OTHER", DocumentTypeVersion = 1, Title = "پیش‌نویس شعبه" };
                     var created = await Task.Run(() => tls.CreateDraft(call(), draft));
                     Assert.True(created.Applied);

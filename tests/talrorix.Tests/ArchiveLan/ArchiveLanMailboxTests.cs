@@ -71,6 +71,23 @@ namespace talrorix.Tests.ArchiveLan
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task DocumentSavedInTheWindowIsInTheLanOffice()
+        {
+            using (var office = new LanOffice())
+            {
+                ArchiveSecurityContext window; string error;
+                Assert.True(ArchiveAuthorizationResolver.TryResolve(true, LanOffice.Claims("HW-P"), out window, out error), error);
+                var database = office.Dir("store", "replica", "advanced-archive.sqlite"); string documentId;
+                var before = ArchiveLanMailbox.DataRevision(database, office.Primary.OfficeId, null);
+                office.AddDocument(database, office.Dir("store", "replica", "attachments"), window, "سند پنجره", new byte[] { 1 }, out documentId);
+                Assert.NotEqual(before, ArchiveLanMailbox.DataRevision(database, office.Primary.OfficeId, null));
+                var branch = office.BranchMailbox();
+                using (office.ServePrimary(office.PrimaryMailbox()))
+                    Assert.Equal(documentId, Assert.Single((await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "پنجره", null, null, CancellationToken.None)).Documents).Id);
+            }
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task BranchReadsSearchDocumentAndFileFromThePrimary()
         {
             using (var office = new LanOffice())

@@ -41,6 +41,8 @@ namespace talrorix.Tests.ArchiveLan
                 { "hardware_id_match", true }, { "lan_access_enabled", "true" }, { "isBanned", false }, { "authorization_state", "Active" }, { "subscription_state", "Active" },
                 { "token_kind", "Session" }, { "token_audience", "ArchiveLan" }, { "session_expires_utc", DateTime.UtcNow.AddHours(1).ToString("o") }, { "server_time_utc", DateTime.UtcNow.ToString("o") },
                 { "company_id", "77" }, { "person_id", "9" }, { "primary_hwid", "HW-P" }, { "is_primary_hwid", hwid == "HW-P" },
+                { "IsAuthenticated", "true" }, { "IssuerType", "DjangoServer" }, { "Source", "RemoteServer" }, { "AuthenticationMode", "AdvancedArchive" }, { "OfficeId", "77" }, { "PersonId", "9" },
+                { "RoleCode", hwid == "HW-P" ? "court_admin" : "viewer" }, { "jti", "s-" + hwid }, { "PermissionVersion", "1" }, { "iat", DateTime.UtcNow.ToString("o") }, { "exp", DateTime.UtcNow.AddMinutes(15).ToString("o") },
                 { "devices", new ArrayList { Device("HW-P"), Device("HW-B"), new Dictionary<string, object> { { "office_id", "78" }, { "hardware_id", "HW-X" } } } }
             };
         }
