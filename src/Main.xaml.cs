@@ -203,8 +203,8 @@ namespace talrorix
                     return;
                 }
                 // The authority is checked once more just before the mailbox is installed. A
-                // failed check ends in the catch below and leaves the mailbox unset.
-                authority.DemandLive();
+                // failed check revokes the mailbox, ends in the catch below and leaves it unset.
+                try { authority.DemandLive(); } catch { mailbox.Revoke(); throw; }
                 _archiveLanMailbox = mailbox;
                 await RefreshArchiveLanUiSnapshotAsync();
                 _ = Task.Run(async () =>

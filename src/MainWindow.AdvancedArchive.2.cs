@@ -151,9 +151,9 @@ namespace talrorix
             // values current at the click, not ones changed meanwhile.
             var document = _editingAdvancedArchiveDocumentId;
             var snapshot = _archiveRemoteSnapshotId;
-            var root = ArchiveLanPrivateRoot();
             try
             {
+                var root = ArchiveLanPrivateRoot();
                 await Task.Delay(80, token);
                 await gate.WaitAsync(token);
                 acquired = true;
@@ -168,10 +168,11 @@ namespace talrorix
                 // After the await, re-check cancellation, Read permission, UI generation, the
                 // selected attachment and the open document, so a late render never shows on a
                 // screen that has moved on.
-                if (token.IsCancellationRequested || !context.Has(ArchivePermission.Read) || generation != _advancedArchiveUiGeneration || !ReferenceEquals(DgAAAttachments.SelectedItem, selected) || document != _editingAdvancedArchiveDocumentId) return;
-                ImgAAAttachmentPreview.Source = preview.Image;
-                // The rendered temp file is securely deleted once its image is shown.
-                if (preview.File != null) await Task.Run(() => ArchivePreviewGate.TrySecureDelete(preview.File), token);
+                bool late = token.IsCancellationRequested || !context.Has(ArchivePermission.Read) || generation != _advancedArchiveUiGeneration || !ReferenceEquals(DgAAAttachments.SelectedItem, selected) || document != _editingAdvancedArchiveDocumentId;
+                if (!late) ImgAAAttachmentPreview.Source = preview.Image;
+                // The rendered temp file is securely deleted whether its image was shown or dropped.
+                if (preview.File != null) await Task.Run(() => ArchivePreviewGate.TrySecureDelete(preview.File));
+                if (late) return;
                 TxtAAGalleryPreviewState.Text = AdvArchiverStrings.FarsiAppliedDescription;
             }
             catch (OperationCanceledException) { }

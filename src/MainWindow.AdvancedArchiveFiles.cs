@@ -162,7 +162,7 @@ namespace talrorix
         {
             var viewer = new Window { Owner = this, Title = "نمایش آرشیو - " + item.FileName, Width = 1000, Height = 700, MinWidth = 630, MinHeight = 400, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = System.Windows.Media.Brushes.White };
             var root = new DockPanel(); viewer.Content = root;
-            var title = new TextBlock { Text = item.CategoryTitle + " - ", Margin = new Thickness(12, 8, 12, 8), Foreground = System.Windows.Media.Brushes.SlateGray };
+            var title = new TextBlock { Text = item.CategoryTitle + " - " + item.FileName, Margin = new Thickness(12, 8, 12, 8), Foreground = System.Windows.Media.Brushes.SlateGray };
             DockPanel.SetDock(title, Dock.Top); root.Children.Add(title);
             if (item.Kind == ArchiveRecordedFile.VideoKind)
             {

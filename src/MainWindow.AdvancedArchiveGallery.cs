@@ -77,27 +77,29 @@ namespace talrorix
 
         private async void PreviewAdvancedArchiveAttachment()
         {
-            if (_archiveRemoteView)
-            {
-                PreviewRemoteArchiveAttachment();
-                return;
-            }
-            var item = DgAAAttachments.SelectedItem as ArchiveAttachmentInfo;
-            ImgAAAttachmentPreview.Source = null;
-            if (item == null) return;
-            // PDFs get no image preview; only a hint to use the viewer is shown.
-            if (item.MimeType == "application/pdf") { TxtAAGalleryPreviewState.Text = Strings.ArchiveViewerPdf; return; }
-            var db = _advancedArchiveDatabase;
-            var context = _advancedArchiveSecurityContext;
+            // The generation is read first and everything after it runs inside the try, so a
+            // failure before the preview starts is shown here instead of reaching the dispatcher.
             int generation = _advancedArchiveUiGeneration;
-            string root = ArchiveLocalAttachmentRoot();
-            string id = _editingAdvancedArchiveDocumentId;
-            // The cache key joins office, root, attachment id and hash with a unit separator
-            // (U+001F), so a cached preview is reused only for the same content in the same office
-            // and store.
-            string key = context.OfficeId + "\u001F" + root + "\u001F" + item.AttachmentId + "\u001F" + item.Sha256;
             try
             {
+                if (_archiveRemoteView)
+                {
+                    PreviewRemoteArchiveAttachment();
+                    return;
+                }
+                var item = DgAAAttachments.SelectedItem as ArchiveAttachmentInfo;
+                ImgAAAttachmentPreview.Source = null;
+                if (item == null) return;
+                // PDFs get no image preview; only a hint to use the viewer is shown.
+                if (item.MimeType == "application/pdf") { TxtAAGalleryPreviewState.Text = Strings.ArchiveViewerPdf; return; }
+                var db = _advancedArchiveDatabase;
+                var context = _advancedArchiveSecurityContext;
+                string root = ArchiveLocalAttachmentRoot();
+                string id = _editingAdvancedArchiveDocumentId;
+                // The cache key joins office, root, attachment id and hash with a unit separator
+                // (U+001F), so a cached preview is reused only for the same content in the same office
+                // and store.
+                string key = context.OfficeId + "\u001F" + root + "\u001F" + item.AttachmentId + "\u001F" + item.Sha256;
                 context.Demand(ArchivePermission.Read);
                 BitmapSource cached;
                 if (ArchivePreviewCache.TryGetValue(key, out cached))

@@ -472,6 +472,7 @@ namespace talrorix
                         return result;
                     });
                 RefreshAdvancedArchiveSpecializedForm();
+                RefreshAdvancedArchiveGallery();
                 SetAdvancedArchiveStatus("پیوست بدون امکان اجرایی درون فایل اضافه شد. برای مشاهده کامل، آن را باز کنید.");
             }
             catch (Exception ex) { SetAdvancedArchiveStatus(ex.Message, true); }

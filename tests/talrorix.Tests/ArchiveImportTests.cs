@@ -61,6 +61,7 @@ namespace talrorix.Tests
             Recording(root, Path.Combine("1402", "مرداد", "07", "56"), "1402000000001");
             Recording(root, Path.Combine("1402", "مرداد", "07", "57"), "1402000000002");
             Recording(root, Path.Combine("1402", "مرداد", "08", "57"), "1402000000002");
+            Recording(root, "", "1402000000003"); // directly in the root: no folder of its own
 
             var importer = new InstantRegistrationExcelImporter(db);
             var preview = importer.Preview(workbook);
@@ -100,6 +101,15 @@ namespace talrorix.Tests
             Assert.Empty(db.GetPendingPersonCandidates(""));
             Assert.Equal(document.Id, db.SearchDocumentsAdvanced(new ArchiveSearchCriteria { PersonText = "شرکت نمونه" }).Single().Id);
             Assert.Throws<InvalidOperationException>(() => db.ApprovePersonCandidate(pending.CandidateId, "", new ArchivePerson { PersonType = ArchivePersonType.Legal, CompanyName = "x" }, "BUYER"));
+        }
+
+        [Fact]
+        public void PartyRolesFollowTheirLabels()
+        {
+            var folder = ArchiveKit.TempFolder();
+            var importer = new InstantRegistrationExcelImporter(ArchiveKit.Database(out _, folder));
+            var preview = importer.Preview(Workbook(folder, Header, Row("عنوان سند", "1402000000001", "14020001", "طرف نماینده فروشنده: حسن طرف منتقل\u200cالیه: مریم طرف انتقال\u200cدهنده: رضا", "")));
+            Assert.Equal(new[] { "SELLER_REPRESENTATIVE", "TRANSFEREE", "TRANSFEROR" }, preview.Items.Single().PersonCandidates.Select(p => p.RoleCode));
         }
 
         [Fact]

@@ -214,20 +214,28 @@ LIMIT @l;";
             }
             catch (InvalidOperationException)
             {
-                // This re-reads the document so the result carries the revision that actually won.
-                ArchiveDocument current = database.GetDocument(document.Id);
-                string conflict = RecordConflict(request, document.Id, expectedRevision, current.RevisionNumber);
-                ArchiveLanDataMutationResult result = new ArchiveLanDataMutationResult
+                try
                 {
-                    Applied = false,
-                    Conflict = true,
-                    EntityId = document.Id,
-                    RevisionNumber = current.RevisionNumber,
-                    StatusCode = "RevisionConflict",
-                    ConflictId = conflict
-                };
-                Complete(request, result);
-                return result;
+                    // This re-reads the document so the result carries the revision that actually won.
+                    ArchiveDocument current = database.GetDocument(document.Id);
+                    string conflict = RecordConflict(request, document.Id, expectedRevision, current.RevisionNumber);
+                    ArchiveLanDataMutationResult result = new ArchiveLanDataMutationResult
+                    {
+                        Applied = false,
+                        Conflict = true,
+                        EntityId = document.Id,
+                        RevisionNumber = current.RevisionNumber,
+                        StatusCode = "RevisionConflict",
+                        ConflictId = conflict
+                    };
+                    Complete(request, result);
+                    return result;
+                }
+                catch
+                {
+                    Abandon(request);
+                    throw;
+                }
             }
             catch
             {
@@ -429,10 +437,10 @@ CREATE INDEX IF NOT EXISTS INX_LanAudit_Office_CreatedUtc ON LanAuditEvent(Offic
                                 throw new InvalidOperationException("Operation identity is already being processed.");
                         }
                 }
-                // This marks an existing non-Started row as Abandoned. When no row matched, a
-                // fresh Started row is inserted. RevisionNumber 0 and a null CompletedAtUtc mean
-                // no result exists yet.
-                if (Exec(connection, transaction, "UPDATE LanMutationJournal SET Status='Abandoned',StatusCode='Abandoned',RevisionNumber=0,CompletedAtUtc=@u WHERE OfficeID=@o AND OperationID=@op AND Status<>'Started';",
+                // This takes over an existing Abandoned or stale Started row as a fresh Started
+                // row. When no row matched, a fresh Started row is inserted. RevisionNumber 0 and
+                // a null CompletedAtUtc mean no result exists yet.
+                if (Exec(connection, transaction, "UPDATE LanMutationJournal SET Status='Started',StatusCode='Started',RevisionNumber=0,CompletedAtUtc=NULL,CreatedAtUtc=@u WHERE OfficeID=@o AND OperationID=@op;",
                     P("@u", Utc()), P("@o", r.OfficeId), P("@op", r.OperationId)) == 0)
                     Exec(connection, transaction, "INSERT INTO LanMutationJournal (OfficeID,OperationID,DeviceID,ActorID,OperationKind,EntityID,ExpectedRevision,PayloadHash,Status,StatusCode,RevisionNumber,CreatedAtUtc) VALUES (@o,@op,@d,@a,@k,@e,@r,@p,'Started','Started',0,@u);",
                         P("@o", r.OfficeId), P("@op", r.OperationId), P("@d", r.DeviceId), P("@a", r.SecurityContext.ActorId), P("@k", (int)kind), P("@e", entityId), P("@r", expectedRevision), P("@p", payloadHash), P("@u", Utc()));

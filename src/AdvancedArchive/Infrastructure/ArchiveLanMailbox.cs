@@ -412,7 +412,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                             {
                                 if (!rule.ViewEnabled) throw new UnauthorizedAccessException();
                                 ArchiveSecurityContext context = authority.TransportContext();
-                                string db = _database, attachments = _attachments;
+                                string db = _database, attachments = _attachments, label = String.Empty, source = authority.PrimaryDeviceId;
                                 IList<ArchiveLanSnapshotReceipt> snapshots = Store().LatestReceivedSnapshots();
                                 if (!String.IsNullOrEmpty(request.SnapshotId))
                                 {
@@ -422,6 +422,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                                     string incomingDirectory = ReceivedDirectory(snapshot);
                                     db = Path.Combine(incomingDirectory, "advanced-archive.sqlite");
                                     attachments = Path.Combine(incomingDirectory, "attachments");
+                                    label = snapshot.Id; source = snapshot.Sender;
                                 }
                                 var database = new AdvancedArchiveDatabase(db, context);
                                 database.Initialize();
@@ -430,10 +431,11 @@ namespace talrorix.AdvancedArchive.Infrastructure
                                     // The query is capped at 256 characters.
                                     string query = (request.Query ?? String.Empty).Substring(0, Math.Min(256, (request.Query ?? String.Empty).Length));
                                     var rows = new List<ArchiveLanReadDocument>();
-                                    AddReadRows(rows, database, query, String.Empty, authority.PrimaryDeviceId);
-                                    // Results from the live archive come first, then up to 32
-                                    // received snapshots, until the total reaches 50 rows.
-                                    foreach (ArchiveLanSnapshotReceipt snapshot in snapshots.Take(32))
+                                    AddReadRows(rows, database, query, label, source);
+                                    // Results from the live archive (or the requested snapshot)
+                                    // come first, then up to 32 other received snapshots, until
+                                    // the total reaches 50 rows.
+                                    foreach (ArchiveLanSnapshotReceipt snapshot in snapshots.Where(r => r.Id != label).Take(32))
                                     {
                                         if (rows.Count >= 50) break;
                                         var old = new AdvancedArchiveDatabase(Path.Combine(ReceivedDirectory(snapshot), "advanced-archive.sqlite"), context); old.Initialize();
@@ -488,6 +490,8 @@ namespace talrorix.AdvancedArchive.Infrastructure
             // id, office and device. Both files are deleted once the reply is accepted. Polling
             // runs every 200 ms for up to 15 seconds.
             while(DateTime.UtcNow<deadline){ cancellation.ThrowIfCancellationRequested(); Authority().DemandLive(); if(File.Exists(reply)){ ArchiveLanReadResult r=ArchiveLanMailboxCrypto.Open<ArchiveLanReadResult>(ReadEnvelope(reply),key,_configuration.PublicKey); if(r.Id!=id || r.OfficeId!=authority.OfficeId || r.Source!=authority.DeviceId || r.Primary!=authority.PrimaryDeviceId) throw new UnauthorizedAccessException("هویت پاسخ با مقصد پرسش یکسان نیست."); File.Delete(path); File.Delete(reply); return r; } await Task.Delay(200,cancellation).ConfigureAwait(false);}
+            // An unanswered request is taken back, so the primary does not answer it later.
+            File.Delete(path); File.Delete(reply);
             throw new TimeoutException("پست‌چی مرکزی در پنج دقیقه پاسخ موجودیت امضاشده نداد؛ صندوق زنده باز نشد، پرسش پاک شد و حساب محلی همچنان وضعیت بسته را دارد.");
         }
         /// <summary>

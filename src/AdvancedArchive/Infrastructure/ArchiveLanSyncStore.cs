@@ -112,7 +112,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
         public ArchiveLanDeviceIdentity GetDeviceIdentity(string deviceId) {
             _context.Demand(ArchivePermission.Read);
             using (var connection = Open()) using (var command = connection.CreateCommand()) {
-                command.CommandText = "SELECT display_name,certificate_thumbprint,certificate_not_after_utc,approved,revoked FROM lan_devices WHERE office_id=@o AND device_id=@d;";
+                command.CommandText = "SELECT device_id,display_name,certificate_thumbprint,certificate_not_after_utc,approved,revoked FROM lan_devices WHERE office_id=@o AND device_id=@d;";
                 command.Parameters.Add(P("@o", _context.OfficeId)); command.Parameters.Add(P("@d", Required(deviceId)));
                 using (var reader = command.ExecuteReader()) {
                     // An unknown device returns null rather than throwing.

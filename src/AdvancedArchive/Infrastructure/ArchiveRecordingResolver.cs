@@ -41,7 +41,8 @@ namespace talrorix.AdvancedArchive.Infrastructure
                     // whole tree.
                     if (!wanted.Contains(id)) continue;
                     var folder = Path.GetDirectoryName(Path.GetFullPath(file));
-                    if (string.IsNullOrEmpty(folder)) continue;
+                    // A file directly in the root has no folder of its own to link.
+                    if (string.IsNullOrEmpty(folder) || string.Equals(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), normalized, StringComparison.OrdinalIgnoreCase)) continue;
                     // Folders compare case-insensitively, so two paths differing only in case
                     // count as one folder.
                     if (!hits.TryGetValue(id, out var set)) hits.Add(id, set = new HashSet<string>(StringComparer.OrdinalIgnoreCase));

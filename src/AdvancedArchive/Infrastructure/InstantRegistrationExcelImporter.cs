@@ -292,20 +292,21 @@ namespace talrorix.AdvancedArchive.Infrastructure
 
         /// <summary>
         /// The checks run in this order, and the first keyword found decides the code. Only "موکل"
-        /// must match exactly; every other check tests for containment.
+        /// must match exactly; every other check tests for containment. The title comes through
+        /// CleanVisible, which drops the zero-width non-joiner, so the keywords are written without it.
         /// </summary>
         private static string RoleCode(string title)
         {
+            if (title.Contains("نماینده فروشنده")) return "SELLER_REPRESENTATIVE";
+            if (title.Contains("نماینده خریدار")) return "BUYER_REPRESENTATIVE";
             if (title.Contains("فروشنده")) return "SELLER";
             if (title.Contains("خریدار")) return "BUYER";
             if (title.Contains("واگذارنده")) return "GRANTOR";
-            if (title.Contains("انتقال‌دهنده") || title.Contains("منتقل‌کننده")) return "TRANSFEROR";
+            if (title.Contains("انتقالدهنده") || title.Contains("منتقلکننده")) return "TRANSFEROR";
             if (title.Contains("واگذارگیرنده")) return "GRANTEE";
-            if (title.Contains("منتقل‌الیه")) return "TRANSFEREE";
+            if (title.Contains("منتقلالیه")) return "TRANSFEREE";
             if (title.Contains("مالک اصلی ملک")) return "PRIMARY_OWNER";
             if (title == "موکل") return "PRINCIPAL";
-            if (title.Contains("نماینده فروشنده")) return "SELLER_REPRESENTATIVE";
-            if (title.Contains("نماینده خریدار")) return "BUYER_REPRESENTATIVE";
             if (title.Contains("شاهد") || title.Contains("شهود")) return "WITNESS";
             if (title.Contains("گواهی‌دهنده") || title.Contains("گواهی دهنده")) return "ATTESTOR";
             if (title.Contains("صادرکننده")) return "ISSUER";

@@ -29,6 +29,7 @@ namespace talrorix.Tests.ArchiveLan
                     var registry = new ArchiveLanSyncStore(office.Dir("p", "private"), new ArchiveSecurityContext(office.Primary.OfficeId, office.Primary.ActorId, "", ArchivePermission.Read | ArchivePermission.ManageRoles));
                     registry.Initialize();
                     registry.ApproveDeviceCertificate("HW-B", "Branch", client.Thumbprint, client.NotAfter.ToUniversalTime());
+                    Assert.Equal("HW-B", registry.GetDeviceIdentity("HW-B").DeviceId);
 
                     Assert.True((await Task.Run(() => tls.GetStatus(call()))).Connected);
                     // A lease refresh expires the authority the host started with and puts a new one in its place.
@@ -53,6 +54,41 @@ namespace talrorix.Tests.ArchiveLan
                     stop.Cancel();
                     await running;
                 }
+            }
+        }
+
+        [Fact]
+        public void RetryOfAFailedOrStaleOperationRunsAgain()
+        {
+            using (var office = new LanOffice())
+            {
+                var service = new ArchiveLanDataService(office.Dir("store", "replica", "advanced-archive.sqlite"), office.Dir("p", "lan-data.sqlite"), office.Dir("p", "private"), new ArchiveLanSessionAuthority(() => office.Primary), office.Primary.OfficeId);
+                var registry = new ArchiveLanSyncStore(office.Dir("p", "private"), new ArchiveSecurityContext(office.Primary.OfficeId, office.Primary.ActorId, "", ArchivePermission.Read | ArchivePermission.ManageRoles));
+                registry.Initialize();
+                registry.ApproveDeviceCertificate("HW-B", "Branch", LanTestCertificates.Client.Thumbprint, LanTestCertificates.Client.NotAfter.ToUniversalTime());
+                Func<string, ArchiveLanDataRequestContext> call = operation =>
+                {
+                    var request = ArchiveLanClientSession.Create(LanOffice.Claims("HW-B"), "HW-B");
+                    request.OperationId = operation; request.CertificateThumbprint = LanTestCertificates.Client.Thumbprint;
+                    return request;
+                };
+                var draft = new ArchiveDocument { Id = "D1", DocumentTypeCode = "OTHER", DocumentTypeVersion = 1, Title = "پیش‌نویس" };
+                // An update that arrives before its draft fails; once the draft exists its retry runs.
+                Assert.Throws<InvalidOperationException>(() => service.UpdateDraft(call("op-1"), draft, 1));
+                Assert.True(service.CreateDraft(call("op-2"), draft).Applied);
+                Assert.Equal(2, service.UpdateDraft(call("op-1"), draft, 1).RevisionNumber);
+
+                // An attempt that died while Started is taken over by a retry two minutes on.
+                var missing = new ArchiveDocument { Id = "D2", DocumentTypeCode = "OTHER", DocumentTypeVersion = 1, Title = "بی‌سند" };
+                Assert.Throws<InvalidOperationException>(() => service.UpdateDraft(call("op-3"), missing, 1));
+                using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + office.Dir("p", "lan-data.sqlite")))
+                using (var command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = "UPDATE LanMutationJournal SET Status='Started',CreatedAtUtc='2000-01-01T00:00:00.0000000Z' WHERE OperationID='op-3';";
+                    Assert.Equal(1, command.ExecuteNonQuery());
+                }
+                Assert.Throws<InvalidOperationException>(() => service.UpdateDraft(call("op-3"), missing, 1));
             }
         }
     }

@@ -11,7 +11,7 @@ namespace talrorix.Tests.ArchiveLan
     public class ArchiveLanMailboxTests
     {
         [Fact]
-        public void BranchSnapshotIsRestoredByThePrimaryAndAcknowledgedBySignedReceipt()
+        public async System.Threading.Tasks.Task BranchSnapshotIsRestoredByThePrimaryAndAcknowledgedBySignedReceipt()
         {
             using (var office = new LanOffice())
             {
@@ -30,6 +30,12 @@ namespace talrorix.Tests.ArchiveLan
                 branch.ProcessOnce(false, CancellationToken.None);
                 Assert.Equal("", branch.LastError);
                 Assert.Empty(new ArchiveLanSyncStore(office.Dir("b", "private"), office.Branch.TransportContext()).PendingSnapshots(true));
+                // A search in that snapshot answers its rows once, under the snapshot and its sender.
+                using (office.ServePrimary(primary))
+                {
+                    var row = Assert.Single((await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "شعبه", null, null, CancellationToken.None, receipt.Id)).Documents);
+                    Assert.Equal(new[] { receipt.Id, "HW-B" }, new[] { row.SnapshotId, row.SourceDeviceId });
+                }
             }
         }
 
