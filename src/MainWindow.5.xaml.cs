@@ -123,8 +123,9 @@ namespace talrorix
                 BeginInitializeLawIndex();
                 BeginCommandLineLawIndexSyncIfRequested();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("بخش قوانین و مقررات راه‌اندازی نشد: " + ex.Message, "قوانین و مقررات", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

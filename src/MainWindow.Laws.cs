@@ -86,12 +86,14 @@ namespace talrorix
         private async Task EnsureLawsBrowserAsync(CancellationToken token)
         {
             // Creation runs only once; a WebView whose core is not ready yet is rebuilt, and the
-            // earlier window is replaced.
+            // earlier window and control are closed and disposed before they are replaced.
             if (_lawsWebView != null && _lawsWebView.CoreWebView2 != null) return;
             // WebView2 and WPF windows must be created on the UI thread, so calls from other
             // threads fail early with a clear error.
             if (!Dispatcher.CheckAccess()) throw new InvalidOperationException(DiagnosticMessageParts.WebViewCreationThreadAccessError);
             LawDiagnostics.Write(DiagnosticCategories.BrowserUiCreation, null, DiagnosticMessageParts.CreatingBrowserUi);
+            if (_lawsWebView != null) _lawsWebView.Dispose();
+            if (_lawsBrowserWindow != null) { _lawsBrowserWindow.Closing -= OnLawsBrowserWindowClosing; _lawsBrowserWindow.Close(); }
             // Command-line sync uses its own user data folder, so it does not share a browser
             // profile with the interactive window.
             var cliMode = Environment.GetCommandLineArgs().Any(x => string.Equals(x, DiagnosticCategories.LawSyncArgument, StringComparison.OrdinalIgnoreCase));

@@ -211,7 +211,9 @@ namespace talrorix
                 if (version == _lawsDetailRequestVersion && _lawsSelected != null && _lawsSelected.Ids == law.Ids)
                     DisplayLawDetails(law, details, cjg.BJL());
             }
-            catch (OperationCanceledException)
+            // A request replaced or cancelled by the page has moved the version on; one that ran
+            // out of time has not, and is shown as a failure below.
+            catch (OperationCanceledException) when (version != _lawsDetailRequestVersion)
             {
                 LawDiagnostics.Write(cjg.BJl(), null, cjg.QP() + law.Ids + cjg.Bin() + version);
             }

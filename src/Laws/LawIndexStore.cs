@@ -212,6 +212,14 @@ namespace talrorix.Laws
                 // Pages can only be saved after StartOrResumeScope has assigned a run. Without a
                 // run, the links below could not be tied to one.
                 if (string.IsNullOrWhiteSpace(runId)) throw new InvalidOperationException("اجرای دریافت فهرست برای این حوزه شروع نشده است.");
+                bool resaved;
+                using (SQLiteCommand saved = new SQLiteCommand("SELECT COUNT(*) FROM pages WHERE scope_key=@scope AND signature=@signature AND page_number=@page;", connection, transaction))
+                {
+                    saved.Parameters.AddWithValue("@scope", scopeKey);
+                    saved.Parameters.AddWithValue("@signature", signature ?? string.Empty);
+                    saved.Parameters.AddWithValue("@page", pageNumber);
+                    resaved = Convert.ToInt32(saved.ExecuteScalar()) > 0;
+                }
 
                 int accepted = 0;
                 int inserted = 0;
@@ -227,10 +235,11 @@ namespace talrorix.Laws
                         inserted += link.ExecuteNonQuery();
                     }
                 }
-                // Each accepted record must add a new link for the current run. If any ids was
-                // already linked, the exception rolls back the whole transaction, including the
-                // document upserts, so a page that repeats earlier items leaves no trace.
-                if (inserted != accepted)
+                // Each accepted record must add a new link for the current run, unless the same
+                // page is saved again. If any ids was already linked, the exception rolls back the
+                // whole transaction, including the document upserts, so a page that repeats
+                // earlier items leaves no trace.
+                if (!resaved && inserted != accepted)
                 {
                     throw new InvalidDataException("صفحه " + pageNumber + " شامل " + (accepted - inserted) + " شناسه تکراری بود و ذخیره نشد.");
                 }
@@ -395,8 +404,9 @@ namespace talrorix.Laws
                         sealDuplicates.ExecuteNonQuery();
                     }
                     // Links written without a run, such as those from the legacy import, are moved
-                    // into the finished run so that the run-filtered search below counts them.
-                    using (SQLiteCommand finalizeRun = new SQLiteCommand("UPDATE scope_documents SET run_id=@run WHERE scope_key=@scope AND run_id IS NULL;", connection, transaction))
+                    // into the finished run so that the run-filtered search below counts them; one
+                    // the run already holds replaces its copy.
+                    using (SQLiteCommand finalizeRun = new SQLiteCommand("UPDATE OR REPLACE scope_documents SET run_id=@run WHERE scope_key=@scope AND run_id IS NULL;", connection, transaction))
                     {
                         finalizeRun.Parameters.AddWithValue("@scope", scopeKey);
                         finalizeRun.Parameters.AddWithValue("@run", runId ?? string.Empty);
@@ -413,7 +423,7 @@ namespace talrorix.Laws
                 }
                 // This runs whether or not the count matched, so a failed check still records the
                 // server totals and sets is_complete back to 0.
-                using (SQLiteCommand update = new SQLiteCommand("UPDATE scopes SET reported_total=@reported,total_pages=@pages,is_complete=@complete,complete_utc=@time,last_error=CASE WHEN @complete=1 THEN NULL ELSE @message END WHERE scope_key=@scope;", connection, transaction))
+                using (SQLiteCommand update = new SQLiteCommand("UPDATE scopes SET reported_total=@reported,total_pages=@pages,is_complete=@complete,complete_utc=CASE WHEN @complete=1 THEN @time ELSE NULL END,last_error=CASE WHEN @complete=1 THEN NULL ELSE @message END WHERE scope_key=@scope;", connection, transaction))
                 {
                     update.Parameters.AddWithValue("@reported", reportedTotal);
                     update.Parameters.AddWithValue("@pages", totalPages);

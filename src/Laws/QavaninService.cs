@@ -35,7 +35,7 @@ namespace talrorix.Laws
             {"چهاردهم", 14},{"مادهٴچهاردهم", 14},{"پانزدهم", 15},{"مادهٴپانزدهم", 15},
             {"شانزدهم", 16},{"مادهٴشانزدهم", 16},{"هفدهم", 17},{"مادهٴهفدهم", 17},
             {"هجدهم", 18},{"مادهٴهجدهم", 18},{"نوزدهم", 19},{"مادهٴنوزدهم", 19},
-            {"بیستم", 20},{"مادهٴبیستم", 20},{"سی", 30},{"سی‌ام", 30},{"سی‌ِ", 30},
+            {"بیست", 20},{"بیستم", 20},{"مادهٴبیستم", 20},{"سی", 30},{"سی‌ام", 30},{"سی‌ِ", 30},
             {"چهل", 40},{"چهل‌ام", 40},{"پنجاه", 50},{"پنجاه‌ام", 50},
             {"شصت", 60},{"شصت‌ام", 60},{"هفتاد", 70},{"هفتاد‌ام", 70},
             {"هشتاد", 80},{"هشتاد‌ام", 80},{"نود", 90},{"نود‌ام", 90},
@@ -484,10 +484,11 @@ namespace talrorix.Laws
         internal static bool IsErrorPage(string html)
         {
             if (string.IsNullOrWhiteSpace(html)) return false;
-            var text = Regex.Replace(WebUtility.HtmlDecode(html), "<[^>]+>", " ");
+            var text = Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html, @"<script\b[^>]*>.*?</script>", " ",
+                RegexOptions.IgnoreCase | RegexOptions.Singleline)), "<[^>]+>", " ");
             // The match on the plain word "error" is case-insensitive and applies anywhere in the
-            // visible text, so a legal text that merely contains that word is also classified as
-            // an error page.
+            // visible text, scripts removed first, so a legal text that merely contains that word
+            // is also classified as an error page.
             return text.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 ||
                    text.IndexOf("გ", StringComparison.OrdinalIgnoreCase) >= 0 ||
                    text.IndexOf("دوباره بپرسید", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -580,7 +581,7 @@ namespace talrorix.Laws
                  NormalizePersianText(x).Contains("مقرره") ||
                  NormalizePersianText(x).Contains("رأی وحدت‌رویه")));
             var approverColumnIndex = allTokens.FindIndex(x =>
-                NormalizePersianText(x).Contains("تاریخ تصویب نسبی") && NormalizePersianText(x).Contains("تصویب نسبی"));
+                NormalizePersianText(x).Contains("مرجع تصویب"));
 
             // Each row runs until the next searchRow, the pager div or the end of the area, so a
             // row's content is not cut at its first nested closing div.
@@ -1173,7 +1174,7 @@ namespace talrorix.Laws
             var next = Regex.Match(html.Substring(match.Index + match.Length), @"<" + tag + @"\b[^>]*class\s*=\s*""[^""]*\bsearchresultparent\b",
                 RegexOptions.IgnoreCase);
             if (!next.Success) return html.Substring(match.Index);
-            return html.Substring(match.Index, match.Length + next.Index + next.Length);
+            return html.Substring(match.Index, match.Length + next.Index);
         }
 
         // Removing a tag like <em> must not merge adjacent words and hide the search term from classification.

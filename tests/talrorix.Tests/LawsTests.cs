@@ -175,6 +175,12 @@ namespace talrorix.Tests
             Assert.Equal("1003", store.GetUserList(false, 10).Items.Single().Ids);
             Assert.False(store.ToggleFavorite("1001"));
             Assert.Empty(store.GetUserList(true, 10).Items);
+
+            // A fetch of the imported scope, its one page saved twice, takes in the legacy links.
+            var items = new[] { new LawRecord { Ids = "1001", Title = "قانون مدنی" }, new LawRecord { Ids = "1003", Title = "قانون تجارت" } }.ToList();
+            for (var retry = 0; retry < 2; retry++)
+                store.SaveVerifiedPage("laws", "", "قانون", 1, 2, 1, QavaninService.CreatePageSignature(items), retry == 0, 10, items);
+            Assert.True(store.GetCoverage().Scopes.Single(x => x.ScopeKey == "laws").IsComplete);
         }
 
         [Fact]
@@ -185,6 +191,8 @@ namespace talrorix.Tests
             Assert.Equal("", QavaninService.ExtractArticleNumber("تبصره - متن"));
             Assert.Equal("102", QavaninService.NormalizeArticleReference("ماده صد و دوم"));
             Assert.Equal("31", QavaninService.NormalizeArticleReference("سی و یکم"));
+            Assert.Equal("25", QavaninService.NormalizeArticleReference("بیست و پنجم"));
+            Assert.Equal("123", QavaninService.ExtractArticleNumber("ماده صد و بیست و سوم - متن"));
             Assert.Equal("", QavaninService.NormalizeArticleReference("12 قانون"));
             Assert.Equal("", QavaninService.NormalizeArticleReference("و دوم"));
         }
@@ -201,6 +209,11 @@ namespace talrorix.Tests
             Assert.True(QavaninService.IsTransferPage("<a href=\"/Pelvolix/transferPage\">"));
             Assert.False(QavaninService.IsTransferPage(zero));
             Assert.True(QavaninService.IsErrorPage("<p>Wrong captcha</p>"));
+            Assert.False(QavaninService.IsErrorPage(zero + "<script>$(document).ajaxError(function () { });</script>"));
+            // A date column's header does not make it the approver column.
+            var header = "<div class=\"searchHeader\"><div class=\"n1\">تاریخ تصویب نسبی</div><div class=\"n1\">مرجع تصویب</div></div>";
+            var row = "<div class=\"searchRow\"><h4 class=\"n4\"><a href=\"/Laws/ShowLaw?ids=1001\">قانون مدنی</a></h4><div class=\"n1\">1307/02/18</div><div class=\"n1\">مجلس شورای ملی</div></div>";
+            Assert.Equal("مجلس شورای ملی", QavaninService.ParseSearchPage(SearchForm + "<div class=\"searchresultparent\">" + header + row + "</div>", 1, 10).Items.Single().Approver);
             using (var service = new QavaninService(null))
             {
                 await Assert.ThrowsAsync<QavaninFetchException>(() => service.GetDetailsAsync("9999", None));
