@@ -299,9 +299,14 @@ namespace talrorix.Utils
                 return false;
             }
             var trimmed = text.TrimStart();
+            // A body that opens as a JSON object is JSON, whatever words its data holds.
+            if (trimmed.StartsWith("{"))
+            {
+                return false;
+            }
             var lower = trimmed.ToLowerInvariant();
-            // The prefix checks run on the left-trimmed text, but the Contains checks match
-            // anywhere, so a JSON body containing any of these substrings is also treated as HTML.
+            // The prefix checks run on the left-trimmed text, and the Contains checks match
+            // anywhere in a body that does not open as a JSON object.
             return lower.StartsWith("<html")
                 || lower.StartsWith("<!doctype")
                 || lower.StartsWith("<head")
@@ -462,7 +467,7 @@ namespace talrorix.Utils
         public static async Task<Dictionary<string, object>> UploadArchiveSyncFileAsync(Dictionary<string, string> data, string filePath)
         {
             // This demand sits outside the try, so its exceptions reach the caller. Every later
-            // failure, including an unreadable file, returns null.
+            // failure, including an unreadable file, returns an error carrying its message.
             talrorix.AdvancedArchive.Domain.ArchiveCloudDocumentBoundary.DemandCloudDocumentEgress(talrorix.Generated.StrongConstants.Value("PathArchiveSyncUploadFile"));
 
             try
@@ -506,12 +511,11 @@ namespace talrorix.Utils
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // مدیریت خطا
+                return MakeApiError(ex.Message, HttpStatusCode.ServiceUnavailable);
             }
-
-            return null;
         }
 
         // دانلود فایل آرشیو سبک از سرور

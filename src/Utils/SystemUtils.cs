@@ -49,7 +49,15 @@ namespace talrorix.Utils
             {
                 if (File.Exists(path))
                 {
-                    return ReadInstallationIdentity(path);
+                    try
+                    {
+                        return ReadInstallationIdentity(path);
+                    }
+                    catch (Exception ex) when (ex is CryptographicException || ex is InvalidDataException)
+                    {
+                        // A corrupt or undecryptable file is replaced by a fresh identity below.
+                        File.Delete(path);
+                    }
                 }
 
                 string currentHwid = ComputeHwid();

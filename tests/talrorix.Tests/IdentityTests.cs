@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security;
+using System.Security.Cryptography;
 using Microsoft.Win32;
 using talrorix.Utils;
 using Xunit;
@@ -40,6 +42,18 @@ namespace talrorix.Tests
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             Assert.StartsWith(Environment.GetEnvironmentVariable("HOME"), local);
             Assert.True(File.Exists(Path.Combine(local, baa.cjg.aHZ(), baa.cjg.aHz())));
+        }
+
+        [Fact]
+        public void ACorruptIdentityFileIsReplacedByAFreshIdentity()
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string path = Path.Combine(local, baa.cjg.aHZ(), baa.cjg.aHz());
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+            typeof(SystemUtils).GetMethod("LoadOrCreateInstallationIdentity", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
+            Assert.Contains(SystemUtils.GetHwid(), System.Text.Encoding.UTF8.GetString(plain));
         }
 
         [Fact]
