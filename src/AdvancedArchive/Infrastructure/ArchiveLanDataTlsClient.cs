@@ -1,4 +1,4 @@
-using ArchiveLan = talrorix.Localization.Strings;
+using Txt = talrorix.Localization.Strings;
 using talrorix.AdvancedArchive.Domain;
 using System;
 using System.IO;
@@ -15,42 +15,42 @@ namespace talrorix.AdvancedArchive.Infrastructure
         private readonly X509Certificate2 _clientCertificate; private readonly string _serverLeaf; private readonly string _serverRoot;
         public ArchiveLanDataTlsClient(string host, int port, int timeoutMilliseconds, X509Certificate2 clientCertificate, string expectedServerThumbprint, string trustedServerRootThumbprint)
         {
-            if (string.IsNullOrWhiteSpace(host)) throw new ArgumentException(ArchiveLan.L("HostRequired", "Archive data server host is required."));
+            if (string.IsNullOrWhiteSpace(host)) throw new ArgumentException(Txt.L("HostRequired", "Archive data server host is required."));
             if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException("port");
             // Timeouts below 100 ms are refused; the value is applied to connect, send and receive
             // alike.
             if (timeoutMilliseconds < 100) throw new ArgumentOutOfRangeException("timeoutMilliseconds");
             // Mutual TLS needs the client certificate's private key, so a certificate without one
             // is refused here instead of failing during the handshake.
-            if (clientCertificate == null || !clientCertificate.HasPrivateKey) throw new ArgumentException(ArchiveLan.L("CertInvalid", "Certificate private key is unavailable."));
+            if (clientCertificate == null || !clientCertificate.HasPrivateKey) throw new ArgumentException(Txt.L("CertInvalid", "Certificate private key is unavailable."));
             _serverLeaf = ArchiveLanCertificateValidator.Normalize(expectedServerThumbprint);
             _serverRoot = ArchiveLanCertificateValidator.Normalize(trustedServerRootThumbprint);
             _host = host.Trim(); _port = port; _timeout = timeoutMilliseconds; _clientCertificate = clientCertificate;
         }
         public ArchiveLanDataServiceStatus GetStatus(ArchiveLanDataRequestContext c)
         {
-            return this.Call<ArchiveLanDataServiceStatus>(c, ArchiveLanDataCommand.Status, null, delegate(BinaryReader r)
+            return Call<ArchiveLanDataServiceStatus>(c, ArchiveLanDataCommand.Status, null, delegate(BinaryReader r)
             {
                 return new ArchiveLanDataServiceStatus { Connected = r.ReadBoolean(), OfflineEditingEnabled = r.ReadBoolean(), Mode = ArchiveLanDataWireCodec.ReadString(r), PendingConflicts = r.ReadInt32(), ServerUtc = DateTime.FromBinary(r.ReadInt64()) };
             });
         }
-        public ArchiveDocument GetDocument(ArchiveLanDataRequestContext c, string id) { return this.Call(c, ArchiveLanDataCommand.GetDocument, delegate(BinaryWriter w) { ArchiveLanDataWireCodec.WriteString(w, id); }, new Func<BinaryReader, ArchiveDocument>(ArchiveLanDataWireCodec.ReadDocument)); }
-        public ArchiveLanDataMutationResult CreateDraft(ArchiveLanDataRequestContext c, ArchiveDocument d) { return this.Call(c, ArchiveLanDataCommand.CreateDraft, delegate(BinaryWriter w) { ArchiveLanDataWireCodec.WriteDocument(w, d); }, new Func<BinaryReader, ArchiveLanDataMutationResult>(ArchiveLanDataWireCodec.ReadMutation)); }
+        public ArchiveDocument GetDocument(ArchiveLanDataRequestContext c, string id) { return Call(c, ArchiveLanDataCommand.GetDocument, delegate(BinaryWriter w) { ArchiveLanDataWireCodec.WriteString(w, id); }, ArchiveLanDataWireCodec.ReadDocument); }
+        public ArchiveLanDataMutationResult CreateDraft(ArchiveLanDataRequestContext c, ArchiveDocument d) { return Call(c, ArchiveLanDataCommand.CreateDraft, delegate(BinaryWriter w) { ArchiveLanDataWireCodec.WriteDocument(w, d); }, ArchiveLanDataWireCodec.ReadMutation); }
         /// <summary>
         /// The expected version is written before the document so the server can refuse an update
         /// made against a stale copy.
         /// </summary>
-        public ArchiveLanDataMutationResult UpdateDraft(ArchiveLanDataRequestContext c, ArchiveDocument d, int expected) { return this.Call(c, ArchiveLanDataCommand.UpdateDraft, delegate(BinaryWriter w) { w.Write(expected); ArchiveLanDataWireCodec.WriteDocument(w, d); }, new Func<BinaryReader, ArchiveLanDataMutationResult>(ArchiveLanDataWireCodec.ReadMutation)); }
+        public ArchiveLanDataMutationResult UpdateDraft(ArchiveLanDataRequestContext c, ArchiveDocument d, int expected) { return Call(c, ArchiveLanDataCommand.UpdateDraft, delegate(BinaryWriter w) { w.Write(expected); ArchiveLanDataWireCodec.WriteDocument(w, d); }, ArchiveLanDataWireCodec.ReadMutation); }
         public ArchiveLanDataChangePage GetChangesSince(ArchiveLanDataRequestContext c, long cursor, int pageSize)
         {
             if (cursor < 0L) throw new ArgumentOutOfRangeException("cursor");
             if (pageSize < 1 || pageSize > 500) throw new ArgumentOutOfRangeException("pageSize");
-            return this.Call<ArchiveLanDataChangePage>(c, ArchiveLanDataCommand.Changes, delegate(BinaryWriter w) { w.Write(cursor); w.Write(pageSize); }, delegate(BinaryReader r)
+            return Call<ArchiveLanDataChangePage>(c, ArchiveLanDataCommand.Changes, delegate(BinaryWriter w) { w.Write(cursor); w.Write(pageSize); }, delegate(BinaryReader r)
             {
                 // The count is checked against both the requested page size and the hard cap of
                 // 500 before looping, so a malformed reply cannot make the reader allocate or read
                 // far past what was asked for.
-                var p = new ArchiveLanDataChangePage { NextCursor = r.ReadInt64(), HasMore = r.ReadBoolean() }; int count = r.ReadInt32(); if (count < 0 || count > pageSize || count > 500) throw new InvalidDataException(ArchiveLan.L("FrameTooLarge", "Invalid change page."));
+                var p = new ArchiveLanDataChangePage { NextCursor = r.ReadInt64(), HasMore = r.ReadBoolean() }; int count = r.ReadInt32(); if (count < 0 || count > pageSize || count > 500) throw new InvalidDataException(Txt.L("FrameTooLarge", "Invalid change page."));
                 for (int i = 0; i < count; i++) p.Changes.Add(new ArchiveLanDataChange { Cursor = r.ReadInt64(), EventCode = ArchiveLanDataWireCodec.ReadString(r), EntityId = ArchiveLanDataWireCodec.ReadString(r), ActorId = ArchiveLanDataWireCodec.ReadString(r), CreatedAtUtc = DateTime.FromBinary(r.ReadInt64()) });
                 return p;
             });
@@ -60,14 +60,14 @@ namespace talrorix.AdvancedArchive.Infrastructure
             // The request header is a magic number, protocol version 1 and the command byte,
             // followed by the context and then the optional payload. The writer leaves the memory
             // stream open so ToArray can still be called after it is disposed.
-            byte[] request; using (var ms = new MemoryStream()) using (var w = new BinaryWriter(ms, Encoding.UTF8, true)) { w.Write(0x3244_4C4D); w.Write(1); w.Write((byte)command); ArchiveLanDataWireCodec.WriteContext(w, context); if (writePayload != null) writePayload(w); w.Flush(); request = ms.ToArray(); }
+            byte[] request; using (var ms = new MemoryStream()) using (var w = new BinaryWriter(ms, Encoding.UTF8, true)) { w.Write(ArchiveLanDataWireCodec.Magic); w.Write(1); w.Write((byte)command); ArchiveLanDataWireCodec.WriteContext(w, context); if (writePayload != null) writePayload(w); w.Flush(); request = ms.ToArray(); }
             // Requests over 1 MiB (1048576 bytes) are refused before any connection is opened.
-            if (request.Length > 1048576) throw new InvalidDataException(ArchiveLan.L("FrameTooLarge", "Archive data request is too large."));
+            if (request.Length > ArchiveLanDataFrameCodec.MaxMessageBytes) throw new InvalidDataException(Txt.L("FrameTooLarge", "Archive data request is too large."));
             using (var client = new TcpClient())
             {
                 // The connect wait is bounded by the same timeout used for sends and receives;
                 // EndConnect is still called so a failed connect raises its socket error.
-                IAsyncResult c = client.BeginConnect(_host, _port, null, null); if (!c.AsyncWaitHandle.WaitOne(_timeout)) throw new TimeoutException(ArchiveLan.L("ConnectTimeout", "Connection to the archive data server timed out.")); client.EndConnect(c); client.ReceiveTimeout = _timeout; client.SendTimeout = _timeout;
+                IAsyncResult c = client.BeginConnect(_host, _port, null, null); if (!c.AsyncWaitHandle.WaitOne(_timeout)) throw new TimeoutException(Txt.L("ConnectTimeout", "Connection to the archive data server timed out.")); client.EndConnect(c); client.ReceiveTimeout = _timeout; client.SendTimeout = _timeout;
                 // The server certificate is accepted only if it matches the pinned leaf and root
                 // thumbprints given at construction.
                 using (var stream = client.GetStream()) using (var ssl = new SslStream(stream, false, (object sender, X509Certificate remote, X509Chain chain, SslPolicyErrors errors) => ArchiveLanCertificateValidator.ValidatePinnedRoot(remote, chain, errors, _serverLeaf, _serverRoot, false)))
@@ -84,7 +84,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                         // The whole response body must be consumed by the payload reader; any
                         // trailing bytes mean the reply does not match the expected layout and it
                         // is rejected rather than partly trusted.
-                        T value = readPayload(r); if (ms.Position != ms.Length) throw new InvalidDataException(ArchiveLan.L("InvalidFrame", "Archive data response contains unexpected data.")); return value; }
+                        T value = readPayload(r); if (ms.Position != ms.Length) throw new InvalidDataException(Txt.L("InvalidFrame", "Archive data response contains unexpected data.")); return value; }
                 }
             }
         }
