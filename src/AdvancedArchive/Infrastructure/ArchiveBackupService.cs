@@ -77,7 +77,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 }
                 finally { Array.Clear(material, 0, material.Length); }
                 File.Move(sealedPackage, package);
-                return new ArchiveBackupResult { Sha256 = ArchiveLanPacketCodec.Sha256File(package), SizeBytes = new FileInfo(package).Length };
+                return new ArchiveBackupResult { Sha256 = ArchiveLanFileHash.Sha256File(package), SizeBytes = new FileInfo(package).Length };
             }
             finally { foreach (var temporary in new[] { copy, zip, sealedPackage }) if (File.Exists(temporary)) File.Delete(temporary); }
         }

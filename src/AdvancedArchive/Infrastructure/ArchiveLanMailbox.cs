@@ -177,7 +177,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             }
             if (!String.IsNullOrWhiteSpace(legacy) && Directory.Exists(legacy))
             {
-                foreach (string path in ArchiveLanPathSafety.ArchiveFiles(legacy).OrderBy(f => f, StringComparer.Ordinal)) ledger += "|" + path.Substring(legacy.Length) + "|" + ArchiveLanPacketCodec.Sha256File(path);
+                foreach (string path in ArchiveLanPathSafety.ArchiveFiles(legacy).OrderBy(f => f, StringComparer.Ordinal)) ledger += "|" + path.Substring(legacy.Length) + "|" + ArchiveLanFileHash.Sha256File(path);
             }
             return ArchiveLanMailboxCrypto.HashText(ledger);
         }
@@ -214,7 +214,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             // same name is never overwritten.
             if (File.Exists(destination))
             {
-                if (ArchiveLanPacketCodec.Sha256File(destination) != expected) throw new InvalidDataException("بستۀ مقصد هم‌نام محتوای متفاوت دارد. فایل موجود برای دفاع در برابر تخته برداشته نشد.");
+                if (ArchiveLanFileHash.Sha256File(destination) != expected) throw new InvalidDataException("بستۀ مقصد هم‌نام محتوای متفاوت دارد. فایل موجود برای دفاع در برابر تخته برداشته نشد.");
                 return;
             }
             // The copy goes to a uniquely named temporary file first. It is moved into place only
@@ -230,7 +230,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                     // Flush(true) pushes the data to disk before the verification reads it back.
                     output.Flush(true);
                 }
-                if (new FileInfo(temporary).Length != size || ArchiveLanPacketCodec.Sha256File(temporary) != expected) throw new InvalidDataException("امضای SHA-256 بستۀ محلی با ظرف رمزدار مطابقت ندارد.");
+                if (new FileInfo(temporary).Length != size || ArchiveLanFileHash.Sha256File(temporary) != expected) throw new InvalidDataException("امضای SHA-256 بستۀ محلی با ظرف رمزدار مطابقت ندارد.");
                 File.Move(temporary, destination);
             }
             finally { if (File.Exists(temporary)) File.Delete(temporary); }
@@ -280,7 +280,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                     string dispatch = ArchiveLanPathSafety.Child(outboxDevice, job.Id + ".pachat");
                     // A stale dispatch with a different hash is renamed out of the way rather than
                     // deleted, and the verified copy is then written in its place.
-                    if (File.Exists(dispatch) && ArchiveLanPacketCodec.Sha256File(dispatch) != job.Sha256) File.Move(dispatch, dispatch + ".conflict-" + Guid.NewGuid().ToString("D"));
+                    if (File.Exists(dispatch) && ArchiveLanFileHash.Sha256File(dispatch) != job.Sha256) File.Move(dispatch, dispatch + ".conflict-" + Guid.NewGuid().ToString("D"));
                     CopyVerified(job.Path, dispatch, job.Sha256, job.Size, cancellation);
                     var marker = new ArchiveLanSnapshotJob { Id = job.Id, OfficeId = job.OfficeId, Sender = job.Sender, Recipient = job.Recipient, Revision = job.Revision, Sha256 = job.Sha256, Size = job.Size };
                     // The notice is written only after the packet is in place. The primary reads
@@ -509,7 +509,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             string folder = ArchiveLanPathSafety.Child(ArchiveLanPathSafety.Root(root, false), "remote-files");
             Directory.CreateDirectory(folder);
             string local = ArchiveLanPathSafety.Child(folder, sha256.ToLowerInvariant());
-            if (File.Exists(local) && String.Equals(ArchiveLanPacketCodec.Sha256File(local), sha256, StringComparison.OrdinalIgnoreCase)) return local;
+            if (File.Exists(local) && String.Equals(ArchiveLanFileHash.Sha256File(local), sha256, StringComparison.OrdinalIgnoreCase)) return local;
             string temporary = local + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
             try
             {
@@ -526,7 +526,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                     }
                     output.Flush(true);
                 }
-                if (!String.Equals(ArchiveLanPacketCodec.Sha256File(temporary), sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("خلاصۀ فایل دریافتی با پیوست یکسان نیست.");
+                if (!String.Equals(ArchiveLanFileHash.Sha256File(temporary), sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("خلاصۀ فایل دریافتی با پیوست یکسان نیست.");
                 if (File.Exists(local)) File.Delete(local);
                 File.Move(temporary, local);
                 return local;

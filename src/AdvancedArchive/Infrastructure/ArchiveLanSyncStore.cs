@@ -145,7 +145,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
                 // generated id is then unused, which is why the item is read back by pair and
                 // recipient rather than by id.
                 Exec(connection, transaction, "INSERT OR IGNORE INTO lan_queue(queue_id,office_id,pair_id,sender_device_id,recipient_device_id,final_path,backup_path,final_sha256,backup_sha256,next_attempt_utc,created_utc) VALUES(@q,@o,@p,@s,@r,@f,@b,@fh,@bh,@u,@u);",
-                    P("@q", id), P("@o", _context.OfficeId), P("@p", Required(pairId)), P("@s", Required(sender)), P("@r", Required(recipient)), P("@f", Path.GetFullPath(finalPath)), P("@b", Path.GetFullPath(backupPath)), P("@fh", ArchiveLanPacketCodec.Sha256File(finalPath)), P("@bh", ArchiveLanPacketCodec.Sha256File(backupPath)), P("@u", now));
+                    P("@q", id), P("@o", _context.OfficeId), P("@p", Required(pairId)), P("@s", Required(sender)), P("@r", Required(recipient)), P("@f", Path.GetFullPath(finalPath)), P("@b", Path.GetFullPath(backupPath)), P("@fh", ArchiveLanFileHash.Sha256File(finalPath)), P("@bh", ArchiveLanFileHash.Sha256File(backupPath)), P("@u", now));
                 Audit(connection, transaction, "queue.enqueued", pairId, null); transaction.Commit();
             }
             // Reads back outside the transaction, so the returned row is the stored one, which may

@@ -49,7 +49,7 @@ namespace talrorix.Tests.ArchiveLan
                 var db = new AdvancedArchiveDatabase(office.Dir("a", "advanced-archive.sqlite"), context);
                 var backup = new ArchiveBackupService(db, new ArchiveAttachmentStore(db, context, office.Dir("a", "attachments"), 1 << 20), context);
                 var result = backup.CreateFullBackup(office.Dir("pkg"), "secret-1");
-                Assert.Equal(ArchiveLanPacketCodec.Sha256File(office.Dir("pkg")), result.Sha256);
+                Assert.Equal(ArchiveLanFileHash.Sha256File(office.Dir("pkg")), result.Sha256);
                 Assert.Throws<System.Security.Cryptography.CryptographicException>(() => backup.RestoreToEmptyDirectory(office.Dir("pkg"), "secret-2", office.Dir("r1")));
                 Directory.CreateDirectory(office.Dir("r2")); File.WriteAllText(office.Dir("r2", "x"), "");
                 Assert.Throws<IOException>(() => backup.RestoreToEmptyDirectory(office.Dir("pkg"), "secret-1", office.Dir("r2")));

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace talrorix.AdvancedArchive.Infrastructure
 {
-    public static class ArchiveLanPacketCodec
+    public static class ArchiveLanFileHash
     {
         /// <summary>
         /// SHA-256 of a file's bytes as 64 lowercase hex digits, the form ArchiveBackupResult and
