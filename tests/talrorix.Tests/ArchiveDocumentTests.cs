@@ -78,7 +78,7 @@ namespace talrorix.Tests
         {
             ArchiveSecurityContext context; string error;
             Assert.True(ArchiveAuthorizationResolver.TryResolve(true, Claims(" Viewer "), out context, out error));
-            Assert.Equal(CloudArchiveCache.ActorNamespace + "office-7", context.OfficeId);
+            Assert.Equal(ArchiveServerIdentity.ActorNamespace + "office-7", context.OfficeId);
             Assert.True(context.Has(ArchivePermission.Search));
             Assert.Throws<UnauthorizedAccessException>(() => context.Demand(ArchivePermission.Edit));
             // A custom role without read is refused even though its list grants other permissions.

@@ -167,7 +167,7 @@ namespace talrorix.AdvancedArchive.Domain
         public const string SyncCloudBoundaryBlocked = "SYNC_CLOUD_BOUNDARY_BLOCKED";
     }
 
-    public static class CloudArchiveCache
+    public static class ArchiveServerIdentity
     {
         /// <summary>Prefix of office and actor ids derived from server claims, the same the LAN authority gives company_id and person_id; holds no '|'.</summary>
         public const string ActorNamespace = "office-";

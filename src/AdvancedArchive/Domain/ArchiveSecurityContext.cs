@@ -79,7 +79,7 @@ namespace talrorix.AdvancedArchive.Domain
             var displayTitle = First(claims, "UnitTitle", "display_name");
             // The namespace prefix keeps server-derived office and actor ids apart from ids
             // created any other way.
-            context = new ArchiveSecurityContext(CloudArchiveCache.ActorNamespace + officeId.Trim(), CloudArchiveCache.ActorNamespace + actorId.Trim(), displayTitle, permissions, normalizedRoleForPermissionSet, sessionId, permissionVersion, expiresAtUtc, issuedAtUtc);
+            context = new ArchiveSecurityContext(ArchiveServerIdentity.ActorNamespace + officeId.Trim(), ArchiveServerIdentity.ActorNamespace + actorId.Trim(), displayTitle, permissions, normalizedRoleForPermissionSet, sessionId, permissionVersion, expiresAtUtc, issuedAtUtc);
             return true;
         }
         /// <summary>
