@@ -159,7 +159,7 @@ namespace talrorix
                 acquired = true;
                 var preview = await Task.Run(async () =>
                     {
-                        string file = mailbox.DownloadLatestDifference(root, document, selected.AttachmentId, selected.MimeType, selected.Sha256, token, snapshot).GetAwaiter().GetResult();
+                        string file = mailbox.DownloadAttachment(root, document, selected.AttachmentId, selected.MimeType, selected.Sha256, token, snapshot).GetAwaiter().GetResult();
                         // With a snapshot id, the file is rendered directly. Without one, the
                         // secret-aware renderer is given the kind, hash and archive secret.
                         if (!string.IsNullOrEmpty(snapshot)) return new ArchivePreviewGate().Render(file);

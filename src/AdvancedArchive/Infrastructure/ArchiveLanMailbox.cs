@@ -503,7 +503,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         /// named by its hash. A local copy that already has the hash is used as it is; a download
         /// whose hash or length differs is deleted and refused.
         /// </summary>
-        public async Task<string> DownloadLatestDifference(string root, string document, string attachment, string kind, string sha256, CancellationToken cancellation, string snapshot = null)
+        public async Task<string> DownloadAttachment(string root, string document, string attachment, string kind, string sha256, CancellationToken cancellation, string snapshot = null)
         {
             if (String.IsNullOrWhiteSpace(sha256) || sha256.Length != 64 || !sha256.All(Uri.IsHexDigit)) throw new InvalidDataException("خلاصۀ فایل پیوست نامعتبر است.");
             string folder = ArchiveLanPathSafety.Child(ArchiveLanPathSafety.Root(root, false), "remote-files");

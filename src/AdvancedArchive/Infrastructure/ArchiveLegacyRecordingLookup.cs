@@ -253,7 +253,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             var folder = SecureFolder(root, relative);
             return Directory.EnumerateFiles(folder, PersianStrings.RecordedFilesSearchPattern, SearchOption.TopDirectoryOnly).Any(file => FinalName.Match(Path.GetFileNameWithoutExtension(file)).Success && string.Equals(FinalName.Match(Path.GetFileNameWithoutExtension(file)).Groups[PersianStrings.ImmutableRecordedFileGroup].Value, stableId, StringComparison.Ordinal));
         }
-        private static bool IsStableId(string value) { return Regex.IsMatch(value ?? PersianStrings.Empty, PersianStrings.ImmutableRecordedGuidPattern); }
+        private static bool IsStableId(string value) { return Regex.IsMatch(value ?? PersianStrings.Empty, PersianStrings.ImmutableRecordedIdPattern); }
         private static string SecureFolder(string root, string relative)
         {
             if (string.IsNullOrWhiteSpace(root) || string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative)) throw new InvalidOperationException(PersianStrings.RecordedPathInvalid);

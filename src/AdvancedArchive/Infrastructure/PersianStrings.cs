@@ -13,7 +13,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         public const string ImmutableRecordedFileGroup = "stable";
         public const string ImmutableRecordedFinalNamePattern = @"^(?<stable>[0-9]{8,32})(?:_[0-9]{1,3})?$";
         public const string RecordedBackupFileNamePattern = @"^(?<stable>[0-9]{8,32})-backup(?:-[0-9]{1,17})?$";
-        public const string ImmutableRecordedGuidPattern = @"^[0-9]{8,32}$";
+        public const string ImmutableRecordedIdPattern = @"^[0-9]{8,32}$";
         public const string AsciiDigitsPattern = @"^[0-9]{1,12}$";
         public const string PersianYearPattern = @"^1[2-5][0-9]{2}$";
         public const string YearMonthDayPattern = @"^[0-9]{8}$";

@@ -109,7 +109,7 @@ namespace talrorix.Tests.ArchiveLan
                     var document = await branch.ReadAsync(AdvArchiverStrings.ArchiveLanDocument, null, documentId, null, CancellationToken.None);
                     Assert.Equal("قرارداد اجاره", document.Document.Title);
                     Assert.Equal(attachment.AttachmentId, Assert.Single(document.Attachments).AttachmentId);
-                    var file = await branch.DownloadLatestDifference(office.Dir("b"), documentId, attachment.AttachmentId, "application/pdf", attachment.Sha256, CancellationToken.None);
+                    var file = await branch.DownloadAttachment(office.Dir("b"), documentId, attachment.AttachmentId, "application/pdf", attachment.Sha256, CancellationToken.None);
                     Assert.Equal(content, File.ReadAllBytes(file));
                     var missing = await branch.ReadAsync("file", null, documentId, "no-such-attachment", CancellationToken.None);
                     Assert.False(string.IsNullOrEmpty(missing.Error));
