@@ -12,12 +12,12 @@ namespace talrorix.AdvancedArchive.Domain
         /// </summary>
         public static string Failure(IDictionary<string, object> result)
         {
-            var c = Text(result, "ResultCode");
-            var d = Text(result, "Description");
+            var code = Text(result, "ResultCode");
+            var description = Text(result, "Description");
             string message;
             // ResultCode is checked first; Description, and for an expired token HttpStatus, is
             // read only when the code is not listed.
-            switch (c)
+            switch (code)
             {
                 case "BAD_REQUEST":
                     message = "  ";
@@ -41,11 +41,11 @@ namespace talrorix.AdvancedArchive.Domain
                     message = "   ";
                     break;
                 default:
-                    message = d == "SERVER_NOT_READY" ? "   " : d == "LOCAL_DATA_TRANSFER_DISABLED" ? "     " : d == "CLOUD_SERVICE_ERROR" || c == "REQUEST_FAILED"
+                    message = description == "SERVER_NOT_READY" ? "   " : description == "LOCAL_DATA_TRANSFER_DISABLED" ? "     " : description == "CLOUD_SERVICE_ERROR" || code == "REQUEST_FAILED"
                         ? " "
-                        : d == "INVALID_JWT_TOKEN" || Text(result, "HttpStatus") == "TOKEN_EXPIRED" ? "   "
-                        : d == "INVALID_REQUEST_TIMESTAMP" ? "   "
-                        : d == "OUT_OF_SCOPE" ? "    "
+                        : description == "INVALID_JWT_TOKEN" || Text(result, "HttpStatus") == "TOKEN_EXPIRED" ? "   "
+                        : description == "INVALID_REQUEST_TIMESTAMP" ? "   "
+                        : description == "OUT_OF_SCOPE" ? "    "
                         : "   ";
                     break;
             }
@@ -59,7 +59,7 @@ namespace talrorix.AdvancedArchive.Domain
             var number = 0;
             // When Description is a number from 100 to 599 it is added as an HTTP status; other
             // text adds nothing.
-            var status = Int32.TryParse(d, out number) && number >= 100 && number <= 599 ? " " + number + ")" : String.Empty;
+            var status = Int32.TryParse(description, out number) && number >= 100 && number <= 599 ? " " + number + ")" : String.Empty;
             return message + status + incident;
         }
 

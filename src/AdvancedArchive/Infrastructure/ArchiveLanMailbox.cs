@@ -242,8 +242,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         }
         private void CheckInstance()
         {
-            string mailRoot = MailRoot();
-            string shared = ArchiveLanPathSafety.Child(mailRoot, "instance.txt");
+            string shared = ArchiveLanPathSafety.Child(MailRoot(), "instance.txt");
             // The shared root must carry this installation's instance id. This stops a device from
             // working against a different installation's mailbox.
             if (!File.Exists(shared) || File.ReadAllText(shared) != _configuration.InstanceId) throw new UnauthorizedAccessException("صندوق ریشۀ اشتراکی با خانوادۀ مرکز همگام‌سازی یکسان نیست.");
@@ -388,11 +387,11 @@ namespace talrorix.AdvancedArchive.Infrastructure
             foreach (ArchiveLanPeer peer in (_configuration.Peers ?? new List<ArchiveLanPeer>()).ToArray())
             {
                 if (!authority.Devices.Any(d => d.DeviceId == peer.DeviceId)) continue;
-                string device = MailDirectory("exchange\\requests", peer.DeviceId);
-                if (!Directory.Exists(device)) continue;
+                string requestFolder = MailDirectory("exchange\\requests", peer.DeviceId);
+                if (!Directory.Exists(requestFolder)) continue;
                 // Only requests from the last five minutes that have not been answered yet, at
                 // most 8 per device per pass.
-                foreach (string path in Directory.GetFiles(device, "*.paask").Where(f=>File.GetLastWriteTimeUtc(f)>DateTime.UtcNow.AddMinutes(-5) && !File.Exists(Path.ChangeExtension(f,".paanswer"))).Take(8))
+                foreach (string path in Directory.GetFiles(requestFolder, "*.paask").Where(f=>File.GetLastWriteTimeUtc(f)>DateTime.UtcNow.AddMinutes(-5) && !File.Exists(Path.ChangeExtension(f,".paanswer"))).Take(8))
                 {
                     try
                     {
@@ -481,10 +480,10 @@ namespace talrorix.AdvancedArchive.Infrastructure
         private async Task<ArchiveLanReadResult> ReadCoreAsync(string command, string query, string document, string attachment, CancellationToken cancellation, string snapshot, long offset)
         {
             ArchiveLanAccountAuthority authority=Authority(); if(authority.IsPrimary) throw new InvalidOperationException(); CheckInstance();
-            string device = MailDirectory("exchange\\requests", authority.DeviceId); Directory.CreateDirectory(device);
+            string requestFolder = MailDirectory("exchange\\requests", authority.DeviceId); Directory.CreateDirectory(requestFolder);
             // The answer path is the request path with the extension changed. The primary writes
             // to exactly the same name.
-            string id = Guid.NewGuid().ToString("D"); byte[] key = Convert.FromBase64String(Peer(authority.DeviceId).Secret); string path = ArchiveLanPathSafety.Child(device, id + ".paask"), reply=Path.ChangeExtension(path,".paanswer");
+            string id = Guid.NewGuid().ToString("D"); byte[] key = Convert.FromBase64String(Peer(authority.DeviceId).Secret); string path = ArchiveLanPathSafety.Child(requestFolder, id + ".paask"), reply=Path.ChangeExtension(path,".paanswer");
             var request = new ArchiveLanReadRequest { Id = id, OfficeId = authority.OfficeId, Source = authority.DeviceId, Primary = authority.PrimaryDeviceId, CreatedUtc = DateTime.UtcNow, Command = command, Query = query, DocumentId = document, AttachmentId = attachment, SnapshotId = snapshot, Offset = offset }; ArchiveLanMailboxCrypto.AtomicWrite(path, ArchiveLanMailboxCrypto.Seal(request, key, null)); DateTime deadline=DateTime.UtcNow.AddSeconds(15);
             // A reply is accepted only if it is signed by the primary and matches this request's
             // id, office and device. Both files are deleted once the reply is accepted. Polling

@@ -102,8 +102,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             var salt = Random(32);
             using (var derive = new Rfc2898DeriveBytes(password, salt, 200000, HashAlgorithmName.SHA256))
             {
-                var sealed0 = Seal(value, derive.GetBytes(32));
-                return salt.Concat(sealed0).ToArray();
+                return salt.Concat(Seal(value, derive.GetBytes(32))).ToArray();
             }
         }
         public static T ImportPairing<T>(byte[] bytes, string password)

@@ -296,7 +296,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
             }
         }
 
-        public bool HasSnapshotRevision(string sender,string recipient,string revision){using(var c=Open()) using(var p=c.CreateCommand()){p.CommandText="SELECT COUNT(1) FROM lan_snapshot_jobs WHERE office_id=@o AND sender_device_id=@s AND recipient_device_id=@r AND revision=@v;";p.Parameters.Add(P("@o",_context.OfficeId));p.Parameters.Add(P("@s",sender));p.Parameters.Add(P("@r",recipient));p.Parameters.Add(P("@v",revision));return Convert.ToInt32(p.ExecuteScalar())>0;}}
+        public bool HasSnapshotRevision(string sender,string recipient,string revision){using(var c=Open()) using(var cmd=c.CreateCommand()){cmd.CommandText="SELECT COUNT(1) FROM lan_snapshot_jobs WHERE office_id=@o AND sender_device_id=@s AND recipient_device_id=@r AND revision=@v;";cmd.Parameters.Add(P("@o",_context.OfficeId));cmd.Parameters.Add(P("@s",sender));cmd.Parameters.Add(P("@r",recipient));cmd.Parameters.Add(P("@v",revision));return Convert.ToInt32(cmd.ExecuteScalar())>0;}}
 
         public void EnqueueSnapshot(ArchiveLanSnapshotJob job) {
             _context.Demand(ArchivePermission.ManageFiles);

@@ -56,7 +56,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 {
                     // An id found in two or more folders is ambiguous and gets no relative folder.
                     if (folders.Count != 1) item.RecordingMatchStatus = PersianStrings.AmbiguousRecordingMatch;
-                    else { var relative = folders.First().Substring(normalized.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); item.RecordingRelativeFolder = relative; item.RecordingMatchStatus = PersianStrings.ExistingRecordingMatched; }
+                    else { item.RecordingRelativeFolder = folders.First().Substring(normalized.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); item.RecordingMatchStatus = PersianStrings.ExistingRecordingMatched; }
                 }
         }
         /// <summary>

@@ -249,10 +249,10 @@ namespace talrorix.AdvancedArchive.Infrastructure
             var normalized = NormalizeLabel(detailText); var start = "طرف";
             foreach (System.Text.RegularExpressions.Match match in Regex.Matches(normalized, start + @"\s*([^:]*?)\s*:\s*(.*?)(?=" + start + @"|$)", System.Text.RegularExpressions.RegexOptions.Singleline)) {
                 var side = match.Groups[1].Value; var tail = match.Groups[2].Value;
-                var digitsOnly = PersianDateValue.NormalizeDigits(tail);
+                var normalizedTail = PersianDateValue.NormalizeDigits(tail);
                 // An ID is taken only as 8 to 12 digits at the very end of the segment, after
                 // Persian and Arabic digits are normalized.
-                var idMatch = Regex.Match(digitsOnly, "\\s*([0-9]{8,12})\\s*$");
+                var idMatch = Regex.Match(normalizedTail, "\\s*([0-9]{8,12})\\s*$");
                 var nameMatch = Regex.Match(tail, @"نام(?::|\s+)(.*?)(?:\s+خانوادگی[:\s]|$)");
                 string id = idMatch.Success ? CleanToken(idMatch.Groups[1].Value) : string.Empty;
                 // If the segment has no "نام" label, the whole segment, cut to 120 characters,
