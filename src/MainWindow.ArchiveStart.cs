@@ -519,7 +519,7 @@ namespace talrorix
         /// <summary>
         /// On the primary device, serves its archive to the office's approved devices over mutual
         /// TLS on TALRORIX_ARCHIVE_LAN_DATA_PORT, with the certificate settings the client reads
-        /// (MainWindow.4.xaml.cs); without a port nothing is served.
+        /// (MainWindow.ArchiveSync.cs); without a port nothing is served.
         /// </summary>
         private void StartArchiveLanDataHost(ArchiveLanAccountAuthority authority, string database, string root, CancellationToken cancellation)
         {
