@@ -58,11 +58,11 @@ namespace talrorix
             SetAdvancedArchiveAvailability(true);
             ApplyAdvancedArchiveWorkspace(5);
             ApplyArchiveReadOnlyControls();
-            TxtAAOfficeContext.Text = AdvArchiverStrings.RemoteArchiveView;
+            TxtAAOfficeContext.Text = AdvancedArchiveStrings.RemoteArchiveView;
             // With no LAN mailbox, the read-only remote view stays up with an error status, and
             // true is still returned because the view was switched.
             if (_archiveLanMailbox == null) {
-                SetAdvancedArchiveStatus(AdvArchiverStrings.ArchiveLanHostUnavailable, true);
+                SetAdvancedArchiveStatus(AdvancedArchiveStrings.ArchiveLanHostUnavailable, true);
                 return true;
             }
             await SearchRemoteArchiveAsync();
@@ -86,7 +86,7 @@ namespace talrorix
                 // The 250 ms pause debounces typing; a keystroke inside it cancels this search
                 // before any network call.
                 await Task.Delay(250, token);
-                var result = await _archiveLanMailbox.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, TxtAASearch.Text, null, null, token);
+                var result = await _archiveLanMailbox.ReadAsync(AdvancedArchiveStrings.ArchiveLanSearch, TxtAASearch.Text, null, null, token);
                 // Results are dropped if the UI generation changed or the search was cancelled
                 // during the read.
                 if (generation != _advancedArchiveUiGeneration || token.IsCancellationRequested) return;
@@ -94,7 +94,7 @@ namespace talrorix
                 // leaving stale rows.
                 if (!string.IsNullOrEmpty(result.Error)) throw new System.UnauthorizedAccessException(result.Error);
                 DgAADocuments.ItemsSource = result.Documents;
-                SetAdvancedArchiveStatus(AdvArchiverStrings.RemoteArchiveReady, false);
+                SetAdvancedArchiveStatus(AdvancedArchiveStrings.RemoteArchiveReady, false);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (generation == _advancedArchiveUiGeneration) { DgAADocuments.ItemsSource = null; DgAAAttachments.ItemsSource = null; SetAdvancedArchiveStatus(ex.Message, true); } }
@@ -108,7 +108,7 @@ namespace talrorix
             int generation = _advancedArchiveUiGeneration;
             try
             {
-                var result = await _archiveLanMailbox.ReadAsync(AdvArchiverStrings.ArchiveLanDocument, null, selected.Id, null, _archiveLanStop.Token, selected.SnapshotId);
+                var result = await _archiveLanMailbox.ReadAsync(AdvancedArchiveStrings.ArchiveLanDocument, null, selected.Id, null, _archiveLanStop.Token, selected.SnapshotId);
                 // The reply is ignored if the user picked another document meanwhile, compared by
                 // reference.
                 if (generation != _advancedArchiveUiGeneration || !ReferenceEquals(DgAADocuments.SelectedItem, selected)) return;
@@ -173,7 +173,7 @@ namespace talrorix
                 // The rendered temp file is securely deleted whether its image was shown or dropped.
                 if (preview.File != null) await Task.Run(() => ArchivePreviewGate.TrySecureDelete(preview.File));
                 if (late) return;
-                TxtAAGalleryPreviewState.Text = AdvArchiverStrings.FarsiAppliedDescription;
+                TxtAAGalleryPreviewState.Text = AdvancedArchiveStrings.FarsiAppliedDescription;
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (generation == _advancedArchiveUiGeneration) { ImgAAAttachmentPreview.Source = null; TxtAAGalleryPreviewState.Text = ex.Message; } }
@@ -184,15 +184,15 @@ namespace talrorix
 
         private bool CanUseArchivePreview(out string error)
         {
-            error = AdvArchiverStrings.PermissionDenied;
+            error = AdvancedArchiveStrings.PermissionDenied;
             if (!IsArchivePreviewUnlocked || !IsAppAuthenticated || !HasActiveAccess()) return false;
             // Preview is denied if the server claims are null, or if they hold the SecurePreview
             // key set to false. A missing key does not block.
-            if (_advancedArchiveServerClaims == null || _advancedArchiveServerClaims.ContainsKey(AdvArchiverStrings.SecurePreview) && !ArchiveFlag(_advancedArchiveServerClaims, AdvArchiverStrings.SecurePreview)) return false;
+            if (_advancedArchiveServerClaims == null || _advancedArchiveServerClaims.ContainsKey(AdvancedArchiveStrings.SecurePreview) && !ArchiveFlag(_advancedArchiveServerClaims, AdvancedArchiveStrings.SecurePreview)) return false;
             if (!TryCreateAdvancedArchiveContext(out var context, out _) || !context.Has(ArchivePermission.Read)) return false;
             // The error text changes only on success, so every failure path reports
             // PermissionDenied.
-            error = AdvArchiverStrings.AccessRequired14;
+            error = AdvancedArchiveStrings.AccessRequired14;
             return true;
         }
 
@@ -200,7 +200,7 @@ namespace talrorix
         {
             if (!IsArchivePreviewUnlocked)
             {
-                ShowArchivePreviewGate(AdvArchiverStrings.AccessRequired14);
+                ShowArchivePreviewGate(AdvancedArchiveStrings.AccessRequired14);
                 return false;
             }
             if (!CanUseArchivePreview(out var permissionError))
@@ -215,18 +215,18 @@ namespace talrorix
             _archivePreviewUiLoading = true;
             try
             {
-                var template = (System.Windows.DataTemplate)FindResource(AdvArchiverStrings.ArchivePreviewResource);
+                var template = (System.Windows.DataTemplate)FindResource(AdvancedArchiveStrings.ArchivePreviewResource);
                 var workspace = (System.Windows.FrameworkElement)template.LoadContent();
                 BindArchivePreviewControls(workspace);
                 Page_بایگانی_پیشرفته.Children.Add(workspace);
                 _archivePreviewUiLoaded = true;
-                SetAdvancedArchiveStatus(AdvArchiverStrings.AccessGranted14, false);
+                SetAdvancedArchiveStatus(AdvancedArchiveStrings.AccessGranted14, false);
                 return true;
             }
             catch (Exception)
             {
                 // Any failure loading the template shows the gate rather than a half-built page.
-                ShowArchivePreviewGate(AdvArchiverStrings.FarsiInstalled);
+                ShowArchivePreviewGate(AdvancedArchiveStrings.FarsiInstalled);
                 return false;
             }
             finally { _archivePreviewUiLoading = false; }
@@ -243,7 +243,7 @@ namespace talrorix
                 HideAllPopups();
                 ArchivePreviewGatePopup.Visibility = System.Windows.Visibility.Visible;
             }
-            TxtArchivePreviewGateError.Text = error ?? AdvArchiverStrings.AccessRequired14;
+            TxtArchivePreviewGateError.Text = error ?? AdvancedArchiveStrings.AccessRequired14;
             PwdArchivePreviewGate.Clear();
             PwdArchivePreviewGate.Visibility = System.Windows.Visibility.Collapsed;
         }
@@ -255,7 +255,7 @@ namespace talrorix
             _archivePreviewAttemptGeneration++;
             if (ArchivePreviewGatePopup != null) ArchivePreviewGatePopup.Visibility = System.Windows.Visibility.Collapsed;
             if (PwdArchivePreviewGate != null) PwdArchivePreviewGate.Clear();
-            if (TxtArchivePreviewGateError != null) TxtArchivePreviewGateError.Text = AdvArchiverStrings.AccessRequired14;
+            if (TxtArchivePreviewGateError != null) TxtArchivePreviewGateError.Text = AdvancedArchiveStrings.AccessRequired14;
         }
 
         private void ResetArchivePreviewGate()
@@ -271,7 +271,7 @@ namespace talrorix
             if (_archivePreviewEntryBusy) return;
             if (!IsAppAuthenticated || !HasActiveAccess())
             {
-                TxtArchivePreviewGateError.Text = AdvArchiverStrings.PermissionDenied;
+                TxtArchivePreviewGateError.Text = AdvancedArchiveStrings.PermissionDenied;
                 return;
             }
             _archivePreviewEntryBusy = true;
@@ -320,7 +320,7 @@ namespace talrorix
             if (!CanUseArchivePreview(out var error) || !_archivePreviewUiLoaded)
             {
                 Page_بایگانی_پیشرفته.Visibility = System.Windows.Visibility.Collapsed;
-                ShowArchivePreviewGate(IsArchivePreviewUnlocked ? error : AdvArchiverStrings.AccessRequired14);
+                ShowArchivePreviewGate(IsArchivePreviewUnlocked ? error : AdvancedArchiveStrings.AccessRequired14);
             }
         }
     }

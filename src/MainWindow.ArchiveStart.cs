@@ -341,7 +341,7 @@ namespace talrorix
 
         private async Task<bool> EnsureAdvancedArchiveReadyCoreAsync()
         {
-            if (_archiveRemoteView) { SetAdvancedArchiveStatus(AdvArchiverStrings.RemoteArchiveView, true); return false; }
+            if (_archiveRemoteView) { SetAdvancedArchiveStatus(AdvancedArchiveStrings.RemoteArchiveView, true); return false; }
             var current = _advancedArchiveSecurityContext;
             if (_advancedArchiveDatabase != null && current != null && current.Has(ArchivePermission.Read) && current.SessionFingerprint == _advancedArchiveContextKey) return true;
             ArchiveSecurityContext context;

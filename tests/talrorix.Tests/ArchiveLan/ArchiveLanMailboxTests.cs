@@ -33,7 +33,7 @@ namespace talrorix.Tests.ArchiveLan
                 // A search in that snapshot answers its rows once, under the snapshot and its sender.
                 using (office.ServePrimary(primary))
                 {
-                    var row = Assert.Single((await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "شعبه", null, null, CancellationToken.None, receipt.Id)).Documents);
+                    var row = Assert.Single((await branch.ReadAsync(AdvancedArchiveStrings.ArchiveLanSearch, "شعبه", null, null, CancellationToken.None, receipt.Id)).Documents);
                     Assert.Equal(new[] { receipt.Id, "HW-B" }, new[] { row.SnapshotId, row.SourceDeviceId });
                 }
             }
@@ -89,7 +89,7 @@ namespace talrorix.Tests.ArchiveLan
                 Assert.NotEqual(before, ArchiveLanMailbox.DataRevision(database, office.Primary.OfficeId, null));
                 var branch = office.BranchMailbox();
                 using (office.ServePrimary(office.PrimaryMailbox()))
-                    Assert.Equal(documentId, Assert.Single((await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "پنجره", null, null, CancellationToken.None)).Documents).Id);
+                    Assert.Equal(documentId, Assert.Single((await branch.ReadAsync(AdvancedArchiveStrings.ArchiveLanSearch, "پنجره", null, null, CancellationToken.None)).Documents).Id);
             }
         }
 
@@ -104,9 +104,9 @@ namespace talrorix.Tests.ArchiveLan
                 var attachment = office.AddDocument(office.Dir("store", "replica", "advanced-archive.sqlite"), office.Dir("store", "replica", "attachments"), office.Primary.TransportContext(), "قرارداد اجاره", content, out documentId);
                 using (office.ServePrimary(primary))
                 {
-                    var found = await branch.ReadAsync(AdvArchiverStrings.ArchiveLanSearch, "اجاره", null, null, CancellationToken.None);
+                    var found = await branch.ReadAsync(AdvancedArchiveStrings.ArchiveLanSearch, "اجاره", null, null, CancellationToken.None);
                     Assert.Equal(documentId, Assert.Single(found.Documents).Id);
-                    var document = await branch.ReadAsync(AdvArchiverStrings.ArchiveLanDocument, null, documentId, null, CancellationToken.None);
+                    var document = await branch.ReadAsync(AdvancedArchiveStrings.ArchiveLanDocument, null, documentId, null, CancellationToken.None);
                     Assert.Equal("قرارداد اجاره", document.Document.Title);
                     Assert.Equal(attachment.AttachmentId, Assert.Single(document.Attachments).AttachmentId);
                     var file = await branch.DownloadLatestDifference(office.Dir("b"), documentId, attachment.AttachmentId, "application/pdf", attachment.Sha256, CancellationToken.None);

@@ -1,7 +1,7 @@
 namespace talrorix.AdvancedArchive.Infrastructure
 {
     /// <summary>The archive screens' texts, the workspace template's resource key and the preview claim.</summary>
-    public static partial class AdvArchiverStrings
+    public static partial class AdvancedArchiveStrings
     {
         public const string ArchivePreviewResource = "AdvancedArchiveWorkspaceTemplate";
         // A server claim; an adaa_ key, so it survives the lease claims filter.
