@@ -173,7 +173,7 @@ namespace talrorix
                 // The rendered temp file is securely deleted whether its image was shown or dropped.
                 if (preview.File != null) await Task.Run(() => ArchivePreviewGate.TrySecureDelete(preview.File));
                 if (late) return;
-                TxtAAGalleryPreviewState.Text = AdvancedArchiveStrings.FarsiAppliedDescription;
+                TxtAAGalleryPreviewState.Text = AdvancedArchiveStrings.RemoteArchivePreview;
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (generation == _advancedArchiveUiGeneration) { ImgAAAttachmentPreview.Source = null; TxtAAGalleryPreviewState.Text = ex.Message; } }
@@ -192,7 +192,7 @@ namespace talrorix
             if (!TryCreateAdvancedArchiveContext(out var context, out _) || !context.Has(ArchivePermission.Read)) return false;
             // The error text changes only on success, so every failure path reports
             // PermissionDenied.
-            error = AdvancedArchiveStrings.AccessRequired14;
+            error = AdvancedArchiveStrings.AccessRequired;
             return true;
         }
 
@@ -200,7 +200,7 @@ namespace talrorix
         {
             if (!IsArchivePreviewUnlocked)
             {
-                ShowArchivePreviewGate(AdvancedArchiveStrings.AccessRequired14);
+                ShowArchivePreviewGate(AdvancedArchiveStrings.AccessRequired);
                 return false;
             }
             if (!CanUseArchivePreview(out var permissionError))
@@ -220,13 +220,13 @@ namespace talrorix
                 BindArchivePreviewControls(workspace);
                 Page_بایگانی_پیشرفته.Children.Add(workspace);
                 _archivePreviewUiLoaded = true;
-                SetAdvancedArchiveStatus(AdvancedArchiveStrings.AccessGranted14, false);
+                SetAdvancedArchiveStatus(AdvancedArchiveStrings.AccessGranted, false);
                 return true;
             }
             catch (Exception)
             {
                 // Any failure loading the template shows the gate rather than a half-built page.
-                ShowArchivePreviewGate(AdvancedArchiveStrings.FarsiInstalled);
+                ShowArchivePreviewGate(AdvancedArchiveStrings.WorkspaceLoadFailed);
                 return false;
             }
             finally { _archivePreviewUiLoading = false; }
@@ -243,7 +243,7 @@ namespace talrorix
                 HideAllPopups();
                 ArchivePreviewGatePopup.Visibility = System.Windows.Visibility.Visible;
             }
-            TxtArchivePreviewGateError.Text = error ?? AdvancedArchiveStrings.AccessRequired14;
+            TxtArchivePreviewGateError.Text = error ?? AdvancedArchiveStrings.AccessRequired;
             PwdArchivePreviewGate.Clear();
             PwdArchivePreviewGate.Visibility = System.Windows.Visibility.Collapsed;
         }
@@ -255,7 +255,7 @@ namespace talrorix
             _archivePreviewAttemptGeneration++;
             if (ArchivePreviewGatePopup != null) ArchivePreviewGatePopup.Visibility = System.Windows.Visibility.Collapsed;
             if (PwdArchivePreviewGate != null) PwdArchivePreviewGate.Clear();
-            if (TxtArchivePreviewGateError != null) TxtArchivePreviewGateError.Text = AdvancedArchiveStrings.AccessRequired14;
+            if (TxtArchivePreviewGateError != null) TxtArchivePreviewGateError.Text = AdvancedArchiveStrings.AccessRequired;
         }
 
         private void ResetArchivePreviewGate()
@@ -320,7 +320,7 @@ namespace talrorix
             if (!CanUseArchivePreview(out var error) || !_archivePreviewUiLoaded)
             {
                 Page_بایگانی_پیشرفته.Visibility = System.Windows.Visibility.Collapsed;
-                ShowArchivePreviewGate(IsArchivePreviewUnlocked ? error : AdvancedArchiveStrings.AccessRequired14);
+                ShowArchivePreviewGate(IsArchivePreviewUnlocked ? error : AdvancedArchiveStrings.AccessRequired);
             }
         }
     }

@@ -121,7 +121,7 @@ namespace talrorix
             string root = _aaRecordedRoot, relative = _aaRecordedRelativeFolder, stable = _aaRecordedStableId;
             string browseFolder = _aaStandaloneLegacyFolder, browseId = _aaStandaloneLegacyStableId;
             int generation = _advancedArchiveUiGeneration;
-            var context = _advancedArchiveSecurityContext ?? throw new UnauthorizedAccessException(Strings.ArchivePermissionEnvironment);
+            var context = _advancedArchiveSecurityContext ?? throw new UnauthorizedAccessException(Strings.ArchiveSessionNotOpen);
             context.Demand(ArchivePermission.Read);
             // Video rows need the Video permission on top of Read, both before and after
             // verification.

@@ -403,7 +403,7 @@ namespace talrorix
         /// <summary>Runs a write on the archive work queue; errors and cancellation reach the caller.</summary>
         private async Task<T> WriteArchiveAsync<T>(Func<AdvancedArchiveDatabase, CancellationToken, T> write)
         {
-            if (!await EnsureAdvancedArchiveReadyAsync()) throw new InvalidOperationException(Strings.ArchivePermissionEnvironment);
+            if (!await EnsureAdvancedArchiveReadyAsync()) throw new InvalidOperationException(Strings.ArchiveSessionNotOpen);
             var database = _advancedArchiveDatabase;
             return await ArchiveUiWork.RunAsync(token => write(database, token), _advancedArchiveSecurityContext.SessionCancellationToken);
         }

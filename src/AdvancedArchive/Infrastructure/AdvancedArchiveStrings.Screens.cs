@@ -9,10 +9,10 @@ namespace talrorix.AdvancedArchive.Infrastructure
         public const string RemoteArchiveView = "نمای فقط‌خواندنی بایگانی دستگاه اصلی";
         public const string ArchiveLanHostUnavailable = "صندوق شبکهٔ محلی این دستگاه تنظیم نشده است؛ بایگانی دستگاه اصلی در دسترس نیست.";
         public const string RemoteArchiveReady = "فهرست اسناد از بایگانی دستگاه اصلی دریافت شد.";
-        public const string FarsiAppliedDescription = "پیش‌نمایش از بایگانی دستگاه اصلی.";
+        public const string RemoteArchivePreview = "پیش‌نمایش از بایگانی دستگاه اصلی.";
         public const string PermissionDenied = "برای این حساب، دسترسی به بایگانی پیشرفته فعال نیست.";
-        public const string AccessRequired14 = "ورود به بایگانی پیشرفته به حساب واردشده و اشتراک فعال نیاز دارد.";
-        public const string AccessGranted14 = "دسترسی به بایگانی پیشرفته تأیید شد.";
-        public const string FarsiInstalled = "صفحهٔ بایگانی پیشرفته بارگذاری نشد.";
+        public const string AccessRequired = "ورود به بایگانی پیشرفته به حساب واردشده و اشتراک فعال نیاز دارد.";
+        public const string AccessGranted = "دسترسی به بایگانی پیشرفته تأیید شد.";
+        public const string WorkspaceLoadFailed = "صفحهٔ بایگانی پیشرفته بارگذاری نشد.";
     }
 }
