@@ -263,7 +263,7 @@ namespace talrorix
                 // Without a chosen existing person, a new person may only be created when the
                 // candidate identifier has exactly the required length; an empty or null
                 // identifier counts as length zero and is refused.
-                if (selectedPerson == null && (candidate.NationalIdentifier ?? string.Empty).Length != ArchiveSyncBackfillBatchSize)
+                if (selectedPerson == null && (candidate.NationalIdentifier ?? string.Empty).Length != NationalIdentifierLength)
                     throw new InvalidOperationException(talrorix.Localization.Strings.L("error.archive.candidateIdentityRequired", "برای شخص جدید باید کد ملی یا شناسه معتبر وجود داشته باشد، یا شخص موجود را در جدول انتخاب کنید."));
                 // Exactly one of these is used: an existing person id, or a new natural person
                 // built from the candidate.

@@ -58,7 +58,7 @@ namespace talrorix
                 operation = BeginAdvancedArchiveLongOperation("در حال اسکن از دستگاه متصل.");
                 int generation = _advancedArchiveUiGeneration;
                 var scanner = new ArchiveScannerService(CreateAdvancedArchiveAttachmentStore(), _advancedArchiveSecurityContext);
-                await scanner.ScanSinglePageAsync(_editingAdvancedArchiveDocumentId, ArchiveSyncIntervalSeconds, true, operation.Token);
+                await scanner.ScanSinglePageAsync(_editingAdvancedArchiveDocumentId, ArchiveScanTimeoutSeconds, true, operation.Token);
                 // If the UI generation changed during the scan, the gallery is not refreshed,
                 // because it may now show another document.
                 if (generation != _advancedArchiveUiGeneration) return;

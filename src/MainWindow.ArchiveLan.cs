@@ -348,7 +348,7 @@ namespace talrorix
                         // generated, ACL-protected office directory.
                         // Never configure the removable media/share root directly.
                         string storageRoot = Path.Combine(talrorix.AdvancedArchive.Infrastructure.ArchiveLanPathSafety.Root(selectedPath, false),
-                            "VeldemexOfficeSync" + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(authority.OfficeId).Substring(0, RAS_MaxDeviceType));
+                            "VeldemexOfficeSync" + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(authority.OfficeId).Substring(0, HashPrefixLength));
                         talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailbox.ValidateStorageRoot(storageRoot, authority.OfficeId);
                         MakePrivateDedicatedDirectory(storageRoot);
                         string sharedSetupRoot = talrorix.AdvancedArchive.Infrastructure.ArchiveLanPathSafety.Child(storageRoot, ArchiveSharedSetupFolderName);
@@ -436,7 +436,7 @@ namespace talrorix
                     // Reconnect to this device's mailbox instead of holding a remote replica path.
                     _archiveSelectedReplicaRoot = "";
                     InvalidateAdvancedArchiveSession();
-                    _txtLanStatus.Text = "درگاه اشتراک روی این دستگاه فعال شد. اثر انگشت عمومی: " + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(configuration.PublicKey).Substring(0, RAS_MaxDeviceType);
+                    _txtLanStatus.Text = "درگاه اشتراک روی این دستگاه فعال شد. اثر انگشت عمومی: " + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(configuration.PublicKey).Substring(0, HashPrefixLength);
                 }
                 catch (Exception exception) { _txtLanStatus.Text = exception.Message; }
                 finally { _archiveLanWorkerBusy = false; }

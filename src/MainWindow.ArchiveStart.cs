@@ -28,11 +28,11 @@ namespace talrorix
     /// </summary>
     public partial class MainWindow
     {
-        // Length of the public fingerprint prefixes shown and used in folder names (RAS_MaxDeviceType).
-        private const int RAS_MaxDeviceType = 16;
+        // Length of the hash prefixes shown as the public fingerprint and used in folder names.
+        private const int HashPrefixLength = 16;
         // A national identifier has ten digits.
-        private const int ArchiveSyncBackfillBatchSize = 10;
-        private const int ArchiveSyncIntervalSeconds = 120;
+        private const int NationalIdentifierLength = 10;
+        private const int ArchiveScanTimeoutSeconds = 120;
         private const string ArchiveLanSetupGeneration = "LanSetupReplace";
         private const string ArchiveLanMailboxFileName = "configuration.secure";
         private const string ArchiveLanIdentityFileName = "identity.secure";
@@ -96,7 +96,6 @@ namespace talrorix
         private bool _archivePageRequested, _archivePreviewUiLoaded, _archivePreviewUiLoading, _archivePreviewEntryBusy;
         private int _archivePreviewAttemptGeneration;
         private IInputElement _archivePreviewPreviousFocus;
-        private UIElement _pgBayegani => Page_بایگانی_پیشرفته;
 
         // Lease, device list and LAN runtime.
         private Task _archiveLeaseRefreshTask, _archiveLanStatusRefreshTask;
@@ -227,7 +226,7 @@ namespace talrorix
             _archivePageRequested = true;
             if (!TryEnterArchivePreview()) return;
             HideAllPopups();
-            ShowFrame(_pgBayegani);
+            ShowFrame(Page_بایگانی_پیشرفته);
             if (await ShowRemoteArchiveIfRequiredAsync()) return;
             OnAdvancedArchivePageShown();
         }
