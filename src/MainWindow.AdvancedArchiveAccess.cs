@@ -56,7 +56,7 @@ namespace talrorix
             _archiveRemoteView = true;
             _advancedArchiveSecurityContext = context;
             SetAdvancedArchiveAvailability(true);
-            ApplyAdvancedArchiveWorkspace(5);
+            ApplyAdvancedArchiveWorkspace(AdvancedArchiveWorkspace.Reception);
             ApplyArchiveReadOnlyControls();
             TxtAAOfficeContext.Text = AdvancedArchiveStrings.RemoteArchiveView;
             // With no LAN mailbox, the read-only remote view stays up with an error status, and

@@ -119,7 +119,7 @@ namespace talrorix
                 // Open workspace 5 only when the save produced an id and the same document is
                 // still selected.
                 if (selection == _archiveSelectionGeneration && !string.IsNullOrWhiteSpace(savedId))
-                    ApplyAdvancedArchiveWorkspace(5);
+                    ApplyAdvancedArchiveWorkspace(AdvancedArchiveWorkspace.Reception);
             }
             catch (OperationCanceledException)
             {
@@ -364,7 +364,7 @@ namespace talrorix
                     DgAAChecklist.ItemsSource = value.Checklist;
                     DgAAAttachments.ItemsSource = value.Attachments;
                     // The recorded files are loaded only while workspace 5 is shown.
-                    if (_advancedArchiveWorkspaceIndex == 5) RefreshAdvancedArchiveRecordedFiles();
+                    if (_advancedArchiveWorkspaceIndex == (int)AdvancedArchiveWorkspace.Reception) RefreshAdvancedArchiveRecordedFiles();
                 }, 0, null);
         }
 

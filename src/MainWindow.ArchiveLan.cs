@@ -559,7 +559,7 @@ namespace talrorix
                 {
                     authority.DemandLive();
                     // Files over 8 MiB are rejected before they are read into memory.
-                    if (new FileInfo(path).Length > 8 * 1024 * 1024) throw new InvalidDataException();
+                    if (new FileInfo(path).Length > ArchiveLanMailboxCrypto.MaximumEnvelope) throw new InvalidDataException();
                     var setupConfig = talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.ImportPairing<talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxConfiguration>(File.ReadAllBytes(path), password);
                     // The key must name this office, this device and the current primary, must not
                     // target the primary itself and must carry no private key. Any mismatch is

@@ -350,13 +350,13 @@ private async Task ProbeArchiveLanAuthorityAsync()
             ArchiveLanMailboxConfiguration copy = ArchiveLanMailboxCrypto.Deserialize<ArchiveLanMailboxConfiguration>(ArchiveLanMailboxCrypto.Serialize(configuration));
             try
             {
-                await ArchiveLanSetupWork.LatestAsync("LanSetupReplace", (token) =>
+                await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupGeneration, (token) =>
                 {
                     token.ThrowIfCancellationRequested();
                     // The authority is checked again on the worker right before writing, not only
                     // when the save was queued.
                     authority.DemandLive();
-                    ArchiveLanMailboxCrypto.SavePrivate(Path.Combine(root, "configuration.secure"), copy, binding);
+                    ArchiveLanMailboxCrypto.SavePrivate(Path.Combine(root, ArchiveLanMailboxFileName), copy, binding);
                     return true;
                 }, CancellationToken.None).ConfigureAwait(true);
             }
