@@ -37,17 +37,7 @@ using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfMediaColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
 using System.Data.SQLite;
-using System.Linq;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Text;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 
