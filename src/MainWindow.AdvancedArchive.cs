@@ -420,12 +420,11 @@ namespace talrorix
             {
                 // The scanner check runs only once per window; after that the cached text is
                 // reused instead of probing the device again.
-                var value = new
+                return new
                 {
                     Items = db.GetAttachments(id),
                     Wia = _archiveScannerAvailability ?? (new ArchiveScannerService(new ArchiveAttachmentStore(db, security, root, DailyScanMaxFileBytes), security).IsWiaAvailable ? talrorix.Localization.Strings.L("status.archive.scannerReady", "دستگاه WIA اکنون در دسترس است.") : talrorix.Localization.Strings.L("archive.scanner.notDetected", "دستگاه اسکنر فعال پیدا نشد. مسیر فایل داخل شبکه همچنان انتخاب می‌شود."))
                 };
-                return value;
             }, value =>
             {
                 DgAAAttachments.ItemsSource = value.Items;

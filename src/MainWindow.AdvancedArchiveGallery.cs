@@ -39,7 +39,7 @@ namespace talrorix
                 {
                     // The store applies the context permissions and the DailyScanMaxFileBytes size
                     // limit when adding the file.
-                    var store = new ArchiveAttachmentStore(db, context, root, DailyScanMaxFileBytes); return store.Add(id, file);
+                    return new ArchiveAttachmentStore(db, context, root, DailyScanMaxFileBytes).Add(id, file);
                 });
                 RefreshAdvancedArchiveGallery(); SetAdvancedArchiveStatus(Strings.ArchiveSaveSucceeded, false);
             }

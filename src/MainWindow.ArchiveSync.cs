@@ -183,14 +183,14 @@ private async Task RefreshArchiveLeaseCoreAsync()
         UpdateLocalArchiveLanAuthority();
         App.WriteStartupDiagnostic("archive_lease_refresh code=" + GetAdvancedArchiveAuthorizationFailureCode(), null);
         ArchiveSecurityContext resolved;
-        string lan;
-        if( !ArchiveAuthorizationResolver.TryResolve( IsAppAuthenticated, _advancedArchiveServerClaims, out resolved, out lan ) )
+        string error;
+        if( !ArchiveAuthorizationResolver.TryResolve( IsAppAuthenticated, _advancedArchiveServerClaims, out resolved, out error ) )
         {
             _archiveRemoteView = false;
             InvalidateAdvancedArchiveSession();
             SetAdvancedArchiveAvailability(false);
             ShowVerifiedOfficeWithoutArchiveAuthority();
-            SetAdvancedArchiveStatus(lan, true);
+            SetAdvancedArchiveStatus(error, true);
             return;
         }
         ArchiveSecurityContext remoteContext = RestrictArchiveViewContext(resolved);
@@ -217,8 +217,7 @@ private async Task RefreshArchiveLeaseCoreAsync()
         InvalidateAdvancedArchiveSession();
         // The local archive is reopened only if the archive page is still wanted after the awaits
         // above.
-        bool backgroundPageStillActive = _archivePageRequested;
-        if( backgroundPageStillActive && await EnsureAdvancedArchiveReadyAsync() )
+        if( _archivePageRequested && await EnsureAdvancedArchiveReadyAsync() )
         {
             LoadAdvancedArchiveCatalog();
             RefreshAdvancedArchiveDashboard();
