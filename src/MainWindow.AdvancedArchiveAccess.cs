@@ -69,7 +69,7 @@ namespace talrorix
             return true;
         }
 
-        // SEC: fail closed; metadata search only.
+        // Fails closed; searches metadata only.
         private async void SearchRemoteArchive() { await SearchRemoteArchiveAsync(); }
 
         private async Task SearchRemoteArchiveAsync()

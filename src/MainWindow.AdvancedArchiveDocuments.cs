@@ -301,7 +301,7 @@ namespace talrorix
 
         private void TxtAASearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            // Secure archives now search a bounded remote result set; no local queries.
+            // A remote view searches a bounded remote result set; no local queries.
             if (_archiveRemoteView) { SearchRemoteArchive(); return; }
             // Typing is debounced by 180 ms so that each keystroke does not start its own search.
             if (_advancedArchiveDatabase != null) RefreshAdvancedArchiveDocuments(180);
