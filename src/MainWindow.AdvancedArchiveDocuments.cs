@@ -335,9 +335,9 @@ namespace talrorix
             ArchiveLocalAttachmentRoot();
             await ReadArchiveAsync(nameof(DgAADocuments_SelectionChanged),
                 (db, token) => (Document: db.GetDocument(selected.Id),
-                       Fields: (IList<ArchiveFieldDefinitionItem>)db.GetFieldDefinitions(selected.Id),
-                       Checklist: (IList<ArchiveChecklistDefinitionItem>)db.GetChecklistDefinitions(selected.Id),
-                       Attachments: (IList<ArchiveAttachmentInfo>)db.GetAttachments(selected.Id)),
+                       Fields: db.GetFieldDefinitions(selected.Id),
+                       Checklist: db.GetChecklistDefinitions(selected.Id),
+                       Attachments: db.GetAttachments(selected.Id)),
                 value =>
                 {
                     // Drop the result if a newer selection was made, or if the grid's current row
@@ -402,7 +402,7 @@ namespace talrorix
             // With no saved document there are no type-specific fields to show.
             if (string.IsNullOrEmpty(id)) return;
             await ReadArchiveAsync(nameof(RefreshAdvancedArchiveSpecializedForm),
-                (db, token) => (Fields: (IList<ArchiveFieldDefinitionItem>)db.GetFieldDefinitions(id), Checklist: (IList<ArchiveChecklistDefinitionItem>)db.GetChecklistDefinitions(id)),
+                (db, token) => (Fields: db.GetFieldDefinitions(id), Checklist: db.GetChecklistDefinitions(id)),
                 value => { DgAAFields.ItemsSource = value.Fields; DgAAChecklist.ItemsSource = value.Checklist; }, 0, id);
         }
 

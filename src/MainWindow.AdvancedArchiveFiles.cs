@@ -87,7 +87,7 @@ namespace talrorix
                     // No folder was found, so an empty relative path is returned; the completion
                     // handler shows it as "no recorded folder" rather than as a count.
                     if (string.IsNullOrWhiteSpace(relative)) return Tuple.Create("", doc.StableSabtId, (IList<ArchiveRecordedFile>)new List<ArchiveRecordedFile>(), fallback);
-                    return Tuple.Create(relative, doc.StableSabtId, (IList<ArchiveRecordedFile>)ArchiveRecordedFileReader.ListFiles(root, relative, doc.StableSabtId, context.Has(ArchivePermission.Video), token), fallback);
+                    return Tuple.Create(relative, doc.StableSabtId, ArchiveRecordedFileReader.ListFiles(root, relative, doc.StableSabtId, context.Has(ArchivePermission.Video), token), fallback);
                 }, result =>
                 {
                     // The completion callback checks the generation again, because another refresh
