@@ -149,7 +149,7 @@ namespace talrorix
                 if (!IsAppAuthenticated) await SignInAtStartAsync();
                 await RefreshArchiveLeaseAsync(true);
                 await LoadArchiveDevicesAsync();
-                await ProbeArchiveLanAuthorityAsync();
+                await ProbeArchiveLanDataHostAsync();
             });
             UpdateArchiveMenuVisibility();
             InitializeArchiveLanControls();

@@ -260,7 +260,7 @@ private bool ShouldRefreshArchiveLeaseInBackground()
     // configuration exists.
     return IsAppAuthenticated && (_archivePageRequested || _archiveLanConfiguration != null);
 }
-private async Task ProbeArchiveLanAuthorityAsync()
+private async Task ProbeArchiveLanDataHostAsync()
         {
             RefreshAdvancedArchiveLanStatus();
             string host = Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_HOST");
