@@ -87,7 +87,7 @@ namespace talrorix
                     // No folder was found, so an empty relative path is returned; the completion
                     // handler shows it as "no recorded folder" rather than as a count.
                     if (string.IsNullOrWhiteSpace(relative)) return Tuple.Create("", doc.StableSabtId, (IList<ArchiveRecordedFile>)new List<ArchiveRecordedFile>(), fallback);
-                    return Tuple.Create(relative, doc.StableSabtId, (IList<ArchiveRecordedFile>)ArchiveRecordedFileReader.ListFiles(root, relative, doc.StableSabtId, context.Has(ArchivePermission.Video), token), fallback);
+                    return Tuple.Create(relative, doc.StableSabtId, ArchiveRecordedFileReader.ListFiles(root, relative, doc.StableSabtId, context.Has(ArchivePermission.Video), token), fallback);
                 }, result =>
                 {
                     // The completion callback checks the generation again, because another refresh
@@ -121,7 +121,7 @@ namespace talrorix
             string root = _aaRecordedRoot, relative = _aaRecordedRelativeFolder, stable = _aaRecordedStableId;
             string browseFolder = _aaStandaloneLegacyFolder, browseId = _aaStandaloneLegacyStableId;
             int generation = _advancedArchiveUiGeneration;
-            var context = _advancedArchiveSecurityContext ?? throw new UnauthorizedAccessException(Strings.ArchivePermissionEnvironment);
+            var context = _advancedArchiveSecurityContext ?? throw new UnauthorizedAccessException(Strings.ArchiveSessionNotOpen);
             context.Demand(ArchivePermission.Read);
             // Video rows need the Video permission on top of Read, both before and after
             // verification.

@@ -39,7 +39,7 @@ namespace talrorix
                 {
                     // The store applies the context permissions and the DailyScanMaxFileBytes size
                     // limit when adding the file.
-                    var store = new ArchiveAttachmentStore(db, context, root, DailyScanMaxFileBytes); return store.Add(id, file);
+                    return new ArchiveAttachmentStore(db, context, root, DailyScanMaxFileBytes).Add(id, file);
                 });
                 RefreshAdvancedArchiveGallery(); SetAdvancedArchiveStatus(Strings.ArchiveSaveSucceeded, false);
             }
@@ -58,7 +58,7 @@ namespace talrorix
                 operation = BeginAdvancedArchiveLongOperation("در حال اسکن از دستگاه متصل.");
                 int generation = _advancedArchiveUiGeneration;
                 var scanner = new ArchiveScannerService(CreateAdvancedArchiveAttachmentStore(), _advancedArchiveSecurityContext);
-                await scanner.ScanSinglePageAsync(_editingAdvancedArchiveDocumentId, ArchiveSyncIntervalSeconds, true, operation.Token);
+                await scanner.ScanSinglePageAsync(_editingAdvancedArchiveDocumentId, ArchiveScanTimeoutSeconds, true, operation.Token);
                 // If the UI generation changed during the scan, the gallery is not refreshed,
                 // because it may now show another document.
                 if (generation != _advancedArchiveUiGeneration) return;

@@ -28,11 +28,11 @@ namespace talrorix
     /// </summary>
     public partial class MainWindow
     {
-        // Length of the public fingerprint prefixes shown and used in folder names (RAS_MaxDeviceType).
-        private const int RAS_MaxDeviceType = 16;
+        // Length of the hash prefixes shown as the public fingerprint and used in folder names.
+        private const int HashPrefixLength = 16;
         // A national identifier has ten digits.
-        private const int ArchiveSyncBackfillBatchSize = 10;
-        private const int ArchiveSyncIntervalSeconds = 120;
+        private const int NationalIdentifierLength = 10;
+        private const int ArchiveScanTimeoutSeconds = 120;
         private const string ArchiveLanSetupGeneration = "LanSetupReplace";
         private const string ArchiveLanMailboxFileName = "configuration.secure";
         private const string ArchiveLanIdentityFileName = "identity.secure";
@@ -96,7 +96,6 @@ namespace talrorix
         private bool _archivePageRequested, _archivePreviewUiLoaded, _archivePreviewUiLoading, _archivePreviewEntryBusy;
         private int _archivePreviewAttemptGeneration;
         private IInputElement _archivePreviewPreviousFocus;
-        private UIElement _pgBayegani => Page_بایگانی_پیشرفته;
 
         // Lease, device list and LAN runtime.
         private Task _archiveLeaseRefreshTask, _archiveLanStatusRefreshTask;
@@ -150,7 +149,7 @@ namespace talrorix
                 if (!IsAppAuthenticated) await SignInAtStartAsync();
                 await RefreshArchiveLeaseAsync(true);
                 await LoadArchiveDevicesAsync();
-                await ProbeArchiveLanAuthorityAsync();
+                await ProbeArchiveLanDataHostAsync();
             });
             UpdateArchiveMenuVisibility();
             InitializeArchiveLanControls();
@@ -227,7 +226,7 @@ namespace talrorix
             _archivePageRequested = true;
             if (!TryEnterArchivePreview()) return;
             HideAllPopups();
-            ShowFrame(_pgBayegani);
+            ShowFrame(Page_بایگانی_پیشرفته);
             if (await ShowRemoteArchiveIfRequiredAsync()) return;
             OnAdvancedArchivePageShown();
         }
@@ -341,7 +340,7 @@ namespace talrorix
 
         private async Task<bool> EnsureAdvancedArchiveReadyCoreAsync()
         {
-            if (_archiveRemoteView) { SetAdvancedArchiveStatus(AdvArchiverStrings.RemoteArchiveView, true); return false; }
+            if (_archiveRemoteView) { SetAdvancedArchiveStatus(AdvancedArchiveStrings.RemoteArchiveView, true); return false; }
             var current = _advancedArchiveSecurityContext;
             if (_advancedArchiveDatabase != null && current != null && current.Has(ArchivePermission.Read) && current.SessionFingerprint == _advancedArchiveContextKey) return true;
             ArchiveSecurityContext context;
@@ -403,7 +402,7 @@ namespace talrorix
         /// <summary>Runs a write on the archive work queue; errors and cancellation reach the caller.</summary>
         private async Task<T> WriteArchiveAsync<T>(Func<AdvancedArchiveDatabase, CancellationToken, T> write)
         {
-            if (!await EnsureAdvancedArchiveReadyAsync()) throw new InvalidOperationException(Strings.ArchivePermissionEnvironment);
+            if (!await EnsureAdvancedArchiveReadyAsync()) throw new InvalidOperationException(Strings.ArchiveSessionNotOpen);
             var database = _advancedArchiveDatabase;
             return await ArchiveUiWork.RunAsync(token => write(database, token), _advancedArchiveSecurityContext.SessionCancellationToken);
         }
@@ -519,7 +518,7 @@ namespace talrorix
         /// <summary>
         /// On the primary device, serves its archive to the office's approved devices over mutual
         /// TLS on TALRORIX_ARCHIVE_LAN_DATA_PORT, with the certificate settings the client reads
-        /// (MainWindow.4.xaml.cs); without a port nothing is served.
+        /// (MainWindow.ArchiveSync.cs); without a port nothing is served.
         /// </summary>
         private void StartArchiveLanDataHost(ArchiveLanAccountAuthority authority, string database, string root, CancellationToken cancellation)
         {

@@ -183,14 +183,14 @@ private async Task RefreshArchiveLeaseCoreAsync()
         UpdateLocalArchiveLanAuthority();
         App.WriteStartupDiagnostic("archive_lease_refresh code=" + GetAdvancedArchiveAuthorizationFailureCode(), null);
         ArchiveSecurityContext resolved;
-        string lan;
-        if( !ArchiveAuthorizationResolver.TryResolve( IsAppAuthenticated, _advancedArchiveServerClaims, out resolved, out lan ) )
+        string error;
+        if( !ArchiveAuthorizationResolver.TryResolve( IsAppAuthenticated, _advancedArchiveServerClaims, out resolved, out error ) )
         {
             _archiveRemoteView = false;
             InvalidateAdvancedArchiveSession();
             SetAdvancedArchiveAvailability(false);
             ShowVerifiedOfficeWithoutArchiveAuthority();
-            SetAdvancedArchiveStatus(lan, true);
+            SetAdvancedArchiveStatus(error, true);
             return;
         }
         ArchiveSecurityContext remoteContext = RestrictArchiveViewContext(resolved);
@@ -217,8 +217,7 @@ private async Task RefreshArchiveLeaseCoreAsync()
         InvalidateAdvancedArchiveSession();
         // The local archive is reopened only if the archive page is still wanted after the awaits
         // above.
-        bool backgroundPageStillActive = _archivePageRequested;
-        if( backgroundPageStillActive && await EnsureAdvancedArchiveReadyAsync() )
+        if( _archivePageRequested && await EnsureAdvancedArchiveReadyAsync() )
         {
             LoadAdvancedArchiveCatalog();
             RefreshAdvancedArchiveDashboard();
@@ -261,7 +260,7 @@ private bool ShouldRefreshArchiveLeaseInBackground()
     // configuration exists.
     return IsAppAuthenticated && (_archivePageRequested || _archiveLanConfiguration != null);
 }
-private async Task ProbeArchiveLanAuthorityAsync()
+private async Task ProbeArchiveLanDataHostAsync()
         {
             RefreshAdvancedArchiveLanStatus();
             string host = Environment.GetEnvironmentVariable("TALRORIX_ARCHIVE_LAN_HOST");
@@ -350,13 +349,13 @@ private async Task ProbeArchiveLanAuthorityAsync()
             ArchiveLanMailboxConfiguration copy = ArchiveLanMailboxCrypto.Deserialize<ArchiveLanMailboxConfiguration>(ArchiveLanMailboxCrypto.Serialize(configuration));
             try
             {
-                await ArchiveLanSetupWork.LatestAsync("LanSetupReplace", (token) =>
+                await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupGeneration, (token) =>
                 {
                     token.ThrowIfCancellationRequested();
                     // The authority is checked again on the worker right before writing, not only
                     // when the save was queued.
                     authority.DemandLive();
-                    ArchiveLanMailboxCrypto.SavePrivate(Path.Combine(root, "configuration.secure"), copy, binding);
+                    ArchiveLanMailboxCrypto.SavePrivate(Path.Combine(root, ArchiveLanMailboxFileName), copy, binding);
                     return true;
                 }, CancellationToken.None).ConfigureAwait(true);
             }

@@ -119,7 +119,7 @@ namespace talrorix
                 // Open workspace 5 only when the save produced an id and the same document is
                 // still selected.
                 if (selection == _archiveSelectionGeneration && !string.IsNullOrWhiteSpace(savedId))
-                    ApplyAdvancedArchiveWorkspace(5);
+                    ApplyAdvancedArchiveWorkspace(AdvancedArchiveWorkspace.Reception);
             }
             catch (OperationCanceledException)
             {
@@ -301,7 +301,7 @@ namespace talrorix
 
         private void TxtAASearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            // Secure archives now search a bounded remote result set; no local queries.
+            // A remote view searches a bounded remote result set; no local queries.
             if (_archiveRemoteView) { SearchRemoteArchive(); return; }
             // Typing is debounced by 180 ms so that each keystroke does not start its own search.
             if (_advancedArchiveDatabase != null) RefreshAdvancedArchiveDocuments(180);
@@ -335,9 +335,9 @@ namespace talrorix
             ArchiveLocalAttachmentRoot();
             await ReadArchiveAsync(nameof(DgAADocuments_SelectionChanged),
                 (db, token) => (Document: db.GetDocument(selected.Id),
-                       Fields: (IList<ArchiveFieldDefinitionItem>)db.GetFieldDefinitions(selected.Id),
-                       Checklist: (IList<ArchiveChecklistDefinitionItem>)db.GetChecklistDefinitions(selected.Id),
-                       Attachments: (IList<ArchiveAttachmentInfo>)db.GetAttachments(selected.Id)),
+                       Fields: db.GetFieldDefinitions(selected.Id),
+                       Checklist: db.GetChecklistDefinitions(selected.Id),
+                       Attachments: db.GetAttachments(selected.Id)),
                 value =>
                 {
                     // Drop the result if a newer selection was made, or if the grid's current row
@@ -364,7 +364,7 @@ namespace talrorix
                     DgAAChecklist.ItemsSource = value.Checklist;
                     DgAAAttachments.ItemsSource = value.Attachments;
                     // The recorded files are loaded only while workspace 5 is shown.
-                    if (_advancedArchiveWorkspaceIndex == 5) RefreshAdvancedArchiveRecordedFiles();
+                    if (_advancedArchiveWorkspaceIndex == (int)AdvancedArchiveWorkspace.Reception) RefreshAdvancedArchiveRecordedFiles();
                 }, 0, null);
         }
 
@@ -402,7 +402,7 @@ namespace talrorix
             // With no saved document there are no type-specific fields to show.
             if (string.IsNullOrEmpty(id)) return;
             await ReadArchiveAsync(nameof(RefreshAdvancedArchiveSpecializedForm),
-                (db, token) => (Fields: (IList<ArchiveFieldDefinitionItem>)db.GetFieldDefinitions(id), Checklist: (IList<ArchiveChecklistDefinitionItem>)db.GetChecklistDefinitions(id)),
+                (db, token) => (Fields: db.GetFieldDefinitions(id), Checklist: db.GetChecklistDefinitions(id)),
                 value => { DgAAFields.ItemsSource = value.Fields; DgAAChecklist.ItemsSource = value.Checklist; }, 0, id);
         }
 

@@ -37,17 +37,7 @@ using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfMediaColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
 using System.Data.SQLite;
-using System.Linq;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Text;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 
@@ -348,7 +338,7 @@ namespace talrorix
                         // generated, ACL-protected office directory.
                         // Never configure the removable media/share root directly.
                         string storageRoot = Path.Combine(talrorix.AdvancedArchive.Infrastructure.ArchiveLanPathSafety.Root(selectedPath, false),
-                            "VeldemexOfficeSync" + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(authority.OfficeId).Substring(0, RAS_MaxDeviceType));
+                            "VeldemexOfficeSync" + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(authority.OfficeId).Substring(0, HashPrefixLength));
                         talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailbox.ValidateStorageRoot(storageRoot, authority.OfficeId);
                         MakePrivateDedicatedDirectory(storageRoot);
                         string sharedSetupRoot = talrorix.AdvancedArchive.Infrastructure.ArchiveLanPathSafety.Child(storageRoot, ArchiveSharedSetupFolderName);
@@ -436,7 +426,7 @@ namespace talrorix
                     // Reconnect to this device's mailbox instead of holding a remote replica path.
                     _archiveSelectedReplicaRoot = "";
                     InvalidateAdvancedArchiveSession();
-                    _txtLanStatus.Text = "درگاه اشتراک روی این دستگاه فعال شد. اثر انگشت عمومی: " + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(configuration.PublicKey).Substring(0, RAS_MaxDeviceType);
+                    _txtLanStatus.Text = "درگاه اشتراک روی این دستگاه فعال شد. اثر انگشت عمومی: " + talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.HashText(configuration.PublicKey).Substring(0, HashPrefixLength);
                 }
                 catch (Exception exception) { _txtLanStatus.Text = exception.Message; }
                 finally { _archiveLanWorkerBusy = false; }
@@ -559,7 +549,7 @@ namespace talrorix
                 {
                     authority.DemandLive();
                     // Files over 8 MiB are rejected before they are read into memory.
-                    if (new FileInfo(path).Length > 8 * 1024 * 1024) throw new InvalidDataException();
+                    if (new FileInfo(path).Length > ArchiveLanMailboxCrypto.MaximumEnvelope) throw new InvalidDataException();
                     var setupConfig = talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.ImportPairing<talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxConfiguration>(File.ReadAllBytes(path), password);
                     // The key must name this office, this device and the current primary, must not
                     // target the primary itself and must carry no private key. Any mismatch is
