@@ -133,12 +133,12 @@ namespace talrorix.Utils
                 {
                     if (userData.ContainsKey(key) && userData[key] != null)
                     {
-                        int tmp;
+                        int number;
                         // Non-numeric, zero and negative values are skipped. If no key qualifies,
                         // the result is DefaultNumber.
-                        if (Int32.TryParse(userData[key].ToString(), out tmp) && tmp > 0)
+                        if (Int32.TryParse(userData[key].ToString(), out number) && number > 0)
                         {
-                            return tmp.ToString();
+                            return number.ToString();
                         }
                     }
                 }
