@@ -213,12 +213,12 @@ namespace talrorix
             string temporaryPath = databasePath + cjg.gX() + Guid.NewGuid().ToString(cjg.bu()) + cjg.gx();
             try
             {
-                var probe = new DailyExcelStore(root, temporaryPath);
-                var stats = probe.Import(records);
+                var temporaryStore = new DailyExcelStore(root, temporaryPath);
+                var stats = temporaryStore.Import(records);
                 // On an empty database every record must come in as new; any conflict or unchanged
                 // row means the input had duplicates or did not import as-is.
                 if (stats.NewCount != records.Count || stats.Conflicts != 0 || stats.Unchanged != 0) throw new InvalidDataException(cjg.gY());
-                var reread = probe.LoadAll();
+                var reread = temporaryStore.LoadAll();
                 if (reread.Count != records.Count) throw new InvalidDataException(cjg.gy());
                 var expected = records.ToDictionary(x => x.Id, x => x.SourceHash, StringComparer.Ordinal);
                 foreach (var record in reread)

@@ -436,23 +436,23 @@ namespace talrorix
 
                     // A missing kind falls back to a default label. A missing role leaves a
                     // trailing " /", which Trim removes.
-                    string archiveKind = (((string)root.Element("ArchiveKind") ?? "مدرک") +
+                    string label = (((string)root.Element("ArchiveKind") ?? "مدرک") +
                         " / " +
                         ((string)root.Element("DocumentRole"))).Trim();
 
                     string person = ((string)root.Element("PersonName") ?? string.Empty).Trim();
                     if (!string.IsNullOrWhiteSpace(person))
                     {
-                        archiveKind += " — " + person;
+                        label += " — " + person;
                     }
 
                     // PageIndex is shown as stored, with "1" used when it is absent.
                     string pageText = (string)root.Element("PageIndex") ?? "1";
-                    archiveKind += " / برگه " + pageText;
+                    label += " / برگه " + pageText;
 
                     items.Add(new DailyScanItem
                     {
-                        Label = archiveKind,
+                        Label = label,
                         ImagePath = imagePath,
                         DocumentId = documentId
                     });
@@ -556,19 +556,19 @@ namespace talrorix
 
             List<DailyScanItem> scans = ReadDailyScanItems(folder, documentId);
 
-            DailyExcelRecord backupDailyRecord = GetDailyExcelById(documentId);
-            if (backupDailyRecord != null)
+            DailyExcelRecord dailyRecord = GetDailyExcelById(documentId);
+            if (dailyRecord != null)
             {
                 // Scans from the record's historical folder are added as well. They are skipped
                 // when it resolves to the same folder, so the same scans are not listed twice.
-                string backupHistoricalFolder = GetDailyHistoricalScanFolder(backupDailyRecord);
+                string historicalFolder = GetDailyHistoricalScanFolder(dailyRecord);
 
                 if (!string.Equals(
                         Path.GetFullPath(folder),
-                        Path.GetFullPath(backupHistoricalFolder),
+                        Path.GetFullPath(historicalFolder),
                         StringComparison.OrdinalIgnoreCase))
                 {
-                    scans.AddRange(ReadDailyScanItems(backupHistoricalFolder, documentId));
+                    scans.AddRange(ReadDailyScanItems(historicalFolder, documentId));
                 }
             }
 

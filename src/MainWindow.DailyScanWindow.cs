@@ -25,7 +25,7 @@ namespace talrorix
                 private void ShowDailyScanWindow(ArchiveLogRow row, string documentId, string folder)
         {
             // Digits are normalised before the code selects the kind and role lists.
-            var copart = ConvertToEnglishDigits(row.DocumentCode ?? "");
+            var documentCode = ConvertToEnglishDigits(row.DocumentCode ?? "");
             var window = CreateDailyScanWindowShell("Ø§Ø³Ú©Ù†"+Environment.NewLine+"Ø§ØªÙˆÙ…Ø§Ø³ÛŒÙˆÙ† Ù…Ù‡Ø²Ø§Ø±Ù…Ù†", 650, 590);
             var shell = new DockPanel { Margin = new Thickness(22) };
             ApplyDailyScanWindowContent(window, shell);
@@ -43,15 +43,15 @@ namespace talrorix
                 (row.SerialText ?? "-") + " - " + row.DocumentTitle,
                 17, true));
             
-            var dataPanel = new StackPanel
+            var buttonPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             // Bottom-docked items must be added before the scroll viewer, because the DockPanel's
             // last child fills the remaining space.
-            DockPanel.SetDock(dataPanel, Dock.Bottom);
-            shell.Children.Add(dataPanel);
+            DockPanel.SetDock(buttonPanel, Dock.Bottom);
+            shell.Children.Add(buttonPanel);
 
             var searchDetail = CreateDailyScanText("", 12, false);
             DockPanel.SetDock(searchDetail, Dock.Bottom);
@@ -110,7 +110,7 @@ namespace talrorix
             var pagePreview = new Image { MaxHeight = 175, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Visibility = Visibility.Collapsed, Margin = new Thickness(6) };
             categorize.Children.Add(pagePreview);
             categorize.Children.Add(CreateDailyScanText("Ù†ÙˆØ¹ Ø³Ù†Ø¯", 14, true));
-            var kindSelector = new ComboBox { Height = 37, Margin = new Thickness(3, 4, 3, 10), ItemsSource = DailyScanKinds(copart), SelectedIndex = 0 };
+            var kindSelector = new ComboBox { Height = 37, Margin = new Thickness(3, 4, 3, 10), ItemsSource = DailyScanKinds(documentCode), SelectedIndex = 0 };
             categorize.Children.Add(kindSelector);
             var customKind = new TextBox { Height = 34, Margin = new Thickness(3, 2, 3, 10), Visibility = Visibility.Collapsed };
             kindSelector.SelectionChanged += (s, e) => customKind.Visibility = string.Equals(kindSelector.SelectedItem as string, DailyScanCustom, StringComparison.Ordinal) ? Visibility.Visible : Visibility.Collapsed;
@@ -119,7 +119,7 @@ namespace talrorix
             var roleWrap = new StackPanel { Orientation = Orientation.Horizontal }; categorize.Children.Add(roleWrap);
             var roleRadios = new List<RadioButton>();
             var other = new CheckBox { Content = "Ø³Ø§ÛŒØ±", Margin = new Thickness(10, 10, 10, 8), VerticalAlignment = VerticalAlignment.Center };
-            foreach (var role in DailyScanRoles(copart))
+            foreach (var role in DailyScanRoles(documentCode))
             {
                 var radio = new RadioButton { Content = role, GroupName = "DailyScanRole", Margin = new Thickness(10, 10, 10, 8) };
                 // Picking a standard role clears the "other" box, which in turn hides the extra
@@ -146,8 +146,8 @@ namespace talrorix
             categorize.Children.Add(personName);
             var save = CreateDailyScanButton("Ø°Ø®ÛŒØ±Ù‡ ØªÙ…Ø§Ù… ØªØµØ§ÙˆÛŒØ± Ø¨Ù‡ ØµÙˆØ±Øª ÛŒÚ© Ø³Ù†Ø¯ Ú†Ù†Ø¯ ØµÙØ­Ù‡ Ø§ÛŒ", true);
             var scanMore = CreateDailyScanButton("Ø§Ø³Ú©Ù† ØµÙØ­Ù‡ Ø¨Ø¹Ø¯ÛŒ Ù…Ø¯Ø±Ú© Ø§Ø² Ø¯Ø³ØªÚ¯Ø§Ù‡", false);
-            dataPanel.Children.Add(save);
-            dataPanel.Children.Add(scanMore);
+            buttonPanel.Children.Add(save);
+            buttonPanel.Children.Add(scanMore);
             save.Visibility = Visibility.Collapsed; scanMore.Visibility = Visibility.Collapsed;
             var pending = new List<string>();
             bool scanning = false;

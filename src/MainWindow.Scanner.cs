@@ -34,10 +34,10 @@ namespace talrorix
                 // Late-bound COM through dynamic, so no interop assembly is referenced; every COM
                 // object obtained is released in a finally block.
                 manager = Activator.CreateInstance(managerType);
-                dynamic daily = manager;
-                collection = daily.DeviceInfos;
-                dynamic dailyCollection = collection;
-                int count = (int)dailyCollection.Count;
+                dynamic deviceManager = manager;
+                collection = deviceManager.DeviceInfos;
+                dynamic deviceInfos = collection;
+                int count = (int)deviceInfos.Count;
 
                 // WIA collections are 1-based, so the index runs from 1 to count inclusive; the
                 // same index numbers the fallback name.
@@ -46,7 +46,7 @@ namespace talrorix
                     object item = null;
                     try
                     {
-                        item = dailyCollection.Item(displayIndex);
+                        item = deviceInfos.Item(displayIndex);
                         dynamic device = item;
                         // Devices of any other type are skipped; the finally block still releases
                         // them.
