@@ -72,15 +72,12 @@ namespace talrorix.Utils
                     rng.GetBytes(secret);
                 }
 
-                InstallationIdentity created;
+                InstallationIdentity created = new InstallationIdentity
                 {
-                    created = new InstallationIdentity
-                    {
-                        Hwid = currentHwid,
-                        DeviceId = baa.cjg.ahA() + Guid.NewGuid().ToString(baa.cjg.bu()),
-                        DeviceSecret = Convert.ToBase64String(secret).TrimEnd('=').Replace('+', '-').Replace('/', '_')
-                    };
-                }
+                    Hwid = currentHwid,
+                    DeviceId = baa.cjg.ahA() + Guid.NewGuid().ToString(baa.cjg.bu()),
+                    DeviceSecret = Convert.ToBase64String(secret).TrimEnd('=').Replace('+', '-').Replace('/', '_')
+                };
                 Array.Clear(secret, 0, secret.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 byte[] plain = Encoding.UTF8.GetBytes(baa.cjg.aha() + created.Hwid + baa.cjg.Jr() + created.DeviceId + baa.cjg.Jr() + created.DeviceSecret);
