@@ -285,7 +285,7 @@ namespace talrorix
                 try
                 {
                     string vaultPath = picker.FileName;
-                    string pdfOffice = await Task.Run(() => DetectUniqueCodeFromArchiveFiles());
+                    string pdfOffice = await Task.Run(() => DetectOfficeCodeFromArchiveFiles());
                     int importedCount = await Task.Run(() =>
                     {
                         var sourceRecords = SecureArchiveShadowVault.ReadVerifiedRecords(vaultPath, office, code);
@@ -375,7 +375,7 @@ namespace talrorix
                 try
                 {
                     string selectedFile = open.FileName;
-                    string pdfOffice = await Task.Run(() => DetectUniqueCodeFromArchiveFiles());
+                    string pdfOffice = await Task.Run(() => DetectOfficeCodeFromArchiveFiles());
                     DailyExcelImportStats stats;
                     List<DailyExcelRecord> records = await Task.Run(() => ReadDailyPortableRecovery(selectedFile, code, office, pdfOffice));
                     // Checked again after the slow read, since a database could have been created
