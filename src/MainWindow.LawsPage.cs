@@ -17,8 +17,8 @@ namespace talrorix
 {
     /// <summary>
     /// The laws page's state and its controls, built in code by BuildLawsPage and wired to the
-    /// handlers of the laws partials (MainWindow.2.cs, .3.cs, .5.xaml.cs, .Laws.cs, .Laws.xaml.cs,
-    /// .xaml.laws_r.cs).
+    /// handlers of the laws partials (MainWindow.LawsSearch.cs, .LawLibrary.cs, .LawsStart.cs,
+    /// .Laws.cs, .LawIndexSync.cs, .LawsResults.cs).
     /// </summary>
     public partial class MainWindow
     {
@@ -386,7 +386,7 @@ namespace talrorix
         }
 
         /// <summary>
-        /// The index keeps each sync scope under the sync's own key (MainWindow.Laws.xaml.cs); the
+        /// The index keeps each sync scope under the sync's own key (MainWindow.LawIndexSync.cs); the
         /// site's list is asked for by the document type the scope stands for.
         /// </summary>
         private static string LawSiteScopeKey(string scopeKey)

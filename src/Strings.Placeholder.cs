@@ -1,6 +1,6 @@
 namespace talrorix
 {
-    // Placeholder part of the hidden Strings table of MainWindow.5.xaml.cs (the laws pilot dialog,
+    // Placeholder part of the hidden Strings table of MainWindow.LawsStart.cs (the laws pilot dialog,
     // its password, the laws frame key, the branch keys, titles, descriptions and plan phrases, the
     // seed cache keys): the real values are not shipped with this source, so each accessor returns
     // its own name. The pilot password is one of them, and the dialog caps its input below that
