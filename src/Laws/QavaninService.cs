@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -788,9 +789,9 @@ namespace talrorix.Laws
             // negative.
             if (sections.Count < Math.Max(1, definition.MinimumSectionCount))
             {
-                throw new QavaninFetchException("متن دریافت شده تنها " + sections.Count.ToString(QavaneenRuntime.CA) +
+                throw new QavaninFetchException("متن دریافت شده تنها " + sections.Count.ToString(CultureInfo.InvariantCulture) +
                     " ماده/بخش داشت و کمتر از حداقل تأیید شده " +
-                    definition.MinimumSectionCount.ToString(QavaneenRuntime.CA) + " بند است");
+                    definition.MinimumSectionCount.ToString(CultureInfo.InvariantCulture) + " بند است");
             }
             var joined = string.Join(Environment.NewLine + Environment.NewLine, sections.Select(x => x.Text));
             // اگر در منبع منتخب هیچ شماره ماده یا بخش رسمی پیدا نشود، متن پذیرفته نمی‌شود.
@@ -869,9 +870,9 @@ namespace talrorix.Laws
             {
                 previous.NeedsReview = true;
                 previous.ReviewReason = "متن جدید برای تأیید خودکار خیلی کوتاه یا ناقص است (" +
-                    newSectionCount.ToString(QavaneenRuntime.CA) + " به جای " +
-                    oldSectionCount.ToString(QavaneenRuntime.CA) + " ماده/بخش، طول " +
-                    newLength.ToString(QavaneenRuntime.CA) + " به جای " + oldLength.ToString(QavaneenRuntime.CA) + ")";
+                    newSectionCount.ToString(CultureInfo.InvariantCulture) + " به جای " +
+                    oldSectionCount.ToString(CultureInfo.InvariantCulture) + " ماده/بخش، طول " +
+                    newLength.ToString(CultureInfo.InvariantCulture) + " به جای " + oldLength.ToString(CultureInfo.InvariantCulture) + ")";
                 return new LawBookUpdateResult { Book = previous, ContentChanged = false, ReviewRequired = true, Message = previous.ReviewReason };
             }
             // Only source ids that occur exactly once are used for matching, so a duplicated id is
