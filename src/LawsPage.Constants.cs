@@ -35,7 +35,7 @@ namespace talrorix
         public const string AttemptPrefix = "، تلاش ";
         public const string AfterAttemptsScope = " پس از سه تلاش در بخش «";
         public const string RemotePageReadFailed = "» از سایت خوانده نشد.";
-        public const string TypeSpacePrefix = "type=";
+        public const string TypePrefix = "type=";
         public const string PagePrefix = " page=";
         public const string AttemptWord = " attempt=";
 
@@ -47,7 +47,7 @@ namespace talrorix
         public const string LocalSearchResultsMiddle = " نتیجه در نمایهٔ محلی · نمایش ";
         public const string UnitShownInPage = " مورد · جستجو در ";
         public const string ResultsReadFrom = " مورد · خوانده از نمایهٔ محلی در ";
-        public const string LawCountSuffix = " میلی‌ثانیه";
+        public const string MillisecondsSuffix = " میلی‌ثانیه";
         public const string NoMatchingLawsInLocalIndex = "موردی در نمایهٔ محلی پیدا نشد؛ برای کامل شدن نمایه، همگام‌سازی را اجرا کنید.";
         public const string LawsReadFromLocalIndex = "نتایج از نمایهٔ محلی خوانده شد.";
         public const string LocalLawIndexReadError = "خواندن نمایهٔ محلی ناموفق بود: ";
@@ -55,11 +55,11 @@ namespace talrorix
         public const string QueryPrefix = "query=";
         public const string ReadPrefix = " read_ms=";
         public const string SearchPrefix = " search_ms=";
-        public const string ResultPrefix = " total=";
-        public const string UnitPrefix = " items=";
+        public const string TotalPrefix = " total=";
+        public const string ItemsPrefix = " items=";
         public const string ImportedLegacyCount = "legacy_imported=";
         public const string ReadyPrefix = "ready_ms=";
-        public const string ElapsedMillisecondsWithUniquePrefix = " unique=";
+        public const string UniquePrefix = " unique=";
         public const string RecordFailedIdsPrefix = "ids=";
 
         public const string AddFavoriteButton = "افزودن به برگزیده‌ها";
@@ -131,20 +131,20 @@ namespace talrorix
     internal static class WebElementNames
     {
         /// <summary>The value a checked search filter carries in the address and the form.</summary>
-        public const string Select2TypeValue = "true";
+        public const string CheckedFilterValue = "true";
     }
 
     /// <summary>
     /// The script that fills the site's search form from the search address and submits it; it
     /// evaluates to true once submitted, false when the page has no form. Between the parts the
-    /// caller puts the term, each filter's state (Select2TypeValue or "unchecked") and the plain
+    /// caller puts the term, each filter's state (CheckedFilterValue or "unchecked") and the plain
     /// field values.
     /// </summary>
     internal static class LawsSearchFormScriptParts
     {
         public const string Start = "(function(){var f=document.querySelector('form[action*=\"Search\"]')||document.forms[0];if(!f)return false;"
             + "function v(n,x){var e=f.querySelector('[name=\"'+n+'\"]:not([type=checkbox])');if(e)e.value=x;}"
-            + "function c(n,x){var l=f.querySelectorAll('input[type=checkbox][name=\"'+n+'\"]');for(var i=0;i<l.length;i++)l[i].checked=(x==='" + WebElementNames.Select2TypeValue + "');}"
+            + "function c(n,x){var l=f.querySelectorAll('input[type=checkbox][name=\"'+n+'\"]');for(var i=0;i<l.length;i++)l[i].checked=(x==='" + WebElementNames.CheckedFilterValue + "');}"
             + "v('" + WebDomNames.SearchFormTerm + "',";
         public const string AfterTerm = ");c('" + WebDomNames.SearchFormType + "','";
         public const string AfterTypeState = "');c('" + WebDomNames.SearchFormAct + "','";
@@ -163,7 +163,7 @@ namespace talrorix
     {
         /// <summary>A space as a form-encoded query writes it, and the space it stands for.</summary>
         public const string FormUrlSpace = "+";
-        public const string MetadataSeparator = " ";
+        public const string Space = " ";
     }
 
     internal static class NumberStringFormats

@@ -34,12 +34,12 @@ namespace talrorix
             // Each filter becomes either the select value or "unchecked", depending on whether the
             // query carries that exact value, compared case-insensitively.
             return LawsSearchFormScriptParts.Start + serializer.Serialize(termName)
-                + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormType, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterTypeState + (HasLawsQueryValue(uri, WebDomNames.SearchFormAct, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterActState + (HasLawsQueryValue(uri, WebDomNames.SearchFormStatus, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterStatusState + (HasLawsQueryValue(uri, WebDomNames.SearchFormPublisher, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterPublisherState + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter1, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterExtraFilter1State + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter2, WebElementNames.Select2TypeValue) ? WebElementNames.Select2TypeValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormType, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterTypeState + (HasLawsQueryValue(uri, WebDomNames.SearchFormAct, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterActState + (HasLawsQueryValue(uri, WebDomNames.SearchFormStatus, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterStatusState + (HasLawsQueryValue(uri, WebDomNames.SearchFormPublisher, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterPublisherState + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter1, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterExtraFilter1State + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter2, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterExtraFilter2State + serializer.Serialize(showApprover)
                 + LawsSearchFormScriptParts.AfterShowApprover + serializer.Serialize(yearName)
                 + LawsSearchFormScriptParts.AfterYear + serializer.Serialize(onlyThesesName)
@@ -61,8 +61,8 @@ namespace talrorix
                 // The form-encoded space token is replaced before unescaping, so the name matches
                 // the decoded key. The first matching key wins, and a pair with no value yields an
                 // empty string.
-                if (string.Equals(Uri.UnescapeDataString(name.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.MetadataSeparator)), key, StringComparison.OrdinalIgnoreCase))
-                    return Uri.UnescapeDataString(value.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.MetadataSeparator));
+                if (string.Equals(Uri.UnescapeDataString(name.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.Space)), key, StringComparison.OrdinalIgnoreCase))
+                    return Uri.UnescapeDataString(value.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.Space));
             }
             return string.Empty;
         }
@@ -76,8 +76,8 @@ namespace talrorix
                 var eq = pair.IndexOf('=');
                 var name = eq < 0 ? pair : pair.Substring(0, eq);
                 var value = eq < 0 ? string.Empty : pair.Substring(eq + 1);
-                if (string.Equals(Uri.UnescapeDataString(name.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.MetadataSeparator)), key, StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals(Uri.UnescapeDataString(value.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.MetadataSeparator)), expectedValue, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Uri.UnescapeDataString(name.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.Space)), key, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(Uri.UnescapeDataString(value.Replace(WebTextTokens.FormUrlSpace, WebTextTokens.Space)), expectedValue, StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;
@@ -362,7 +362,7 @@ namespace talrorix
                     if (imported > 0) LawDiagnostics.Write(DiagnosticCategories.CatalogImport, null, DiagnosticMessageParts.ImportedLegacyCount + imported);
                     return _lawsIndexStore.GetCoverage();
                 });
-                LawDiagnostics.Write(DiagnosticCategories.CatalogInitialized, null, DiagnosticMessageParts.ReadyPrefix + watch.ElapsedMilliseconds + DiagnosticMessageParts.ElapsedMillisecondsWithUniquePrefix + coverage.UniqueDocumentCount);
+                LawDiagnostics.Write(DiagnosticCategories.CatalogInitialized, null, DiagnosticMessageParts.ReadyPrefix + watch.ElapsedMilliseconds + DiagnosticMessageParts.UniquePrefix + coverage.UniqueDocumentCount);
                 UpdateLawIndexCoverageText(coverage);
             }
             catch (Exception ex)
@@ -396,7 +396,7 @@ namespace talrorix
                     // Every failed attempt is stored as the scope's failure, so a later success
                     // leaves the last recorded error in place.
                     _lawsIndexStore.SaveScopeFailure(scope.Key, string.Concat(DiagnosticMessageParts.Page, page, DiagnosticMessageParts.AttemptPrefix, attempt, DiagnosticMessageParts.Colon, ex.Message));
-                    LawDiagnostics.Write(DiagnosticCategories.CatalogPageRetry, null, DiagnosticMessageParts.TypeSpacePrefix + scope.Key + DiagnosticMessageParts.PagePrefix + page + DiagnosticMessageParts.AttemptWord + attempt + DiagnosticMessageParts.Arrow + ex.GetType().Name + DiagnosticMessageParts.Colon + ex.Message);
+                    LawDiagnostics.Write(DiagnosticCategories.CatalogPageRetry, null, DiagnosticMessageParts.TypePrefix + scope.Key + DiagnosticMessageParts.PagePrefix + page + DiagnosticMessageParts.AttemptWord + attempt + DiagnosticMessageParts.Arrow + ex.GetType().Name + DiagnosticMessageParts.Colon + ex.Message);
                     // Backoff is attempt² × 2 seconds, so it waits 2 s after the first failure and
                     // 8 s after the second. There is no wait after the third, which throws with
                     // the last exception as inner.
@@ -466,9 +466,9 @@ namespace talrorix
                 // total 75 with pages of 30 gives offsets 30, 60, 90, and the button hides after
                 // the third page.
                 _lawsMoreButton.Visibility = _lawIndexSearchOffset < result.TotalCount ? Visibility.Visible : Visibility.Collapsed;
-                _lawsListInfoText.Text = result.TotalCount.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.LocalSearchResultsMiddle + _lawsVisible.Count.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.UnitShownInPage + result.ElapsedMilliseconds + DiagnosticMessageParts.LawCountSuffix;
+                _lawsListInfoText.Text = result.TotalCount.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.LocalSearchResultsMiddle + _lawsVisible.Count.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.UnitShownInPage + result.ElapsedMilliseconds + DiagnosticMessageParts.MillisecondsSuffix;
                 SetLawsStatus(result.TotalCount == 0 ? DiagnosticMessageParts.NoMatchingLawsInLocalIndex : DiagnosticMessageParts.LawsReadFromLocalIndex, result.TotalCount == 0);
-                LawDiagnostics.Write(DiagnosticCategories.LocalSearch, null, DiagnosticMessageParts.QueryPrefix + query + DiagnosticMessageParts.ReadPrefix + readWatch.ElapsedMilliseconds + DiagnosticMessageParts.SearchPrefix + result.ElapsedMilliseconds + DiagnosticMessageParts.ResultPrefix + result.TotalCount + DiagnosticMessageParts.UnitPrefix + result.Items.Count);
+                LawDiagnostics.Write(DiagnosticCategories.LocalSearch, null, DiagnosticMessageParts.QueryPrefix + query + DiagnosticMessageParts.ReadPrefix + readWatch.ElapsedMilliseconds + DiagnosticMessageParts.SearchPrefix + result.ElapsedMilliseconds + DiagnosticMessageParts.TotalPrefix + result.TotalCount + DiagnosticMessageParts.ItemsPrefix + result.Items.Count);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
@@ -538,7 +538,7 @@ namespace talrorix
             _lawsVisible.Clear();
             foreach (var item in result.Items) _lawsVisible.Add(item);
             _lawsListTitleText.Text = favoritesOnly ? DiagnosticMessageParts.FavoritesTitle : DiagnosticMessageParts.RecentlyViewedTitle;
-            _lawsListInfoText.Text = result.TotalCount.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.ResultsReadFrom + result.ElapsedMilliseconds + DiagnosticMessageParts.LawCountSuffix;
+            _lawsListInfoText.Text = result.TotalCount.ToString(NumberStringFormats.GroupedInteger) + DiagnosticMessageParts.ResultsReadFrom + result.ElapsedMilliseconds + DiagnosticMessageParts.MillisecondsSuffix;
             _lawsMoreButton.Visibility = Visibility.Collapsed;
             _lawsWorkspaceTabs.SelectedIndex = 1;
             SetLawsStatus(result.TotalCount == 0 ? DiagnosticMessageParts.NoLawsInThisListYet : DiagnosticMessageParts.UserListReadFromLocalIndex, false);
