@@ -22,18 +22,18 @@ namespace talrorix
     {
         private static string BuildLawsSearchFormSubmissionScript(Uri uri)
         {
-            // Names are read from the URI query, and each is JSON-serialized before it is spliced
+            // Values are read from the URI query, and each is JSON-serialized before it is spliced
             // into the script, so quotes or backslashes in a value cannot break the script's
             // string literals.
-            var termName = GetLawsQueryValue(uri, WebDomNames.SearchFormTerm);
-            var yearName = GetLawsQueryValue(uri, WebDomNames.SearchFormYear);
-            var onlyThesesName = GetLawsQueryValue(uri, WebDomNames.SearchFormOnlyTheses);
-            var onlyAmendedName = GetLawsQueryValue(uri, WebDomNames.SearchFormOnlyAmended);
+            var term = GetLawsQueryValue(uri, WebDomNames.SearchFormTerm);
+            var year = GetLawsQueryValue(uri, WebDomNames.SearchFormYear);
+            var onlyTheses = GetLawsQueryValue(uri, WebDomNames.SearchFormOnlyTheses);
+            var onlyAmended = GetLawsQueryValue(uri, WebDomNames.SearchFormOnlyAmended);
             var showApprover = GetLawsQueryValue(uri, WebDomNames.SearchFormShowApprover);
             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             // Each filter becomes either the select value or "unchecked", depending on whether the
             // query carries that exact value, compared case-insensitively.
-            return LawsSearchFormScriptParts.Start + serializer.Serialize(termName)
+            return LawsSearchFormScriptParts.Start + serializer.Serialize(term)
                 + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormType, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterTypeState + (HasLawsQueryValue(uri, WebDomNames.SearchFormAct, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterActState + (HasLawsQueryValue(uri, WebDomNames.SearchFormStatus, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
@@ -41,9 +41,9 @@ namespace talrorix
                 + LawsSearchFormScriptParts.AfterPublisherState + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter1, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterExtraFilter1State + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter2, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterExtraFilter2State + serializer.Serialize(showApprover)
-                + LawsSearchFormScriptParts.AfterShowApprover + serializer.Serialize(yearName)
-                + LawsSearchFormScriptParts.AfterYear + serializer.Serialize(onlyThesesName)
-                + LawsSearchFormScriptParts.AfterOnlyTheses + serializer.Serialize(onlyAmendedName)
+                + LawsSearchFormScriptParts.AfterShowApprover + serializer.Serialize(year)
+                + LawsSearchFormScriptParts.AfterYear + serializer.Serialize(onlyTheses)
+                + LawsSearchFormScriptParts.AfterOnlyTheses + serializer.Serialize(onlyAmended)
                 + LawsSearchFormScriptParts.End;
         }
 

@@ -217,19 +217,19 @@ namespace talrorix
         /// </summary>
         private void DisplayProgressiveLawResults(LawListCacheEntry old, IEnumerable<LawRecord> incoming, bool reset)
         {
-            var visibleMap = new List<LawRecord>();
+            var visible = new List<LawRecord>();
             if (!reset && old != null && old.Items != null)
-                visibleMap.AddRange(old.Items);
+                visible.AddRange(old.Items);
 
             var newest = incoming
                 .OrderByDescending(x => NormalizeLawDate(x.ApproveDate))
                 .Take(30);
             foreach (var item in newest)
-                if (!visibleMap.Any(x => x.Ids == item.Ids))
-                    visibleMap.Add(item);
+                if (!visible.Any(x => x.Ids == item.Ids))
+                    visible.Add(item);
 
             _lawsVisible.Clear();
-            foreach (var item in visibleMap)
+            foreach (var item in visible)
                 _lawsVisible.Add(item);
         }
     }

@@ -305,7 +305,7 @@ namespace talrorix.Laws
         {
             string html = "";
             Exception directFailure = null;
-            var userWatch = Stopwatch.StartNew();
+            var requestWatch = Stopwatch.StartNew();
             LawDiagnostics.Write("prepare_cjs_request", uri,
                 "پیوند بدون JavaScript شامل رهگیر آغاز شد و مستقیم واکشی می‌شود");
 
@@ -328,7 +328,7 @@ namespace talrorix.Laws
                         LawDiagnostics.Write("feasible_http_execution", uri,
                             "پاسخ مستقیم دریافت شد" +
                             "؛ کد HTTP: " + (int)response.StatusCode +
-                            "؛ مدت (میلی‌ثانیه): " + userWatch.ElapsedMilliseconds +
+                            "؛ مدت (میلی‌ثانیه): " + requestWatch.ElapsedMilliseconds +
                             "؛ اندازه پاسخ: " + Encoding.UTF8.GetByteCount(html ?? ""));
                         // A non-success status does not discard the body: it is kept for the
                         // checks below and only marks the direct route as failed, which sends the
@@ -347,20 +347,20 @@ namespace talrorix.Laws
                 if (token.IsCancellationRequested)
                 {
                     LawDiagnostics.Write("request_cancelled", uri,
-                        "مدت (میلی‌ثانیه): " + userWatch.ElapsedMilliseconds);
+                        "مدت (میلی‌ثانیه): " + requestWatch.ElapsedMilliseconds);
                     throw;
                 }
 
                 directFailure = exception;
                 LawDiagnostics.Write("extended_direct_route", uri,
                     "واکشی مستقیم بیش از مهلت کوتاه درخواست طول کشید" +
-                    "؛ مدت درخواست (میلی‌ثانیه): " + userWatch.ElapsedMilliseconds);
+                    "؛ مدت درخواست (میلی‌ثانیه): " + requestWatch.ElapsedMilliseconds);
             }
             catch (Exception exception)
             {
                 directFailure = exception;
                 LawDiagnostics.Write("direct_route_failed", uri,
-                    "مدت (میلی‌ثانیه): " + userWatch.ElapsedMilliseconds +
+                    "مدت (میلی‌ثانیه): " + requestWatch.ElapsedMilliseconds +
                     "؛ دلیل فنی: " + exception.GetType().Name + ": " + exception.Message);
             }
             // These flags are computed from whatever the direct route produced, including an empty
@@ -371,17 +371,17 @@ namespace talrorix.Laws
             var errorPage = IsErrorPage(html);
             // A page that matches the zero-result test is not treated as missing its marker,
             // because an empty search legitimately lacks the result container.
-            var zeroCandidate = !string.IsNullOrEmpty(expectedMarker) && !zeroResult &&
+            var markerMissing = !string.IsNullOrEmpty(expectedMarker) && !zeroResult &&
                                 html.IndexOf(expectedMarker, StringComparison.OrdinalIgnoreCase) < 0;
             // The label reports only the first matching condition, in this priority order, even
             // when several apply at once.
-            var requestMethodLabel = emptyResponse
+            var failureReason = emptyResponse
                 ? "محتوای فرم دریافت نشد"
                 : transferPage
                     ? "پاسخ به صفحه انتقال منتهی شد"
                     : errorPage
                         ? "سرور خطا یا پرسش دوباره ارائه کرد"
-                        : zeroCandidate
+                        : markerMissing
                             ? "نشانه معتبر یافت نشد"
                             : directFailure != null
                                 ? "وضعیت تقلیل HTTP پالایش شد"
@@ -390,13 +390,13 @@ namespace talrorix.Laws
             // Any single problem, including a non-success status with an otherwise valid body,
             // routes the request through the fallback; with no fallback the call fails rather than
             // returning a doubtful page.
-            if (emptyResponse || transferPage || errorPage || zeroCandidate || directFailure != null)
+            if (emptyResponse || transferPage || errorPage || markerMissing || directFailure != null)
             {
-                LawDiagnostics.Write("simplified_fetch_failed", uri, requestMethodLabel + "؛ مدت (میلی‌ثانیه): " + userWatch.ElapsedMilliseconds);
+                LawDiagnostics.Write("simplified_fetch_failed", uri, failureReason + "؛ مدت (میلی‌ثانیه): " + requestWatch.ElapsedMilliseconds);
                 if (_browserFallback == null)
                 {
                     throw new QavaninFetchException(
-                        "مسیر استاندارد واکشی مستقیم برای این صفحه کافی نبود (" + requestMethodLabel + ")." +
+                        "مسیر استاندارد واکشی مستقیم برای این صفحه کافی نبود (" + failureReason + ")." +
                         " گزارش پدیدار شدن مخفی لغو شد، هیچ CaptchaPage ای باز و ترک نمی‌شود.",
                         directFailure);
                 }
@@ -451,7 +451,7 @@ namespace talrorix.Laws
                 throw new QavaninFetchException("ساختار HTML سند تغییر کرده یا صفحه کامل منتظر دریافت نشده است");
             }
             LawDiagnostics.Write("evaluation_result", uri, "مدت (میلی‌ثانیه): " +
-                userWatch.ElapsedMilliseconds + "؛ برداشت قابل قبول؛ نتیجه صفر = " +
+                requestWatch.ElapsedMilliseconds + "؛ برداشت قابل قبول؛ نتیجه صفر = " +
                 IsZeroResultPage(html));
             return html;
         }
@@ -545,8 +545,8 @@ namespace talrorix.Laws
             });
             // Keys and values are escaped with Uri.EscapeDataString, so a query containing "&" or
             // "=" stays inside the fText value.
-            var query3 = string.Join("&", fields.Select(x => Uri.EscapeDataString(x.Key) + "=" + Uri.EscapeDataString(x.Value)));
-            return new Uri(SiteUrl + "/Home/Search?" + query3);
+            var queryString = string.Join("&", fields.Select(x => Uri.EscapeDataString(x.Key) + "=" + Uri.EscapeDataString(x.Value)));
+            return new Uri(SiteUrl + "/Home/Search?" + queryString);
         }
 
         private static KeyValuePair<string, string> Pair(string key, string value)
@@ -1013,7 +1013,7 @@ namespace talrorix.Laws
             }
 
             var words = Regex.Split(input, @"[\s/\-ـ–—،,؛:]+").Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
-            var value2 = 0;
+            var sum = 0;
             var consumed = 0;
             var expectingAdjective = true;
             for (var i = 0; i < words.Length; i++)
@@ -1038,20 +1038,20 @@ namespace talrorix.Laws
                 // A number word must follow a connector or start the phrase; two number words in a
                 // row end the parse at the second one.
                 if (!PersianArticleNumbers.TryGetValue(word, out part) || !expectingAdjective) break;
-                value2 += part;
+                sum += part;
                 expectingAdjective = false;
                 consumed = i + 1;
             }
 
             // A phrase that ends on a connector, consumed nothing or sums to zero is not a valid
             // article number.
-            if (consumed == 0 || expectingAdjective || value2 <= 0) return "";
+            if (consumed == 0 || expectingAdjective || sum <= 0) return "";
             // A "مکرر" right after the number is kept as a suffix, for example a phrase summing to
             // 25 followed by it gives "25 مکرر".
             var bisi = consumed < words.Length && words[consumed].Trim() == "مکرر";
             var trailingIndex = consumed + (bisi ? 1 : 0);
             if (!allowTrailingText && trailingIndex < words.Length) return "";
-            return value2.ToString() + (bisi ? " مکرر" : "");
+            return sum.ToString() + (bisi ? " مکرر" : "");
         }
 
         private static string NormalizePersianForMatching(string value)
