@@ -403,8 +403,7 @@ namespace talrorix
 
         private static ComboBox LawsChoice(params string[] items)
         {
-            var box = new ComboBox { Height = 36, MinWidth = 130, Margin = new Thickness(4), VerticalContentAlignment = VerticalAlignment.Center, ItemsSource = items, SelectedIndex = 0 };
-            return box;
+            return new ComboBox { Height = 36, MinWidth = 130, Margin = new Thickness(4), VerticalContentAlignment = VerticalAlignment.Center, ItemsSource = items, SelectedIndex = 0 };
         }
 
         private static TextBox LawsReader()

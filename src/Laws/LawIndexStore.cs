@@ -632,7 +632,7 @@ namespace talrorix.Laws
 
         private static LawRecord ReadRecord(SQLiteDataReader reader)
         {
-            LawRecord item = new LawRecord
+            return new LawRecord
             {
                 Ids = Convert.ToString(reader[0]),
                 Title = Convert.ToString(reader[1]),
@@ -645,7 +645,6 @@ namespace talrorix.Laws
                 IsFavorite = !reader.IsDBNull(8) && Convert.ToInt32(reader[8]) == 1,
                 LastViewedUtc = reader.IsDBNull(9) ? default(DateTime) : ParseUtc(Convert.ToString(reader[9]))
             };
-            return item;
         }
 
         private static LawIndexScopeState ReadScope(SQLiteConnection connection, string scopeKey)
