@@ -17,9 +17,9 @@ namespace talrorix.Laws
 
         public LawIndexStore()
         {
-            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Talrorix", "laws");
+            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppDataPaths.RootFolderName, AppDataPaths.DataFolderName);
             Directory.CreateDirectory(directory);
-            _databasePath = Path.Combine(directory, "index.sqlite");
+            _databasePath = Path.Combine(directory, AppDataPaths.LawIndexDatabaseFileName);
         }
 
         public string DatabasePath { get { return _databasePath; } }
