@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         if (_lawsIndexCancelButton != null)
             _lawsIndexCancelButton.Visibility = Visibility.Visible;
 
-        int totalPages = 0;
+        int pagesFetched = 0;
         int pageLimit = ReadLawSyncPageLimit();
         // The report collects every outcome, including per-scope results, failures and
         // cancellation. It is written once, in the finally block.
@@ -235,10 +235,10 @@ public partial class MainWindow : Window
                             }
                         }
                         int pageNumber = initialNextPage;
-                        // The page limit covers the whole run, not each scope. totalPages is never
+                        // The page limit covers the whole run, not each scope. pagesFetched is never
                         // reset between scopes, so with a limit of 50 and 30 pages used by the
                         // first scope, the next scope gets at most 20.
-                        while (totalPages < pageLimit)
+                        while (pagesFetched < pageLimit)
                         {
                             cancellationToken.ThrowIfCancellationRequested();
                             SetLawsStatus(
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                             // The counter goes up as soon as a fetch succeeds, before any
                             // validation. A page that is then rejected still counts against the
                             // limit.
-                            totalPages++;
+                            pagesFetched++;
                             // A total that changes mid-run stops this scope with an exception, so
                             // pages from two different archive states are never saved together.
                             // Pages already saved stay in place.
@@ -432,10 +432,10 @@ public partial class MainWindow : Window
                     }
                     // Once the shared limit is reached, the remaining scopes are skipped, and the
                     // limit is noted in the report.
-                    if (totalPages >= pageLimit)
+                    if (pagesFetched >= pageLimit)
                     {
                         report.AppendLine(
-                            "تعداد سقف بررسی چرخه ریانی " + totalPages + "\u0020\u0635\u0641\u062d\u0647 \u0627\u0633\u062a.");
+                            "تعداد سقف بررسی چرخه ریانی " + pagesFetched + "\u0020\u0635\u0641\u062d\u0647 \u0627\u0633\u062a.");
                         break;
                     }
                 }
