@@ -137,10 +137,10 @@ namespace talrorix
                     if (version != _lawsListRequestVersion) return;
                     SetLawsStatus("در حال جستجوی منبع «" + plan.Phrase + "»...", false);
                     Laws.LawDiagnostics.Write("SEARCH_LOAD", null, "گسترهٔ پیکر مدنی=" + requestBranchKey + " page=" + page + " mode=" + plan.Phrase);
-                    // A search scoped to one section asks for 1 result; any other search asks for
-                    // 3.
-                    int maxResults = !string.IsNullOrWhiteSpace(_activeLawSearchQuery) && !_activeLawSearchGlobal ? 1 : 3;
-                    var result = await _lawsService.GetSearchPageAsync(page, AaSearchPageSize, plan.Phrase, _activeLawSearchTextMode, plan.IncludeLaw, plan.IncludeRegulation, plan.IncludeVote, plan.IncludeOpinion, maxResults, token);
+                    // A search scoped to one section sends the site's search text type 1; any
+                    // other search sends 3.
+                    int searchTextType = !string.IsNullOrWhiteSpace(_activeLawSearchQuery) && !_activeLawSearchGlobal ? 1 : 3;
+                    var result = await _lawsService.GetSearchPageAsync(page, AaSearchPageSize, plan.Phrase, _activeLawSearchTextMode, plan.IncludeLaw, plan.IncludeRegulation, plan.IncludeVote, plan.IncludeOpinion, searchTextType, token);
                     successfulPlans++;
                     hasMore = hasMore || result.HasMore;
                     foreach (var item in result.Items)
