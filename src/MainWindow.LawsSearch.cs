@@ -137,10 +137,10 @@ namespace talrorix
                     if (version != _lawsListRequestVersion) return;
                     SetLawsStatus("در حال جستجوی منبع «" + plan.Phrase + "»...", false);
                     Laws.LawDiagnostics.Write("SEARCH_LOAD", null, "گسترهٔ پیکر مدنی=" + requestBranchKey + " page=" + page + " mode=" + plan.Phrase);
-                    // A search scoped to one section asks for 1 result; any other search asks for
-                    // 3.
-                    int maxResults = !string.IsNullOrWhiteSpace(_activeLawSearchQuery) && !_activeLawSearchGlobal ? 1 : 3;
-                    var result = await _lawsService.GetSearchPageAsync(page, AaSearchPageSize, plan.Phrase, _activeLawSearchTextMode, plan.IncludeLaw, plan.IncludeRegulation, plan.IncludeVote, plan.IncludeOpinion, maxResults, token);
+                    // A search scoped to one section sends the site's search text type 1; any
+                    // other search sends 3.
+                    int searchTextType = !string.IsNullOrWhiteSpace(_activeLawSearchQuery) && !_activeLawSearchGlobal ? 1 : 3;
+                    var result = await _lawsService.GetSearchPageAsync(page, AaSearchPageSize, plan.Phrase, _activeLawSearchTextMode, plan.IncludeLaw, plan.IncludeRegulation, plan.IncludeVote, plan.IncludeOpinion, searchTextType, token);
                     successfulPlans++;
                     hasMore = hasMore || result.HasMore;
                     foreach (var item in result.Items)
@@ -217,19 +217,19 @@ namespace talrorix
         /// </summary>
         private void DisplayProgressiveLawResults(LawListCacheEntry old, IEnumerable<LawRecord> incoming, bool reset)
         {
-            var visibleMap = new List<LawRecord>();
+            var visible = new List<LawRecord>();
             if (!reset && old != null && old.Items != null)
-                visibleMap.AddRange(old.Items);
+                visible.AddRange(old.Items);
 
             var newest = incoming
                 .OrderByDescending(x => NormalizeLawDate(x.ApproveDate))
                 .Take(30);
             foreach (var item in newest)
-                if (!visibleMap.Any(x => x.Ids == item.Ids))
-                    visibleMap.Add(item);
+                if (!visible.Any(x => x.Ids == item.Ids))
+                    visible.Add(item);
 
             _lawsVisible.Clear();
-            foreach (var item in visibleMap)
+            foreach (var item in visible)
                 _lawsVisible.Add(item);
         }
     }
