@@ -11,7 +11,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
    var normalized=ArchiveLanCertificateValidator.Normalize(thumbprint); var store=new X509Store(StoreName.My,StoreLocation.CurrentUser);
    // OpenExistingOnly makes opening fail instead of creating a missing store, and the finally
    // closes the store on every path, including the throws.
-   store.Open(OpenFlags.OpenExistingOnly); try{foreach(var cert in store.Certificates) if(string.Equals(ArchiveLanCertificateValidator.Normalize(cert.Thumbprint),normalized,System.StringComparison.Ordinal)){ if(requirePrivateKey&&!cert.HasPrivateKey)throw new System.InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanCertificateStore.Saws"));return new X509Certificate2(cert);} throw new System.InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanCertificateStore.SavY"));}
+   store.Open(OpenFlags.OpenExistingOnly); try{foreach(var cert in store.Certificates) if(string.Equals(ArchiveLanCertificateValidator.Normalize(cert.Thumbprint),normalized,System.StringComparison.Ordinal)){ if(requirePrivateKey&&!cert.HasPrivateKey)throw new System.InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanCertificateStore.NoPrivateKey"));return new X509Certificate2(cert);} throw new System.InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanCertificateStore.CertificateNotFound"));}
    finally{store.Close();}
   }
  }

@@ -17,11 +17,11 @@ namespace talrorix.AdvancedArchive.Infrastructure {
   /// being built.
   /// </summary>
   internal void Validate() {
-   if(MaxConcurrentClients<1||MaxConcurrentClients>64)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sanm"));
-   if(IoTimeoutMilliseconds<500||IoTimeoutMilliseconds>300000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanY"));
-   if(ConnectionDeadlineMilliseconds<1000||ConnectionDeadlineMilliseconds>300000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sany"));
-   if(ShutdownTimeoutMilliseconds<500||ShutdownTimeoutMilliseconds>60000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanZ"));
-   if(Backlog<1||Backlog>256)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanD"));
+   if(MaxConcurrentClients<1||MaxConcurrentClients>64)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.MaxConcurrentClients"));
+   if(IoTimeoutMilliseconds<500||IoTimeoutMilliseconds>300000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.IoTimeoutMilliseconds"));
+   if(ConnectionDeadlineMilliseconds<1000||ConnectionDeadlineMilliseconds>300000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.ConnectionDeadlineMilliseconds"));
+   if(ShutdownTimeoutMilliseconds<500||ShutdownTimeoutMilliseconds>60000)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.ShutdownTimeoutMilliseconds"));
+   if(Backlog<1||Backlog>256)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Backlog"));
   }
  }
  /// <summary>
@@ -41,10 +41,10 @@ namespace talrorix.AdvancedArchive.Infrastructure {
   TcpListener _listener; bool _running; readonly object _metricsLock=new object(), _lifecycleLock=new object(), _clientsLock=new object(); readonly ArchiveLanDataHostMetrics _metrics=new ArchiveLanDataHostMetrics(); readonly HashSet<TcpClient> _activeClients=new HashSet<TcpClient>();
   public ArchiveLanDataTlsHost(ArchiveLanDataService service,IPAddress address,int port,X509Certificate2 serverCertificate,string trustedClientRootThumbprint):this(service,address,port,serverCertificate,trustedClientRootThumbprint,new ArchiveLanDataHostOptions()){}
   public ArchiveLanDataTlsHost(ArchiveLanDataService service,IPAddress address,int port,X509Certificate2 serverCertificate,string trustedClientRootThumbprint,ArchiveLanDataHostOptions options) {
-   if(service==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.sanP")); if(serverCertificate==null||!serverCertificate.HasPrivateKey)throw new ArgumentException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanA"));
+   if(service==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.ServiceParameter")); if(serverCertificate==null||!serverCertificate.HasPrivateKey)throw new ArgumentException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.ServerCertificateRequired"));
    // A port of 0 is allowed and lets the OS choose; BoundPort reports the actual port after the
    // listener starts. A null address falls back to loopback.
-   if(port<0||port>65535)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanQ")); if(options==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanE")); options.Validate(); _trustedClientRoot=ArchiveLanCertificateValidator.Normalize(trustedClientRootThumbprint);
+   if(port<0||port>65535)throw new ArgumentOutOfRangeException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.PortParameter")); if(options==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.OptionsParameter")); options.Validate(); _trustedClientRoot=ArchiveLanCertificateValidator.Normalize(trustedClientRootThumbprint);
    _service=service;_address=address??IPAddress.Loopback;_port=port;_serverCertificate=serverCertificate;_options=options;
   }
   public int BoundPort{get;private set;}
@@ -95,13 +95,13 @@ namespace talrorix.AdvancedArchive.Infrastructure {
     var tasks=workers.ToArray(); var shutdown=tasks.Length==0?Task.FromResult(0):Task.WhenAll(tasks);
     var delay=Task.Delay(_options.ShutdownTimeoutMilliseconds);
     if(await Task.WhenAny(shutdown,delay).ConfigureAwait(false)==shutdown){try{await shutdown.ConfigureAwait(false);}catch{}slots.Dispose();MarkStopped(listener);}
-     else {ChangeMetrics(false,false,true,0);throw new TimeoutException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sancm"));}
+     else {ChangeMetrics(false,false,true,0);throw new TimeoutException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.StopTimedOut"));}
    }
   }
   /// <summary>
   /// Only one run is allowed at a time per host instance; starting a second throws.
   /// </summary>
-  TcpListener CreateStartedListener() { lock(_lifecycleLock){ if(_running||_listener!=null)throw new InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanR")); var value=new TcpListener(_address,_port); value.Start(_options.Backlog); _listener=value; _running=true; BoundPort=((IPEndPoint)value.LocalEndpoint).Port; return value; } }
+  TcpListener CreateStartedListener() { lock(_lifecycleLock){ if(_running||_listener!=null)throw new InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.AlreadyRunning")); var value=new TcpListener(_address,_port); value.Start(_options.Backlog); _listener=value; _running=true; BoundPort=((IPEndPoint)value.LocalEndpoint).Port; return value; } }
   /// <summary>
   /// Clears the listener only if it is still the one that was started, so a stale caller cannot
   /// clear a newer listener.
@@ -137,22 +137,22 @@ namespace talrorix.AdvancedArchive.Infrastructure {
        // memory so that an error can replace a partial reply.
        using(var input=new MemoryStream(ArchiveLanDataFrameCodec.ReadFrame(ssl),false))using(var reader=new BinaryReader(input,Encoding.UTF8,true))using(var output=new MemoryStream()) using(var writer=new BinaryWriter(output,Encoding.UTF8,true)) {
         try{Dispatch(reader,writer,remote==null?null:remote.Thumbprint);}
-         catch(UnauthorizedAccessException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sans"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanG"));}
-         catch(InvalidDataException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sant"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanH"));}
-         catch(EndOfStreamException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sanu"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataFrameCodec.Savz"));}
-         catch(Exception ex){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanI")+ex.GetType().Name,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sanv"));}
+         catch(UnauthorizedAccessException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.UnauthorizedAccessCode"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.AccessRefused"));}
+         catch(InvalidDataException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.InvalidRequestCode"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.InvalidRequest"));}
+         catch(EndOfStreamException){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.FrameTooLargeCode"),Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataFrameCodec.ClosedMidFrame"));}
+         catch(Exception ex){ResetResponse(output,writer);WriteError(writer,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.ServerErrorCode")+ex.GetType().Name,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.RequestFailed"));}
         // Exactly one response frame goes back per connection, and then the connection is closed.
         writer.Flush();ArchiveLanDataFrameCodec.WriteFrame(ssl,output.ToArray());ssl.Flush();}}
       }finally{if(remote!=null)remote.Dispose();}}
     }catch(Exception){
       // CompareExchange with equal values is used here only as an atomic read of the deadline
       // flag.
-      if(Interlocked.CompareExchange(ref deadlineExpired,1,1)==1) throw new TimeoutException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.SanJ"));
+      if(Interlocked.CompareExchange(ref deadlineExpired,1,1)==1) throw new TimeoutException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.DeadlinePassed"));
       throw;
     }
    }
   }
-  static void WriteOk(BinaryWriter w){w.Write(true);ArchiveLanDataWireCodec.WriteString(w,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.Sanw"));ArchiveLanDataWireCodec.WriteString(w,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.Sakv"));}
+  static void WriteOk(BinaryWriter w){w.Write(true);ArchiveLanDataWireCodec.WriteString(w,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.OkCode"));ArchiveLanDataWireCodec.WriteString(w,Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.EmptyString"));}
   static void WriteError(BinaryWriter w,string code,string message){w.Write(false);ArchiveLanDataWireCodec.WriteString(w,code);ArchiveLanDataWireCodec.WriteString(w,message);}
   /// <summary>
   /// Drops anything already written by a failed command, so the error reply starts at offset 0.

@@ -11,13 +11,13 @@ namespace talrorix.AdvancedArchive.Infrastructure {
   /// Strings are written as an Int32 byte count followed by UTF-8 bytes, at most 256 KiB. For
   /// example, "abc" becomes 3 followed by three bytes.
   /// </summary>
-  internal static void WriteString(BinaryWriter w,string value){ var bytes=StrictUtf8.GetBytes(value??Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.Sakv")); if(bytes.Length>MaxStringBytes)throw new InvalidDataException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.Sanl")); w.Write(bytes.Length); w.Write(bytes); }
+  internal static void WriteString(BinaryWriter w,string value){ var bytes=StrictUtf8.GetBytes(value??Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.EmptyString")); if(bytes.Length>MaxStringBytes)throw new InvalidDataException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.StringTooLong")); w.Write(bytes.Length); w.Write(bytes); }
   /// <summary>
   /// A negative or oversized length is rejected before any read, and a short read is reported as
   /// end of stream rather than as a truncated string.
   /// </summary>
-  internal static string ReadString(BinaryReader r){ int length=r.ReadInt32(); if(length<0||length>MaxStringBytes)throw new InvalidDataException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.Sanc")); var bytes=r.ReadBytes(length); if(bytes.Length!=length)throw new EndOfStreamException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.Sand")); return StrictUtf8.GetString(bytes); }
-  internal static void WriteContext(BinaryWriter w,ArchiveLanDataRequestContext c){ if(c==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.San")); WriteString(w,c.SessionToken);WriteString(w,c.OperationId);WriteString(w,c.OfficeId);WriteString(w,c.DeviceId); }
+  internal static string ReadString(BinaryReader r){ int length=r.ReadInt32(); if(length<0||length>MaxStringBytes)throw new InvalidDataException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.InvalidStringLength")); var bytes=r.ReadBytes(length); if(bytes.Length!=length)throw new EndOfStreamException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.StringTruncated")); return StrictUtf8.GetString(bytes); }
+  internal static void WriteContext(BinaryWriter w,ArchiveLanDataRequestContext c){ if(c==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.ContextParameter")); WriteString(w,c.SessionToken);WriteString(w,c.OperationId);WriteString(w,c.OfficeId);WriteString(w,c.DeviceId); }
   /// <summary>
   /// The thumbprint comes from the TLS peer certificate, never from the payload. The security
   /// context is left null here.
@@ -27,7 +27,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
   /// This field order must match ReadDocument exactly, because no field tags or names go on the
   /// wire.
   /// </summary>
-  internal static void WriteDocument(BinaryWriter w,ArchiveDocument d){ if(d==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.SanC"));WriteString(w,d.Id);WriteString(w,d.StableSabtId);WriteString(w,d.CaseNumber);WriteString(w,d.SequenceNumber);WriteString(w,d.TemporaryNumber);WriteString(w,d.DocumentTypeCode);w.Write(d.DocumentTypeVersion);WriteString(w,d.Title);WriteString(w,d.DocumentDatePersian);WriteString(w,d.CaseDatePersian);w.Write(d.RevisionNumber); }
+  internal static void WriteDocument(BinaryWriter w,ArchiveDocument d){ if(d==null)throw new ArgumentNullException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataWireCodec.DocumentParameter"));WriteString(w,d.Id);WriteString(w,d.StableSabtId);WriteString(w,d.CaseNumber);WriteString(w,d.SequenceNumber);WriteString(w,d.TemporaryNumber);WriteString(w,d.DocumentTypeCode);w.Write(d.DocumentTypeVersion);WriteString(w,d.Title);WriteString(w,d.DocumentDatePersian);WriteString(w,d.CaseDatePersian);w.Write(d.RevisionNumber); }
   internal static ArchiveDocument ReadDocument(BinaryReader r){ return new ArchiveDocument{Id=ReadString(r),StableSabtId=ReadString(r),CaseNumber=ReadString(r),SequenceNumber=ReadString(r),TemporaryNumber=ReadString(r),DocumentTypeCode=ReadString(r),DocumentTypeVersion=r.ReadInt32(),Title=ReadString(r),DocumentDatePersian=ReadString(r),CaseDatePersian=ReadString(r),RevisionNumber=r.ReadInt32()}; }
   /// <summary>
   /// Must stay in step with ReadMutation: three flags, then the entity id, revision, status and
