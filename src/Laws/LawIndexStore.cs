@@ -428,7 +428,7 @@ namespace talrorix.Laws
                     update.Parameters.AddWithValue("@reported", reportedTotal);
                     update.Parameters.AddWithValue("@pages", totalPages);
                     update.Parameters.AddWithValue("@complete", complete ? 1 : 0);
-                    update.Parameters.AddWithValue("@message", complete ? (object)DBNull.Value : "نمایه ناقص است؛ تعداد یکتای رکوردها با عدد اعلام‌شده سرور برابر نیست.");
+                    update.Parameters.AddWithValue("@message", complete ? DBNull.Value : "نمایه ناقص است؛ تعداد یکتای رکوردها با عدد اعلام‌شده سرور برابر نیست.");
                     update.Parameters.AddWithValue("@time", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
                     update.Parameters.AddWithValue("@scope", scopeKey);
                     update.ExecuteNonQuery();

@@ -264,7 +264,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
             }
         }
         private int ReceivedPartCount(SQLiteConnection c, string pairId) { using (var cmd = c.CreateCommand()) { cmd.CommandText = "SELECT COUNT(1) FROM lan_received_parts WHERE office_id=@o AND pair_id=@p;"; cmd.Parameters.Add(P("@o", _context.OfficeId)); cmd.Parameters.Add(P("@p", pairId)); return Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture); } }
-        private void Audit(SQLiteConnection c, SQLiteTransaction t, string code, string pair, string detail) { Exec(c, t, "INSERT INTO lan_audit(office_id,code,pair_id,actor,detail,created_utc) VALUES(@o,@c,@p,@a,@d,@u);", P("@o", _context.OfficeId), P("@c", code), P("@p", pair == null ? (object)DBNull.Value : pair), P("@a", _context.ActorId), P("@u", Utc()), P("@d", detail == null ? (object)DBNull.Value : detail)); }
+        private void Audit(SQLiteConnection c, SQLiteTransaction t, string code, string pair, string detail) { Exec(c, t, "INSERT INTO lan_audit(office_id,code,pair_id,actor,detail,created_utc) VALUES(@o,@c,@p,@a,@d,@u);", P("@o", _context.OfficeId), P("@c", code), P("@p", pair == null ? DBNull.Value : pair), P("@a", _context.ActorId), P("@u", Utc()), P("@d", detail == null ? DBNull.Value : detail)); }
         private static int Exec(SQLiteConnection c, SQLiteTransaction t, string sql, params SQLiteParameter[] p) { using (var cmd = c.CreateCommand()) { cmd.Transaction = t; cmd.CommandText = sql; if (p != null) cmd.Parameters.AddRange(p); return cmd.ExecuteNonQuery(); } }
         private static void AddColumnIfMissing(SQLiteConnection c, SQLiteTransaction t, string table, string column, string type) {
             // Column names are compared case-insensitively, matching how SQLite treats
