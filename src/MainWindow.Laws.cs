@@ -518,10 +518,10 @@ namespace talrorix
             {
                 // The store returns the new favorite state, and the UI follows that value rather
                 // than flipping it locally.
-                var value = await Task.Run(() => _lawsIndexStore.ToggleFavorite(_lawsSelected.Ids));
-                _lawsSelected.IsFavorite = value;
-                if (_lawsFavoriteButton != null) _lawsFavoriteButton.Content = value ? DiagnosticMessageParts.RemoveFavoriteButton : DiagnosticMessageParts.AddFavoriteButton;
-                SetLawsStatus(value ? DiagnosticMessageParts.LawAddedToFavorites : DiagnosticMessageParts.LawRemovedFromFavorites, false);
+                var isFavorite = await Task.Run(() => _lawsIndexStore.ToggleFavorite(_lawsSelected.Ids));
+                _lawsSelected.IsFavorite = isFavorite;
+                if (_lawsFavoriteButton != null) _lawsFavoriteButton.Content = isFavorite ? DiagnosticMessageParts.RemoveFavoriteButton : DiagnosticMessageParts.AddFavoriteButton;
+                SetLawsStatus(isFavorite ? DiagnosticMessageParts.LawAddedToFavorites : DiagnosticMessageParts.LawRemovedFromFavorites, false);
             }
             catch (Exception ex) { SetLawsStatus(DiagnosticMessageParts.LawFavoriteStateChangeError + CleanLawError(ex.Message), true); }
         }

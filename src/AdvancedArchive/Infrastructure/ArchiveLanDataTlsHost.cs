@@ -101,7 +101,7 @@ namespace talrorix.AdvancedArchive.Infrastructure {
   /// <summary>
   /// Only one run is allowed at a time per host instance; starting a second throws.
   /// </summary>
-  TcpListener CreateStartedListener() { lock(_lifecycleLock){ if(_running||_listener!=null)throw new InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.AlreadyRunning")); var value=new TcpListener(_address,_port); value.Start(_options.Backlog); _listener=value; _running=true; BoundPort=((IPEndPoint)value.LocalEndpoint).Port; return value; } }
+  TcpListener CreateStartedListener() { lock(_lifecycleLock){ if(_running||_listener!=null)throw new InvalidOperationException(Txt.Get("AdvancedArchive.Infrastructure.ArchiveLanDataTlsHost.AlreadyRunning")); var listener=new TcpListener(_address,_port); listener.Start(_options.Backlog); _listener=listener; _running=true; BoundPort=((IPEndPoint)listener.LocalEndpoint).Port; return listener; } }
   /// <summary>
   /// Clears the listener only if it is still the one that was started, so a stale caller cannot
   /// clear a newer listener.
