@@ -75,7 +75,7 @@ namespace talrorix
                 var current = _archiveLanConfiguration;
                 // Writing the identity and reading the mailbox file are file work, so they run in
                 // the setup worker. The values they need are taken beforehand on the Dispatcher.
-                var loaded = await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupGeneration, (token) =>
+                var loaded = await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupChannel, (token) =>
                 {
                     token.ThrowIfCancellationRequested();
                     talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailboxCrypto.SavePrivate(Path.Combine(root, ArchiveLanIdentityFileName), authority, binding);
@@ -181,7 +181,7 @@ namespace talrorix
             string files = ArchiveOwnAttachmentRoot();
             try
             {
-                var mailbox = await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupGeneration, (token) =>
+                var mailbox = await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupChannel, (token) =>
                     new talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailbox(authority, config, root, database, files, config.LegacySourceRoot), cancellation);
                 // The mailbox was built off the Dispatcher. If a stop, a newer start or an
                 // authority change happened meanwhile, this instance is revoked at once so it

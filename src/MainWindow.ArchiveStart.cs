@@ -33,7 +33,7 @@ namespace talrorix
         // A national identifier has ten digits.
         private const int NationalIdentifierLength = 10;
         private const int ArchiveScanTimeoutSeconds = 120;
-        private const string ArchiveLanSetupGeneration = "LanSetupReplace";
+        private const string ArchiveLanSetupChannel = "LanSetupReplace";
         private const string ArchiveLanMailboxFileName = "configuration.secure";
         private const string ArchiveLanIdentityFileName = "identity.secure";
         // A received snapshot is opened as advanced-archive.sqlite beside its attachments folder.

@@ -349,7 +349,7 @@ private async Task ProbeArchiveLanDataHostAsync()
             ArchiveLanMailboxConfiguration copy = ArchiveLanMailboxCrypto.Deserialize<ArchiveLanMailboxConfiguration>(ArchiveLanMailboxCrypto.Serialize(configuration));
             try
             {
-                await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupGeneration, (token) =>
+                await ArchiveLanSetupWork.LatestAsync(ArchiveLanSetupChannel, (token) =>
                 {
                     token.ThrowIfCancellationRequested();
                     // The authority is checked again on the worker right before writing, not only
