@@ -260,7 +260,7 @@ namespace talrorix
                         // of a replaced mailbox from overwriting the status of the current one.
                         if (ReferenceEquals(mailbox, _archiveLanMailbox))
                         {
-                            _archiveLanStatusError = talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailbox.AuthoritySafeMessage;
+                            _archiveLanStatusError = talrorix.AdvancedArchive.Infrastructure.ArchiveLanMailbox.TransferStillRunningMessage;
                             UpdateArchiveLanControls();
                         }
                     }));

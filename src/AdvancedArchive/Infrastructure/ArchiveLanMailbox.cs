@@ -496,7 +496,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         /// <summary>
         /// Shown while a transfer runs past its status wait; it names no device, path or error.
         /// </summary>
-        public const string AuthoritySafeMessage = "انتقال همگام‌سازی هنوز در جریان است؛ نتیجه پس از پایان آن نمایش داده می‌شود.";
+        public const string TransferStillRunningMessage = "انتقال همگام‌سازی هنوز در جریان است؛ نتیجه پس از پایان آن نمایش داده می‌شود.";
         /// <summary>
         /// Fetches an attachment from the primary in 1 MiB "file" answers into root\remote-files,
         /// named by its hash. A local copy that already has the hash is used as it is; a download
