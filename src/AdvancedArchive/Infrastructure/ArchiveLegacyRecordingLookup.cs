@@ -41,7 +41,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
             var year = talrorix.AdvancedArchive.Domain.PersianDateValue.NormalizeDigits(inputYear ?? PersianStrings.Empty).Trim();
             if (!Regex.IsMatch(serial, PersianStrings.AsciiDigitsPattern)) throw new InvalidOperationException(PersianStrings.ValidationInstantRegistration);
             if (year.Length > 0 && !Regex.IsMatch(year, PersianStrings.PersianYearPattern)) throw new InvalidOperationException(PersianStrings.ValidationLegacyLookupYear);
-            if (string.IsNullOrWhiteSpace(archiveRoot) || !Directory.Exists(archiveRoot)) throw new DirectoryNotFoundException(PersianStrings.RecordingRootMismatch);
+            if (string.IsNullOrWhiteSpace(archiveRoot) || !Directory.Exists(archiveRoot)) throw new DirectoryNotFoundException(PersianStrings.RecordingRootNotFound);
             var root = Path.GetFullPath(archiveRoot);
             var rows = new List<ArchiveLegacyRecordingRow>();
             // Without a year, every year-named folder is searched, newest first by ordinal name
@@ -161,7 +161,7 @@ namespace talrorix.AdvancedArchive.Infrastructure
         public static IList<ArchiveRecordedFile> ListFiles(string root, string relative, string stableId, bool allowVideo, CancellationToken token)
         {
             var folder = SecureFolder(root, relative);
-            if (!IsStableId(stableId)) throw new InvalidDataException(PersianStrings.RecordedIdentityMismatch);
+            if (!IsStableId(stableId)) throw new InvalidDataException(PersianStrings.InvalidStableId);
             // One entry past the limit is read so an over-full folder is detected without
             // enumerating all of it.
             var allFiles = Directory.EnumerateFiles(folder, PersianStrings.AllFilesSearchPattern, SearchOption.TopDirectoryOnly).Take(MaxFilesPerDocument + 1).ToList();
@@ -182,13 +182,13 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 var backupMatch = BackupName.Match(Path.GetFileNameWithoutExtension(file));
                 if (backupMatch.Success)
                 {
-                    if (!string.Equals(backupMatch.Groups[PersianStrings.ImmutableRecordedFileGroup].Value, stableId, StringComparison.Ordinal)) throw new InvalidDataException(PersianStrings.ArchiveBackupLeaseDoesNotMatchDocument);
+                    if (!string.Equals(backupMatch.Groups[PersianStrings.ImmutableRecordedFileGroup].Value, stableId, StringComparison.Ordinal)) throw new InvalidDataException(PersianStrings.RecordedBackupDoesNotMatchDocument);
                     backups++;
                 }
             }
             // A folder needs at least one final or backup file for the id before anything is
             // listed.
-            if (finals == 0 && backups == 0) throw new InvalidDataException(PersianStrings.ArchiveNoVerifiedRecordingLease);
+            if (finals == 0 && backups == 0) throw new InvalidDataException(PersianStrings.NoVerifiedRecordingFile);
 
             var rows = new List<ArchiveRecordedFile>();
             foreach (var file in allFiles)

@@ -70,12 +70,12 @@ namespace talrorix.AdvancedArchive.Infrastructure
         public const string RecordingScanFailed = "پوشه ضبط‌ها خوانده نشد.";
         public const string ValidationInstantRegistration = "شماره توالی ثبت آنی باید فقط رقم باشد.";
         public const string ValidationLegacyLookupYear = "سال باید چهار رقم باشد.";
-        public const string RecordingRootMismatch = "پوشه ضبط‌ها پیدا نشد.";
-        public const string RecordedIdentityMismatch = "شناسه پایدار سند نامعتبر است.";
+        public const string RecordingRootNotFound = "پوشه ضبط‌ها پیدا نشد.";
+        public const string InvalidStableId = "شناسه پایدار سند نامعتبر است.";
         public const string ArchiveTooManyRecordedFiles = "تعداد فایل‌های این پوشه بیش از حد مجاز است.";
         public const string RecordedFileBelongsToAnotherId = "فایل ضبط‌شده متعلق به سند دیگری است.";
-        public const string ArchiveBackupLeaseDoesNotMatchDocument = "فایل پشتیبان با این سند مطابقت ندارد.";
-        public const string ArchiveNoVerifiedRecordingLease = "هیچ فایل ضبط تأییدشده‌ای برای این سند نیست.";
+        public const string RecordedBackupDoesNotMatchDocument = "فایل پشتیبان با این سند مطابقت ندارد.";
+        public const string NoVerifiedRecordingFile = "هیچ فایل ضبط تأییدشده‌ای برای این سند نیست.";
         public const string RecordedPathInvalid = "مسیر پوشه ضبط نامعتبر است.";
         public const string RecordedFolderDenied = "پوشه ضبط در دسترس نیست.";
         public const string ArchivePathOutsideAllowedRoot = "مسیر بیرون از پوشه مجاز است.";
