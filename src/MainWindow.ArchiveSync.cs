@@ -193,11 +193,11 @@ private async Task RefreshArchiveLeaseCoreAsync()
             SetAdvancedArchiveStatus(error, true);
             return;
         }
-        ArchiveSecurityContext remoteContext = RestrictArchiveViewContext(resolved);
-        bool restoringRemoteView = (_archiveRemoteView || _advancedArchiveSecurityContext != null);
+        ArchiveSecurityContext context = RestrictArchiveViewContext(resolved);
+        bool sessionOpen = (_archiveRemoteView || _advancedArchiveSecurityContext != null);
         // When the device already holds a context and the server still grants the same authority,
         // that context is renewed in place and the open session is kept.
-        if (restoringRemoteView && _advancedArchiveSecurityContext != null && _advancedArchiveSecurityContext.TryRenewSameAuthority(remoteContext))
+        if (sessionOpen && _advancedArchiveSecurityContext != null && _advancedArchiveSecurityContext.TryRenewSameAuthority(context))
         {
             _advancedArchiveContextKey = _advancedArchiveSecurityContext.SessionFingerprint;
             SetAdvancedArchiveAvailability(true);
@@ -209,7 +209,7 @@ private async Task RefreshArchiveLeaseCoreAsync()
         {
             InvalidateAdvancedArchiveSession();
             _archiveRemoteView = true;
-            _advancedArchiveSecurityContext = remoteContext;
+            _advancedArchiveSecurityContext = context;
             ApplyArchiveReadOnlyControls();
             return;
         }
