@@ -52,10 +52,10 @@ namespace talrorix.AdvancedArchive.Domain
 
             var incident = String.Empty;
             object detailsText;
-            Guid g;
+            Guid incidentId;
             // An incident reference is added only when Details is a dictionary whose IncidentId
             // parses as a GUID.
-            if (result != null && result.TryGetValue("Details", out detailsText) && Guid.TryParse(Text(detailsText as IDictionary<string, object>, "IncidentId"), out g)) incident = " :" + g.ToString("D");
+            if (result != null && result.TryGetValue("Details", out detailsText) && Guid.TryParse(Text(detailsText as IDictionary<string, object>, "IncidentId"), out incidentId)) incident = " :" + incidentId.ToString("D");
             var number = 0;
             // When Description is a number from 100 to 599 it is added as an HTTP status; other
             // text adds nothing.
