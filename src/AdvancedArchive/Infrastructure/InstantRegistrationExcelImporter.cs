@@ -261,9 +261,9 @@ namespace talrorix.AdvancedArchive.Infrastructure
                 // The top score requires a labelled name of at least three characters, a segment
                 // that starts with "نام", and an ID that passes the ten-digit checksum. Only those
                 // candidates skip review.
-                bool ownerName = nameMatch.Success && (tail.TrimStart().StartsWith("نام", StringComparison.Ordinal) || tail.TrimStart().StartsWith("نام:", StringComparison.Ordinal)) && IsValidNaturalNationalId(id) && name.Length >= 3;
-                double confidence = ownerName ? .99 : id.Length > 0 && nameMatch.Success ? .85 : .45;
-                list.Add(new InstantRegistrationPersonCandidate { CandidateId = Guid.NewGuid().ToString("N"), DisplayName = name, NationalIdentifier = id, RoleCode = RoleCode(side), Confidence = confidence, RequiresReview = !ownerName });
+                bool confident = nameMatch.Success && (tail.TrimStart().StartsWith("نام", StringComparison.Ordinal) || tail.TrimStart().StartsWith("نام:", StringComparison.Ordinal)) && IsValidNaturalNationalId(id) && name.Length >= 3;
+                double confidence = confident ? .99 : id.Length > 0 && nameMatch.Success ? .85 : .45;
+                list.Add(new InstantRegistrationPersonCandidate { CandidateId = Guid.NewGuid().ToString("N"), DisplayName = name, NationalIdentifier = id, RoleCode = RoleCode(side), Confidence = confidence, RequiresReview = !confident });
             }
             // The comma-separated fallback applies only when no "طرف" segment was found. Its
             // entries never have an ID and always need review.
