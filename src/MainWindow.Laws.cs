@@ -31,7 +31,7 @@ namespace talrorix
             var onlyAmended = GetLawsQueryValue(uri, WebDomNames.SearchFormOnlyAmended);
             var showApprover = GetLawsQueryValue(uri, WebDomNames.SearchFormShowApprover);
             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            // Each filter becomes either the select value or "unchecked", depending on whether the
+            // Each filter becomes either CheckedFilterValue or "unchecked", depending on whether the
             // query carries that exact value, compared case-insensitively.
             return LawsSearchFormScriptParts.Start + serializer.Serialize(term)
                 + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormType, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
