@@ -116,10 +116,10 @@ namespace talrorix
     internal static class WebDomNames
     {
         public const string SearchFormTerm = "fText";
-        public const string SearchFormType = "qanonGheyr";
-        public const string SearchFormAct = "qanonMamen";
-        public const string SearchFormStatus = "daneshWahdatRoye";
-        public const string SearchFormPublisher = "nazarMashverati";
+        public const string SearchFormLaw = "qanonGheyr";
+        public const string SearchFormRegulation = "qanonMamen";
+        public const string SearchFormVote = "daneshWahdatRoye";
+        public const string SearchFormOpinion = "nazarMashverati";
         public const string SearchFormExtraFilter1 = "Tsearch";
         public const string SearchFormExtraFilter2 = "tsearch";
         public const string SearchFormShowApprover = "tedadNamayesh";
@@ -146,11 +146,11 @@ namespace talrorix
             + "function v(n,x){var e=f.querySelector('[name=\"'+n+'\"]:not([type=checkbox])');if(e)e.value=x;}"
             + "function c(n,x){var l=f.querySelectorAll('input[type=checkbox][name=\"'+n+'\"]');for(var i=0;i<l.length;i++)l[i].checked=(x==='" + WebElementNames.CheckedFilterValue + "');}"
             + "v('" + WebDomNames.SearchFormTerm + "',";
-        public const string AfterTerm = ");c('" + WebDomNames.SearchFormType + "','";
-        public const string AfterTypeState = "');c('" + WebDomNames.SearchFormAct + "','";
-        public const string AfterActState = "');c('" + WebDomNames.SearchFormStatus + "','";
-        public const string AfterStatusState = "');c('" + WebDomNames.SearchFormPublisher + "','";
-        public const string AfterPublisherState = "');c('" + WebDomNames.SearchFormExtraFilter1 + "','";
+        public const string AfterTerm = ");c('" + WebDomNames.SearchFormLaw + "','";
+        public const string AfterLawState = "');c('" + WebDomNames.SearchFormRegulation + "','";
+        public const string AfterRegulationState = "');c('" + WebDomNames.SearchFormVote + "','";
+        public const string AfterVoteState = "');c('" + WebDomNames.SearchFormOpinion + "','";
+        public const string AfterOpinionState = "');c('" + WebDomNames.SearchFormExtraFilter1 + "','";
         public const string AfterExtraFilter1State = "');c('" + WebDomNames.SearchFormExtraFilter2 + "','";
         public const string AfterExtraFilter2State = "');v('" + WebDomNames.SearchFormShowApprover + "',";
         public const string AfterShowApprover = ");v('" + WebDomNames.SearchFormYear + "',";

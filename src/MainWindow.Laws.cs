@@ -34,11 +34,11 @@ namespace talrorix
             // Each filter becomes either CheckedFilterValue or "unchecked", depending on whether the
             // query carries that exact value, compared case-insensitively.
             return LawsSearchFormScriptParts.Start + serializer.Serialize(term)
-                + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormType, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterTypeState + (HasLawsQueryValue(uri, WebDomNames.SearchFormAct, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterActState + (HasLawsQueryValue(uri, WebDomNames.SearchFormStatus, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterStatusState + (HasLawsQueryValue(uri, WebDomNames.SearchFormPublisher, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
-                + LawsSearchFormScriptParts.AfterPublisherState + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter1, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterTerm + (HasLawsQueryValue(uri, WebDomNames.SearchFormLaw, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterLawState + (HasLawsQueryValue(uri, WebDomNames.SearchFormRegulation, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterRegulationState + (HasLawsQueryValue(uri, WebDomNames.SearchFormVote, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterVoteState + (HasLawsQueryValue(uri, WebDomNames.SearchFormOpinion, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
+                + LawsSearchFormScriptParts.AfterOpinionState + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter1, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterExtraFilter1State + (HasLawsQueryValue(uri, WebDomNames.SearchFormExtraFilter2, WebElementNames.CheckedFilterValue) ? WebElementNames.CheckedFilterValue : "unchecked")
                 + LawsSearchFormScriptParts.AfterExtraFilter2State + serializer.Serialize(showApprover)
                 + LawsSearchFormScriptParts.AfterShowApprover + serializer.Serialize(year)
