@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         var report = new System.Text.StringBuilder();
         report.AppendLine("??????: " +
                               DateTime.Now.ToString(
-                                  "yyyy/MM/dd HH:mm:ss",
+                                  NumberStringFormats.InvariantLawDateTime,
                                   System.Globalization.CultureInfo.InvariantCulture));
         report.AppendLine("============================================================================");
         bool hasFailure = false;

@@ -198,7 +198,7 @@ namespace talrorix
             _lawLibraryMetaText.Text = "آخرین بررسی موفق: " + FormatLawTime(book.LastSuccessfulCheckUtc) +
                 " | دریافت نسخهٔ فعلی: " + FormatLawTime(book.VersionReceivedUtc) +
                 " | تاریخ منبع: " + (string.IsNullOrWhiteSpace(book.SourceRevisionDate) ? "ثبت نشده" : book.SourceRevisionDate) +
-                "\r\nموارد فهرست: " + sections.Count.ToString("N0") + " | دریافت، تفکیک و نمایش همگی محلی انجام می‌شوند.";
+                "\r\nموارد فهرست: " + sections.Count.ToString(NumberStringFormats.GroupedInteger) + " | دریافت، تفکیک و نمایش همگی محلی انجام می‌شوند.";
             SetLawLibraryStatus(message + (book.NeedsReview && !string.IsNullOrWhiteSpace(book.ReviewReason) ? "\r\n" + book.ReviewReason : string.Empty), book.NeedsReview);
             LawDiagnostics.Write("BOOK_RENDER", SafeLawSourceUri(_activeLawBook), "پس‌زمینهٔ پیکر مدنی=block/" + book.LocalId + " duration=" + renderWatch.ElapsedMilliseconds + " chars=" + (book.PlainText ?? string.Empty).Length + " sections=" + sections.Count);
         }

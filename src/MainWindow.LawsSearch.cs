@@ -157,7 +157,7 @@ namespace talrorix
                     }
                     if (version != _lawsListRequestVersion) return;
                     DisplayProgressiveLawResults(old, merged.Values, reset);
-                    SetLawsStatus("نتیجهٔ «" + plan.Phrase + "»: " + result.Items.Count.ToString("N0") + " مورد", false);
+                    SetLawsStatus("نتیجهٔ «" + plan.Phrase + "»: " + result.Items.Count.ToString(NumberStringFormats.GroupedInteger) + " مورد", false);
                     Laws.LawDiagnostics.Write("SEARCH_MERGE", null, "گسترهٔ پیکر مدنی=" + requestBranchKey + " mode=" + plan.Phrase + " page_count=" + result.Items.Count + " displayed_merged_count=" + merged.Count);
                     // A short pause between plans. Cancelling the token during it ends the loop
                     // through OperationCanceledException.
@@ -169,7 +169,7 @@ namespace talrorix
                 var committed = CommitLawListResults(key, old, merged.Values, reset, page, hasMore);
                 DisplayLawList(committed);
                 _lawsRetryButton.Visibility = Visibility.Collapsed;
-                SetLawsStatus("بروزرسانی پایان یافت · موارد: " + committed.Items.Count.ToString("N0") + " · آخرین موفقیت: " + FormatLawTime(committed.LastSuccessUtc), false);
+                SetLawsStatus("بروزرسانی پایان یافت · موارد: " + committed.Items.Count.ToString(NumberStringFormats.GroupedInteger) + " · آخرین موفقیت: " + FormatLawTime(committed.LastSuccessUtc), false);
             }
             catch (OperationCanceledException)
             {
