@@ -92,7 +92,7 @@ namespace talrorix.Laws
                     foreach (LawRecord item in legacy.Laws.Where(IsUsableRecord))
                     {
                         UpsertDocument(connection, transaction, item, "legacy-cache", false);
-                        InsertScope(connection, transaction, item.Ids, "laws");
+                        LinkDocumentToScope(connection, transaction, item.Ids, "laws");
                         imported++;
                     }
                     using (SQLiteCommand command = new SQLiteCommand("INSERT INTO meta(key,value) VALUES('legacy-import-v1',@value);", connection, transaction))
@@ -620,7 +620,7 @@ namespace talrorix.Laws
             }
         }
 
-        private static void InsertScope(SQLiteConnection connection, SQLiteTransaction transaction, string ids, string scopeKey)
+        private static void LinkDocumentToScope(SQLiteConnection connection, SQLiteTransaction transaction, string ids, string scopeKey)
         {
             using (SQLiteCommand command = new SQLiteCommand("INSERT OR IGNORE INTO scope_documents(ids,scope_key) VALUES(@ids,@scope);", connection, transaction))
             {
